@@ -1,0 +1,6 @@
+public class ReportDataSource1
+{
+    public ReportDataSource1()
+    {
+    }
+}

@@ -1,0 +1,24 @@
+using System.Data;
+using System.Data.OleDb;
+
+namespace SOLLAVIA.Common.UserManagement {
+	public class Facility:DBObject {
+		public Facility() {
+		}
+
+		public Facility(IDataRecord record) {
+			ID=(int)record["PK Facility ID"];
+			Name=record["Facility Name"].ToString();
+		}
+
+		/// <summary>
+		/// There is a conflict only when exactly one side is "All Facilities". Two specific
+		/// facilities, or two "All Facilities", do not conflict.
+		/// </summary>
+		public bool RestricitonsConflict(Facility facilitiy) {
+			if (facilitiy.Name=="All Facilities" && Name!="All Facilities") return true;
+			else if (Name=="All Facilities" && facilitiy.Name!="All Facilities") return true;
+			else return false;
+		}
+	}
+}
