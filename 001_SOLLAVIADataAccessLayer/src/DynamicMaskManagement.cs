@@ -55,12 +55,12 @@ namespace SOLLAVIA.DataAccessLayer
         }
         public static void GetDynamicMaskDataProperties(DynamicMaskData dynamicMaskData)
         {
-            if (dynamicMaskData.DynamicMask.Type == DynamicMask.DynamicMaskType.SingleList)
+            if (dynamicMaskData.DynamicMask.Type == DynamicMask.DynamicMaskType.SingleRowMaskWithList)
             {
                 GetSingleListFieldValues(dynamicMaskData);
             }
-            if (dynamicMaskData.DynamicMask.Type == DynamicMask.DynamicMaskType.FilteredList 
-                || dynamicMaskData.DynamicMask.Type == DynamicMask.DynamicMaskType.StandardReport)
+            if (dynamicMaskData.DynamicMask.Type == DynamicMask.DynamicMaskType.ListWithFilter 
+                || dynamicMaskData.DynamicMask.Type == DynamicMask.DynamicMaskType.ReportMask)
             {
                 dynamicMaskData.FiltersData = GetDynamicMaskFiltersData(dynamicMaskData);
             }
@@ -128,7 +128,7 @@ namespace SOLLAVIA.DataAccessLayer
             {
 
                 //only do lookup field
-                if (fieldData.Field.Type == Field.FieldType.Lookup || fieldData.Field.Type == Field.FieldType.MultiLookup || 
+                if (fieldData.Field.Type == Field.FieldType.SingleLookup || fieldData.Field.Type == Field.FieldType.MultipleLookup || 
                     fieldData.Field.Type == Field.FieldType.LookupReadOnly || fieldData.Field.Type == Field.FieldType.MultiLookupReadOnly ||
                     fieldData.Field.QueryName != string.Empty )
                 {
@@ -143,7 +143,7 @@ namespace SOLLAVIA.DataAccessLayer
                     //1.read values
 
                     //a.multi lookup
-                    if (fieldData.Field.Type == Field.FieldType.MultiLookup)
+                    if (fieldData.Field.Type == Field.FieldType.MultipleLookup)
                     {
                         Table table = dynamicMaskData.DynamicMask.Table;
                         // Same two-row rule as GetCurrentRowFieldsValues: with two rows the second
@@ -268,7 +268,7 @@ namespace SOLLAVIA.DataAccessLayer
 
                         // The insert is logged after the adapter update, so the row carries its
                         // new key.
-                        if (!dynamicMaskData.NeedsValidation && modificationType == Message.ModificationType.Insert)
+                        if (!dynamicMaskData.NeedsValidation && modificationType == Message.ModificationType.Add)
                             parentLog.InsertRow();
 
                         // Under validation, multilookup choices are always written to the
@@ -290,7 +290,7 @@ namespace SOLLAVIA.DataAccessLayer
 
                     CallDataAdapterUpdate(dynamicMaskData, modificationType, mainMaskModificationType);
 
-                    if (!dynamicMaskData.NeedsValidation && modificationType == Message.ModificationType.Insert)
+                    if (!dynamicMaskData.NeedsValidation && modificationType == Message.ModificationType.Add)
                         log.InsertRow();
 
                     if (dynamicMaskData.NeedsValidation)
@@ -435,13 +435,13 @@ namespace SOLLAVIA.DataAccessLayer
                 Dictionary<int, string> lookupValues = null;
                 Dictionary<int, string> selectedMultiLookupValues = null;
 
-                if (row != null && field.Type != Field.FieldType.Lookup && field.Type != Field.FieldType.MultiLookup &&
+                if (row != null && field.Type != Field.FieldType.SingleLookup && field.Type != Field.FieldType.MultipleLookup &&
                     field.Type != Field.FieldType.CalculatedField)
                 {
                     value = row[fieldName].ToString();
                 }
 
-                if (row != null && (field.Type == Field.FieldType.Lookup || field.Type == Field.FieldType.MultiLookup ||
+                if (row != null && (field.Type == Field.FieldType.SingleLookup || field.Type == Field.FieldType.MultipleLookup ||
                     field.Type == Field.FieldType.LookupReadOnly || field.Type == Field.FieldType.MultiLookupReadOnly))
                 {
                     if (field.RelatedTable.Fields == null)
@@ -452,7 +452,7 @@ namespace SOLLAVIA.DataAccessLayer
                     string final_query = ReplaceParamsInQueryName(field.QueryName, fieldsData, null, userID, 0,
                         ref resetMultilookup);
 
-                    if (field.Type == Field.FieldType.MultiLookup)
+                    if (field.Type == Field.FieldType.MultipleLookup)
                     {
                         lookupValues = GetNotSelectedMultipleLookupValues(
                             table, final_query, row, field, fromValidationTable);
@@ -880,7 +880,7 @@ namespace SOLLAVIA.DataAccessLayer
                                         "null" : 
                                         row[table.PrimaryKeyFieldName].ToString(),
                                         kvp.Key,
-                                        MessageManagement.ModificationTypes[Message.ModificationType.Insert].ID);
+                                        MessageManagement.ModificationTypes[Message.ModificationType.Add].ID);
 
                                     command.CommandText = sql;
                                     command.ExecuteNonQuery();
@@ -999,7 +999,7 @@ namespace SOLLAVIA.DataAccessLayer
                 // An insert from a history mask does not open a new validation message. It
                 // attaches its row to the message already held in ValidationMessageID.
                 if (!dynamicMaskData.IsHistoryMask ||
-                    mainMaskModificationType != Message.ModificationType.Insert)
+                    mainMaskModificationType != Message.ModificationType.Add)
                 {
                     CreateValidationMessage(dynamicMaskData, modificationType);
                 }
@@ -1020,7 +1020,7 @@ namespace SOLLAVIA.DataAccessLayer
             message.TableID = dynamicMaskData.DynamicMask.Table.ID;
             message.RowID = (int)dynamicMaskData.ValidationDataSet.Tables[0].Rows[0][dynamicMaskData.DynamicMask.Table.ValidationPrimaryKeyFieldName];
             message.Modification = modificationType;
-            message.Validation = Message.ValidationStatus.Pending;
+            message.Validation = Message.ValidationStatus.NotValidated;
 
             // A failure to add the message throws, which abandons the surrounding save
             // transaction.
@@ -1051,7 +1051,7 @@ namespace SOLLAVIA.DataAccessLayer
             message.TableID = dynamicMaskData.DynamicMask.Table.ID;
             message.RowID = (int)dynamicMaskData.ValidationDataSet.Tables[0].Rows[0][dynamicMaskData.DynamicMask.Table.ValidationPrimaryKeyFieldName];
             message.Modification = modificationType;
-            message.Validation = Message.ValidationStatus.Pending;
+            message.Validation = Message.ValidationStatus.NotValidated;
 
             // One message object is reused for every validator, with only the recipient changed
             // between AddMessage calls.
@@ -1089,7 +1089,7 @@ namespace SOLLAVIA.DataAccessLayer
             // with one value per query parameter, taken from the "Preselected_RAN" session
             // dictionary by trimmed visible name, or 0 when absent. Example: two parameters with
             // only the second preselected as 4 give "EXEC [Name] 0,4".
-            if (query.Type == Query.QueryType.DotMatrics)
+            if (query.Type == Query.QueryType.RanAutogeneration)
             {
                 string preselected_ran = "";
                 bool firstRun = true;
@@ -1183,12 +1183,12 @@ namespace SOLLAVIA.DataAccessLayer
                             if (resetMultilookup != MultilookupResetType.ResetAll && foundFieldData.RaisedPostback)
                                 resetMultilookup = MultilookupResetType.ResetAll;
 
-                            if (foundFieldData.Field.Type == Field.FieldType.Lookup)
+                            if (foundFieldData.Field.Type == Field.FieldType.SingleLookup)
                             {
                                 if (foundFieldData.CurrentLookupValue != 0)
                                     paramValue = foundFieldData.CurrentLookupValue.ToString();
                             }
-                            else if (foundFieldData.Field.Type == Field.FieldType.MultiLookup)
+                            else if (foundFieldData.Field.Type == Field.FieldType.MultipleLookup)
                             {
                                 paramValue = foundFieldData.NewMultiLookupValuesInXml;
                             }
@@ -1240,7 +1240,7 @@ namespace SOLLAVIA.DataAccessLayer
                 validationCurrentRow["FK User ID"] = dynamicMaskData.CurrentUser.ID;
                 validationCurrentRow[dynamicMaskData.DynamicMask.Table.ForeignKeyFieldName] =
                     dynamicMaskData.CurrentRow[dynamicMaskData.DynamicMask.Table.PrimaryKeyFieldName];
-                validationCurrentRow["FK Validation Status ID"] = MessageManagement.ValidationStatuses[Message.ValidationStatus.Pending].ID;
+                validationCurrentRow["FK Validation Status ID"] = MessageManagement.ValidationStatuses[Message.ValidationStatus.NotValidated].ID;
                 validationCurrentRow["SOLLAVIA_TIME_STAMP"] = DateTime.Now;
 
                 FillTableRowFromFieldDataList(validationCurrentRow, dynamicMaskData, modificationType, 
@@ -1270,15 +1270,15 @@ namespace SOLLAVIA.DataAccessLayer
             {
                 // Writes plain values only. Empty text for String and read-only lookup fields is
                 // skipped, so the stored value stays. An empty Date is written as DBNull.
-                if ((fieldData.Field.Type != Field.FieldType.Lookup && fieldData.Field.Type != Field.FieldType.MultiLookup &&
+                if ((fieldData.Field.Type != Field.FieldType.SingleLookup && fieldData.Field.Type != Field.FieldType.MultipleLookup &&
                     fieldData.Field.Type != Field.FieldType.CalculatedField) &&
-                    (fieldData.Field.Type == Field.FieldType.Date || !((fieldData.Field.Type == Field.FieldType.String ||
+                    (fieldData.Field.Type == Field.FieldType.Date || !((fieldData.Field.Type == Field.FieldType.Text ||
                     fieldData.Field.Type == Field.FieldType.LookupReadOnly || fieldData.Field.Type == Field.FieldType.MultiLookupReadOnly) &&
                     fieldData.Value == string.Empty)))
                 {
                     // Old-versus-new values are logged only for direct updates. Changes sent for
                     // validation are not logged here.
-                    if (modificationType == Message.ModificationType.Update && !dynamicMaskData.NeedsValidation)
+                    if (modificationType == Message.ModificationType.Edit && !dynamicMaskData.NeedsValidation)
                         log.UpdateValue(row[fieldData.Field.Name].ToString(), fieldData.Value, fieldData);
                     if (fieldData.Field.Type == Field.FieldType.Date && fieldData.Value == string.Empty)
                     {
@@ -1291,25 +1291,25 @@ namespace SOLLAVIA.DataAccessLayer
                 }
 
                 // A lookup value of 0 means no selection and is stored as DBNull.
-                if (fieldData.Field.Type == Field.FieldType.Lookup ||
+                if (fieldData.Field.Type == Field.FieldType.SingleLookup ||
                     fieldData.Field.Type == Field.FieldType.LookupReadOnly || fieldData.Field.Type == Field.FieldType.MultiLookupReadOnly)
                 {
                     if (fieldData.CurrentLookupValue != 0)
                     {
-                        if (modificationType == Message.ModificationType.Update && !dynamicMaskData.NeedsValidation)
+                        if (modificationType == Message.ModificationType.Edit && !dynamicMaskData.NeedsValidation)
                             log.UpdateValue(row[fieldData.Field.ForeignKeyFieldName].ToString(), fieldData.CurrentLookupValue.ToString(), fieldData);
                         row[fieldData.Field.ForeignKeyFieldName] = fieldData.CurrentLookupValue;
                     }
                     else
                     {
-                        if (modificationType == Message.ModificationType.Update && row[fieldData.Field.ForeignKeyFieldName] != DBNull.Value 
+                        if (modificationType == Message.ModificationType.Edit && row[fieldData.Field.ForeignKeyFieldName] != DBNull.Value 
                             && !dynamicMaskData.NeedsValidation)
                             log.UpdateValue(row[fieldData.Field.ForeignKeyFieldName].ToString(), null, fieldData);
                         row[fieldData.Field.ForeignKeyFieldName] = DBNull.Value;
                     }
                 }
 
-                if (fieldData.Field.Type == Field.FieldType.MultiLookup)
+                if (fieldData.Field.Type == Field.FieldType.MultipleLookup)
                 {
                     // The difference between the new and the saved selections decides what to
                     // write. Example: saved {1,2} and new {2,3} give insert {3} and delete {1}.
@@ -1356,9 +1356,9 @@ namespace SOLLAVIA.DataAccessLayer
                     {
                         // Always checks run for every save; NewRowsOnly and EditRowsOnly checks
                         // run according to IsNewRow.
-                        if ((consistencyCheck.Type == ConsistencyCheck.RecordType.Always) ||
-                            (consistencyCheck.Type == ConsistencyCheck.RecordType.NewRowsOnly && dynamicMaskData.IsNewRow) ||
-                            (consistencyCheck.Type == ConsistencyCheck.RecordType.EditRowsOnly && !dynamicMaskData.IsNewRow))
+                        if ((consistencyCheck.Type == ConsistencyCheck.RecordType.AllRecords) ||
+                            (consistencyCheck.Type == ConsistencyCheck.RecordType.NewRecords && dynamicMaskData.IsNewRow) ||
+                            (consistencyCheck.Type == ConsistencyCheck.RecordType.OldRecords && !dynamicMaskData.IsNewRow))
                         {
                             // performs the actual SQL
                             MultilookupResetType resetMultilookup = MultilookupResetType.NotReset;
@@ -1539,7 +1539,7 @@ namespace SOLLAVIA.DataAccessLayer
                             sqlString += dynamicMaskData.CurrentUser.ID == 0 ?
                                 "null" : dynamicMaskData.CurrentUser.ID.ToString();
                         }
-                        else if (filterData.DynamicMaskFilter.Type == DynamicMaskFilter.FilterType.Date)
+                        else if (filterData.DynamicMaskFilter.Type == DynamicMaskFilter.FilterType.DatesRage)
                         {
                             // 86399 seconds is 23:59:59, so the until-date covers its whole day.
                             // Example: until 2020-03-01 00:00:00 becomes 2020-03-01 23:59:59.
@@ -1574,7 +1574,7 @@ namespace SOLLAVIA.DataAccessLayer
             // Sorting uses the column ordinal, e.g. "ORDER BY 3 ASC". Standard reports are never
             // sorted here, and 0 means unsorted.
             if (dynamicMaskData.SortColumnNumber != 0 && 
-                dynamicMaskData.DynamicMask.Type != DynamicMask.DynamicMaskType.StandardReport)
+                dynamicMaskData.DynamicMask.Type != DynamicMask.DynamicMaskType.ReportMask)
             {
                 sqlString += string.Format(" ORDER BY {0} {1}",
                     dynamicMaskData.SortColumnNumber, dynamicMaskData.SortDirection);

@@ -1,6 +1,6 @@
 using System.Data.SqlClient;
 using SOLLAVIA.Common.UserManagement;
-using SOLLAVIA.Common.UserManagement.FunctionRole;
+using static SOLLAVIA.Common.UserManagement.FunctionRole;
 using SOLLAVIA.Common.Localization;
 using SOLLAVIA.Common.DynamicMaskManagement;
 

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using SOLLAVIA.Common.TableManagement;
 using System.Collections.Generic;
 using System.Transactions;
-using SOLLAVIA.Common.Security;
 using SOLLAVIA.Common.MessageManagement;
 using SOLLAVIA.Common.DynamicMaskManagement;
 
@@ -58,7 +57,7 @@ namespace SOLLAVIA.DataAccessLayer
             string primaryKey = string.Empty;
             string keyValue1 =keyValue;
             string multipleLookupValue1= multipleLookupValue;            
-            Message.ModificationType modType = Message.ModificationType.Insert;
+            Message.ModificationType modType = Message.ModificationType.Add;
             if (isDelete) modType = Message.ModificationType.Delete;
             using (SqlConnection sqlConnection = new SqlConnection(DataAccessUtilities.ConnectionString))
             {
@@ -88,11 +87,11 @@ namespace SOLLAVIA.DataAccessLayer
             string key;
             foreach (FieldData fd in curFields)
             {
-                if (fd.Field.Type == Field.FieldType.JustShow)
+                if (fd.Field.Type == Field.FieldType.Label)
                     continue;
-                if (fd.Field.Name == curTable.PrimaryKeyFieldName || fd.Field.Type == Field.FieldType.MultiLookup)
+                if (fd.Field.Name == curTable.PrimaryKeyFieldName || fd.Field.Type == Field.FieldType.MultipleLookup)
                     continue;
-                if (fd.Field.Type == Field.FieldType.Select || fd.Field.Type == Field.FieldType.Lookup || fd.Field.Type == Field.FieldType.Cascade)
+                if (fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup)
                     key = fd.Field.ForeignKeyFieldName;
                 else key = fd.Field.Name;
                 WriteRow(curTable.Name, Message.ModificationType.Delete, curRow[curTable.PrimaryKeyFieldName].ToString(), curRow[key].ToString(), key, curTable.PrimaryKeyFieldName);
@@ -104,14 +103,14 @@ namespace SOLLAVIA.DataAccessLayer
             string key;
             foreach (FieldData fd in curFields)
             {
-                if (fd.Field.Type == Field.FieldType.JustShow)
+                if (fd.Field.Type == Field.FieldType.Label)
                     continue;
-                if (fd.Field.Name == curTable.PrimaryKeyFieldName || fd.Field.Type == Field.FieldType.MultiLookup)
+                if (fd.Field.Name == curTable.PrimaryKeyFieldName || fd.Field.Type == Field.FieldType.MultipleLookup)
                     continue;
-                if (fd.Field.Type == Field.FieldType.Select || fd.Field.Type == Field.FieldType.Lookup || fd.Field.Type == Field.FieldType.Cascade)
+                if (fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup)
                     key = fd.Field.ForeignKeyFieldName;
                 else key = fd.Field.Name;
-                WriteRow(curTable.Name, Message.ModificationType.Insert, curRow[curTable.PrimaryKeyFieldName].ToString(), curRow[key].ToString(), key, curTable.PrimaryKeyFieldName);
+                WriteRow(curTable.Name, Message.ModificationType.Add, curRow[curTable.PrimaryKeyFieldName].ToString(), curRow[key].ToString(), key, curTable.PrimaryKeyFieldName);
             }
         }
 
@@ -121,7 +120,7 @@ namespace SOLLAVIA.DataAccessLayer
             string text1 = newValue;
             if (oldValue == newValue)
                 return;
-            WriteRow(curTableName, Message.ModificationType.Update, curRow[curTable.PrimaryKeyFieldName].ToString(), text1, field.Field.Name, curTable.PrimaryKeyFieldName);
+            WriteRow(curTableName, Message.ModificationType.Edit, curRow[curTable.PrimaryKeyFieldName].ToString(), text1, field.Field.Name, curTable.PrimaryKeyFieldName);
         }
 
         public void Open()
@@ -172,11 +171,11 @@ namespace SOLLAVIA.DataAccessLayer
             List<string> multiLoocupTables = new List<string>();
             foreach (Field curField in fields.Values)
             {
-                if (curField.Type == Field.FieldType.Select)
+                if (curField.Type == Field.FieldType.SingleLookup)
                 {
                     allFields[curField.ForeignKeyFieldName] = curField;
                 }
-                else if (curField.Type == Field.FieldType.MultiLookup)
+                else if (curField.Type == Field.FieldType.MultipleLookup)
                 {
                     allFields[curField.ForeignKeyFieldName] = curField;
                 }
@@ -215,7 +214,7 @@ namespace SOLLAVIA.DataAccessLayer
             Dictionary<string,Field> fields =  TableManagement.GetFieldsByTable(table);
             List<string> multiLookup = new List<string>();
             foreach (Field field in fields.Values)
-                if (field.Type == Field.FieldType.MultiLookup)
+                if (field.Type == Field.FieldType.MultipleLookup)
                     multiLookup.Add(table.Name + " " + field.RelatedTable.Name);
             List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             using (TransactionScope scope3 = new TransactionScope())
@@ -243,7 +242,7 @@ namespace SOLLAVIA.DataAccessLayer
                                     {
                                         continue;
                                     }
-                                    else if (field.Type == Field.FieldType.Select || field.Type == Field.FieldType.Lookup || field.Type == Field.FieldType.Cascade)
+                                    else if (field.Type == Field.FieldType.SingleLookup || field.Type == Field.FieldType.SingleLookup || field.Type == Field.FieldType.SingleLookup)
                                     {
                                         if (!string.IsNullOrEmpty(fieldValue))
                                             row["Field Value"] = GetLookupValue(sqlConnection2, field, fieldValue);
@@ -251,7 +250,7 @@ namespace SOLLAVIA.DataAccessLayer
                                             row["Field Value"] = "";
                                         row["Field Name"] = field.Name;
                                     }
-                                    else if (field.Type == Field.FieldType.MultiLookup)
+                                    else if (field.Type == Field.FieldType.MultipleLookup)
                                     {
                                         if (!string.IsNullOrEmpty(fieldValue))
                                             row["Field Value"] = GetLookupValue(sqlConnection2, field, fieldValue);

@@ -89,19 +89,19 @@ namespace SOLLAVIA.DataAccessLayer
                     // Default for ordinary users is Account messages only. A user in the Validator
                     // functional role gets Data messages, or every type (null) when also flagged
                     // as Validator.
-                    int? messageTypeID = Message.MessageTypesDictionary[Message.MessageType.Account].ID;
-                    if (user.FunctionalRole.Type == FunctionRole.FunctionRoleType.Validator)
+                    int? messageTypeID = Message.MessageTypesDictionary[Message.MessageType.AccountRequest].ID;
+                    if (user.FunctionalRole.Type == FunctionRole.FunctionRoleType.Regulator)
                     {
                         if (user.Validator)
                             messageTypeID = null;
                         else
-                            messageTypeID = Message.MessageTypesDictionary[Message.MessageType.Data].ID;
+                            messageTypeID = Message.MessageTypesDictionary[Message.MessageType.Validation].ID;
                     }
 
                     // Either kind of validator switches from "addressed to me" to "everything
                     // still Pending". userToID then stays null, so the recipient is not filtered.
-                    if (user.Validator || user.FunctionalRole.Type == FunctionRole.FunctionRoleType.Validator)
-                        validationStatusID = ValidationStatuses[Message.ValidationStatus.Pending].ID;
+                    if (user.Validator || user.FunctionalRole.Type == FunctionRole.FunctionRoleType.Regulator)
+                        validationStatusID = ValidationStatuses[Message.ValidationStatus.NotValidated].ID;
                     else
                         userToID = user.ID;
 
@@ -396,7 +396,7 @@ namespace SOLLAVIA.DataAccessLayer
                 // transaction.
                 validationData.Message.Validation = Message.ValidationStatus.Released;
 
-                if (validationData.Message.Modification == Message.ModificationType.Deleted)
+                if (validationData.Message.Modification == Message.ModificationType.Delete)
                 {
                     // Delete only marks the live row. The row is removed when DataAdapter.Update
                     // runs inside the transaction. This expects the live row to have been loaded.
@@ -404,7 +404,7 @@ namespace SOLLAVIA.DataAccessLayer
                 }
                 else
                 {
-                    if (validationData.Message.Modification == Message.ModificationType.Added)
+                    if (validationData.Message.Modification == Message.ModificationType.Add)
                     {
                         // An empty row is appended and then filled from the validation row. Every
                         // write afterwards addresses Rows[0], so the live DataSet must have been
@@ -420,7 +420,7 @@ namespace SOLLAVIA.DataAccessLayer
                     validationData.MultilookupDeletionNeeded = isDeletionNeeded;
                     // History rows are only created for Added. For Modified, the history DataSets
                     // are left unchanged, and the history flags keep their default.
-                    if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Added)
+                    if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Add)
                     {
                         // Reuses the two ref flags. Their main-table values were already copied
                         // out above, so overwriting them here is harmless.
@@ -432,7 +432,7 @@ namespace SOLLAVIA.DataAccessLayer
 
                 //Set new validation flag within validation tables
                 validationData.ValidationDataSet.Tables[0].Rows[0]["FK Validation Status ID"] = ValidationStatuses[Message.ValidationStatus.Released].ID;
-                if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Added) 
+                if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Add) 
                 {
                     validationData.ValidationHistoryDataSet.Tables[0].Rows[0]["FK Validation Status ID"] = ValidationStatuses[Message.ValidationStatus.Released].ID;
                 }
@@ -452,7 +452,7 @@ namespace SOLLAVIA.DataAccessLayer
                     // The live table must be written before the validation row, because the
                     // validation row and the multi-value lookups need its primary key.
                     validationData.DataAdapter.Update(validationData.DataSet);
-                    if (validationData.Message.Modification == Message.ModificationType.Added)
+                    if (validationData.Message.Modification == Message.ModificationType.Add)
                     {
                         // For Added, the new live key is copied into the validation row's link.
                         // This way the pending row records which live row it produced.
@@ -466,14 +466,14 @@ namespace SOLLAVIA.DataAccessLayer
                     if (validationData.MultilookupDeletionNeeded)
                         DeleteMultilookupValues(validationData.Table, validationData.DataSet.Tables[0].Rows[0], validationData.CurrentRowValues);
 
-                    if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Added)
+                    if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Add)
                     {                        
-                        if (validationData.Message.Modification == Message.ModificationType.Added)
+                        if (validationData.Message.Modification == Message.ModificationType.Add)
                         {
                             validationData.HistoryDataSet.Tables[0].Rows[0][validationData.Table.ForeignKeyFieldName] = validationData.DataSet.Tables[0].Rows[0][validationData.Table.PrimaryKeyFieldName];
                         }
                         validationData.HistoryDataAdapter.Update(validationData.HistoryDataSet);
-                        if (validationData.Message.Modification == Message.ModificationType.Added)
+                        if (validationData.Message.Modification == Message.ModificationType.Add)
                         {
                             validationData.ValidationHistoryDataSet.Tables[0].Rows[0][validationData.Table.ForeignKeyFieldName] = validationData.DataSet.Tables[0].Rows[0][validationData.Table.PrimaryKeyFieldName];
                             validationData.ValidationHistoryDataSet.Tables[0].Rows[0][validationData.HistoryTable.ForeignKeyFieldName] = validationData.HistoryDataSet.Tables[0].Rows[0][validationData.HistoryTable.PrimaryKeyFieldName];
@@ -495,9 +495,9 @@ namespace SOLLAVIA.DataAccessLayer
                 // left as passed in.
                 switch (validationData.Message.Modification)
                 {
-                    case Message.ModificationType.Added: actionMessage = "Record has been successfully added."; break;
-                    case Message.ModificationType.Modified: actionMessage = "Changes have been saved."; break;
-                    case Message.ModificationType.Deleted: actionMessage = "Record has been successfully deleted."; break;
+                    case Message.ModificationType.Add: actionMessage = "Record has been successfully added."; break;
+                    case Message.ModificationType.Edit: actionMessage = "Changes have been saved."; break;
+                    case Message.ModificationType.Delete: actionMessage = "Record has been successfully deleted."; break;
                 }
             }
             catch (Exception exception)
@@ -815,7 +815,7 @@ namespace SOLLAVIA.DataAccessLayer
             foreach (FieldData rowValue in rowValues)
             {
                 // Fill the dataset only with direct values, do not even touch the multiple lookup shadow fields
-                if (rowValue.Field.Type != Field.FieldType.Multilookup &&
+                if (rowValue.Field.Type != Field.FieldType.MultipleLookup &&
                     rowValue.Field.Type != Field.FieldType.Relation_1_to_1_Type1 &&
                     rowValue.Field.Type != Field.FieldType.Relation_1_to_1_Type2)
                 {
@@ -831,7 +831,7 @@ namespace SOLLAVIA.DataAccessLayer
                     dataSet.Tables[0].Rows[0][rowValue.Field.ForeignKeyFieldName] = validationDataSet.Tables[0].Rows[0][rowValue.Field.ForeignKeyFieldName];
                 }
 
-                if (rowValue.Field.Type == Field.FieldType.Multilookup)
+                if (rowValue.Field.Type == Field.FieldType.MultipleLookup)
                 {
                     FieldData validationRowValue = validationRowValues[validationRowValuesIndex];
 

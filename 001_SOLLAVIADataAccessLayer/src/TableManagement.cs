@@ -893,7 +893,7 @@ namespace SOLLAVIA.DataAccessLayer
             if (query != null)
             {
 
-                if (query.Type == Query.QueryType.StoredProcedure)
+                if (query.Type == Query.QueryType.RanAutogeneration)
                 {
                     result = CreateStoredProcedure(query, ds, sda, ref returnMessage);
                 }
@@ -1503,22 +1503,22 @@ namespace SOLLAVIA.DataAccessLayer
             string result = string.Empty;
             switch (type)
             {
-                case QueryParameter.QueryParameterType.DropDownFixedTable:
-                case QueryParameter.QueryParameterType.DropDownFixedQuery:
-                case QueryParameter.QueryParameterType.Int:
+                case QueryParameter.QueryParameterType.LookupFromTable:
+                case QueryParameter.QueryParameterType.LookupFromQuery:
+                case QueryParameter.QueryParameterType.Integer:
                 case QueryParameter.QueryParameterType.Bit:
                 case QueryParameter.QueryParameterType.ContextID:
                 case QueryParameter.QueryParameterType.YearDropDown:
                 case QueryParameter.QueryParameterType.MonthDropDown:
                 case QueryParameter.QueryParameterType.WeekDropDown:
                     result = "int"; break;
-                case QueryParameter.QueryParameterType.String:
+                case QueryParameter.QueryParameterType.Text:
                     result = "nvarchar(max)"; break;
                 case QueryParameter.QueryParameterType.Date:
-                case QueryParameter.QueryParameterType.DateForDayOnly:
-                case QueryParameter.QueryParameterType.DatePeriod:
+                case QueryParameter.QueryParameterType.DatesRangeEndDate:
+                case QueryParameter.QueryParameterType.DatesRangeStartDate:
                     result = "datetime"; break;
-                case QueryParameter.QueryParameterType.Number:
+                case QueryParameter.QueryParameterType.Rational:
                     result = "float"; break;
                 case QueryParameter.QueryParameterType.Xml:
                     result = "xml"; break;
@@ -1534,22 +1534,22 @@ namespace SOLLAVIA.DataAccessLayer
             string result = string.Empty;
             switch (type)
             {
-                case QueryParameter.QueryParameterType.DropDownFixedTable:
-                case QueryParameter.QueryParameterType.DropDownFixedQuery:
-                case QueryParameter.QueryParameterType.Int:
+                case QueryParameter.QueryParameterType.LookupFromTable:
+                case QueryParameter.QueryParameterType.LookupFromQuery:
+                case QueryParameter.QueryParameterType.Integer:
                 case QueryParameter.QueryParameterType.Bit:
                 case QueryParameter.QueryParameterType.ContextID:
                 case QueryParameter.QueryParameterType.YearDropDown:
                 case QueryParameter.QueryParameterType.MonthDropDown:
                 case QueryParameter.QueryParameterType.WeekDropDown:
-                case QueryParameter.QueryParameterType.Number:
+                case QueryParameter.QueryParameterType.Rational:
                     result = (0).ToString(); break;
-                case QueryParameter.QueryParameterType.String:
+                case QueryParameter.QueryParameterType.Text:
                 case QueryParameter.QueryParameterType.Xml:
                     result = "''"; break;
                 case QueryParameter.QueryParameterType.Date:
-                case QueryParameter.QueryParameterType.DateForDayOnly:
-                case QueryParameter.QueryParameterType.DatePeriod:
+                case QueryParameter.QueryParameterType.DatesRangeEndDate:
+                case QueryParameter.QueryParameterType.DatesRangeStartDate:
                     result = "GETDATE()"; break;
                 default:
                     result = "null"; break;

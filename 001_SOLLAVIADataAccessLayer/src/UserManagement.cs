@@ -1485,18 +1485,18 @@ namespace SOLLAVIA.DataAccessLayer
                 statusNames.Add(status.Value.VisibleName, status.Key);
 
             // Walks the status history in the order the procedure returns it and stops at the
-            // first ACTIVE, REJECTED or RELEASED entry. Any other status is skipped, and a history
+            // first Active, NotActive (rejected) or Locked (released) entry. Any other status is skipped, and a history
             // with none of these three yields false, as does an empty history.
             foreach (KeyValuePair<string, string> status in UserManagement.GetUserStatusesHistoryByUser(user))
             {
                 // The lookup throws KeyNotFoundException if a history entry carries a visible name
                 // that is not among the current statuses, so the two procedures must use the same
                 // visible names.
-                if (statusNames[status.Value] == UserData.UserStatus.ACTIVE)
+                if (statusNames[status.Value] == UserData.UserStatus.Active)
                     return true;
-                if (statusNames[status.Value] == UserData.UserStatus.REJECTED)
+                if (statusNames[status.Value] == UserData.UserStatus.NotActive)
                     return false;
-                if (statusNames[status.Value] == UserData.UserStatus.RELEASED)
+                if (statusNames[status.Value] == UserData.UserStatus.Locked)
                     return false;
             }
             return false;

@@ -54,10 +54,10 @@ namespace FillCustomQueryTableCL
         {
             List<string> queries = new List<string>();
             // All four subfolders must exist, or Directory.GetFiles throws.
-            queries.AddRange(Directory.GetFiles(path + @"\Create Preselection Filters"));
-            queries.AddRange(Directory.GetFiles(path + @"\Create Queries"));
-            queries.AddRange(Directory.GetFiles(path + @"\Create Scripts"));
-            queries.AddRange(Directory.GetFiles(path + @"\Create Statistics"));
+            queries.AddRange(Directory.GetFiles(Path.Combine(path, "Create Preselection Filters")));
+            queries.AddRange(Directory.GetFiles(Path.Combine(path, "Create Queries")));
+            queries.AddRange(Directory.GetFiles(Path.Combine(path, "Create Scripts")));
+            queries.AddRange(Directory.GetFiles(Path.Combine(path, "Create Statistics")));
 
             return FilterQueries(queries);
         }
@@ -70,7 +70,7 @@ namespace FillCustomQueryTableCL
             {
                 // Example: "...\Create FN Query Sales.sql" becomes "Query Sales". Replace removes
                 // every occurrence, not just a prefix, and ".sql" is matched case-sensitively.
-                modifyedQueryName = query.Substring(query.LastIndexOf(@"\") + 1);
+                modifyedQueryName = query.Substring(query.LastIndexOfAny(new[] { '\\', '/' }) + 1);
                 modifyedQueryName = modifyedQueryName.Replace("Create FN ", "");
                 modifyedQueryName = modifyedQueryName.Replace(".sql", "");
                 // One pass only, so three spaces become two.

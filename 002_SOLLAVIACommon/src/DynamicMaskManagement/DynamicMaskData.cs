@@ -449,7 +449,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
                 // Both conditions must hold. A ValidationWorker editing a table without the
                 // validation flag, or any other role on a flagged table, saves without validation.
                 // Needs currentUser, its functional role and the current mask to be set.
-                return (currentUser.FunctionalRole.Validation == SOLLAVIA.Common.UserManagement.FunctionalRole.ValidationType.ValidationWorker) && 
+                return (currentUser.FunctionalRole.Validation == SOLLAVIA.Common.UserManagement.FunctionRole.ValidationType.NeedsValidation) && 
                     this.DynamicMask.Table.NeedsValidation;
             }
         }

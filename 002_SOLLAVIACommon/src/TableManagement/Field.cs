@@ -80,7 +80,14 @@ namespace SOLLAVIA.Common.TableManagement {
 			LookupPlusScientificValue,
 			Link,
 			Logical,
-			Label
+			Label,
+			LookupReadOnly,
+			MultiLookupReadOnly,
+			CalculatedField,
+			Relation_1_to_1_Type1,
+			Relation_1_to_1_Type2,
+			Relation_1_to_N,
+			Tree
 		}
 		public enum FieldSize {
 			Large,

@@ -24,6 +24,11 @@ namespace SOLLAVIA.Common.TableManagement
             PreselectedDepartment,// chosen by user in department drop-down
             UserID, // authomatically from authorization
             Xml, // Don't pass parameters, using no-parameter web-methods
+            Bit,
+            ContextID,
+            YearDropDown,
+            MonthDropDown,
+            WeekDropDown,
         }
         // QueryParameterTypeName, Visible name, flag whether typr is visible on QyeryInput Page
         public class QueryParameterTypeData:DBTypeObject
