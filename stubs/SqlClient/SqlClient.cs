@@ -116,14 +116,14 @@ namespace System.Data.SqlClient
                 // arguments; its output parameters are the columns of the row it returns.
                 List<string> arguments = new List<string>();
                 foreach (SqlParameter p in parameters)
-                    if (p.Direction != ParameterDirection.Output && p.Direction != ParameterDirection.ReturnValue)
+                    if (p.IsArgument)
                         arguments.Add("\"" + p.BareName.ToLowerInvariant() + "\" => @" + p.BareName);
                 command.CommandText = "SELECT * FROM " + Translate(commandText) + "(" + string.Join(", ", arguments) + ")";
             }
             else
                 command.CommandText = Translate(commandText);
             foreach (SqlParameter p in parameters)
-                if (p.Direction != ParameterDirection.Output && p.Direction != ParameterDirection.ReturnValue)
+                if (p.IsArgument)
                     command.Parameters.Add(p.ToNpgsql());
             return command;
         }
@@ -245,6 +245,12 @@ namespace System.Data.SqlClient
         }
 
         internal string BareName { get { return ParameterName.TrimStart('@'); } }
+
+        /// <summary>Input parameters are sent; output and return values come back from the row.</summary>
+        internal bool IsArgument
+        {
+            get { return Direction != ParameterDirection.Output && Direction != ParameterDirection.ReturnValue; }
+        }
 
         /// <summary>
         /// Numbers and dates go with their PostgreSQL type (tinyint as smallint); text and nulls
