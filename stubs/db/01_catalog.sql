@@ -7,6 +7,12 @@ CREATE SCHEMA IF NOT EXISTS sys;
 CREATE EXTENSION IF NOT EXISTS citext SCHEMA public;
 DROP VIEW IF EXISTS sys.objects, sys.parameters, sys.types CASCADE;
 DROP FUNCTION IF EXISTS dbo.bare_object_name(text) CASCADE;
+-- The procedures are made anew by the files that follow, so that a changed signature leaves no twin.
+DO $$ DECLARE f regprocedure; BEGIN
+    FOR f IN SELECT oid FROM pg_proc WHERE pronamespace = 'dbo'::regnamespace AND (proname LIKE 'usp\_%' OR proname LIKE 'asp\_%') LOOP
+        EXECUTE 'DROP FUNCTION ' || f || ' CASCADE';
+    END LOOP;
+END $$;
 
 -- Functions of dbo (table-valued TF, scalar FN), its tables (U) and views (V).
 CREATE OR REPLACE VIEW sys.objects AS
