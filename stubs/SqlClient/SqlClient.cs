@@ -179,6 +179,8 @@ namespace System.Data.SqlClient
         /// </summary>
         public static string Translate(string sql)
         {
+            string compiled = TranslateCompile(sql);
+            if (compiled != null) return compiled;
             sql = Regex.Replace(sql, @"(?im)^\s*SET\s+LANGUAGE\s+\w+\s*$\n?", "");
             StringBuilder result = new StringBuilder(sql.Length);
             for (int i = 0; i < sql.Length; i++)
@@ -212,6 +214,114 @@ namespace System.Data.SqlClient
             if (orderBy > 0 && sql.LastIndexOf("UNION", orderBy, StringComparison.OrdinalIgnoreCase) >= 0)
                 sql = sql.Substring(0, orderBy) + Regex.Replace(sql.Substring(orderBy), @"(""[^""]+""|\w+)\.(?=[""\w])", "");
             return sql;
+        }
+        // The T-SQL that TableManagement sends to compile a custom query into a function or a
+        // procedure, and to try a query with its parameters declared.
+        private const RegexOptions Block = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+        private static readonly Regex DeclaredQuery = new Regex(@"^\s*DECLARE\s+(?<declare>.*?)(?<set>(?:^SET\s+@[^\n]*\n)+)(?<query>.*)$", Block | RegexOptions.Multiline);
+        private static readonly Regex IfExistsDrop = new Regex(@"^\s*IF\s+EXISTS\s*\((?<condition>.*)\)\s*DROP\s+(?:FUNCTION|PROCEDURE)\s+(?<name>.+?)\s*$", Block);
+        private static readonly Regex CreateFunction = new Regex(@"^\s*(?:/\*.*?\*/)?\s*CREATE\s+Function\s+\[(?<name>[^\]]+)\]\s*\((?<parameters>.*?)\)\s*RETURNS\s+@\w+\s+TABLE\s*\((?<columns>.*?)\)\s*AS\s+BEGIN\s+(?<body>.*)\s+RETURN\s+END\s*$", Block);
+        private static readonly Regex CreateProcedure = new Regex(@"^\s*(?:/\*.*?\*/)?\s*CREATE\s+Procedure\s+\[(?<name>[^\]]+)\](?<parameters>.*?)\r?\nAS\r?\n(?<body>.*)$", Block);
+        private static readonly Regex Grant = new Regex(@"^\s*GRANT\s+\w+\s+ON\s+\[(?<name>[^\]]+)\]\s+TO\s+PUBLIC\s*$", Block);
+        private static readonly Regex Declaration = new Regex(@"@(?<name>\w+)\s+\[?(?<type>\w+(?:\(max\))?)\]?", RegexOptions.IgnoreCase);
+        private static readonly Regex Column = new Regex(@"\[(?<name>[^\]]+)\]\s+\[?(?<type>\w+(?:\(max\))?)\]?", RegexOptions.IgnoreCase);
+        private static readonly Dictionary<string, string> types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "int", "int" }, { "nvarchar(max)", "text" }, { "datetime", "timestamp" }, { "float", "float8" },
+            { "real", "real" }, { "xml", "xml" }, { "sql_variant", "text" },
+        };
+
+        private static string PostgresType(string type)
+        {
+            string result;
+            return types.TryGetValue(type, out result) ? result : type;
+        }
+
+        private static string Literal(string text) { return "'" + text.Replace("'", "''") + "'"; }
+
+        /// <summary>The parameters of a declaration as PostgreSQL arguments, "Name" type, in order.</summary>
+        private static List<KeyValuePair<string, string>> Declarations(string block, Regex declaration = null)
+        {
+            List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
+            foreach (Match m in (declaration ?? Declaration).Matches(block))
+                result.Add(new KeyValuePair<string, string>(m.Groups["name"].Value, PostgresType(m.Groups["type"].Value)));
+            return result;
+        }
+
+        /// <summary>Puts each @parameter of the list into the text as the given replacement.</summary>
+        private static string Substitute(string text, List<KeyValuePair<string, string>> parameters, Func<KeyValuePair<string, string>, string> replacement)
+        {
+            foreach (KeyValuePair<string, string> p in parameters)
+                text = Regex.Replace(text, @"(?<!@)@" + p.Key + @"\b", replacement(p).Replace("$", "$$"), RegexOptions.IgnoreCase);
+            return text;
+        }
+
+        private static string Arguments(List<KeyValuePair<string, string>> parameters)
+        {
+            List<string> arguments = new List<string>();
+            foreach (KeyValuePair<string, string> p in parameters) arguments.Add("\"" + p.Key + "\" " + p.Value);
+            return string.Join(", ", arguments);
+        }
+
+        /// <summary>
+        /// The compile forms: a query behind its DECLARE/SET preamble runs with the values set;
+        /// IF EXISTS (...) DROP; CREATE Function ... RETURNS @t TABLE (...) AS BEGIN INSERT @t query
+        /// RETURN END becomes an SQL function, and CREATE Procedure ... AS query one whose columns are
+        /// those of the query; both keep their T-SQL text as their comment, which sp_helptext reads.
+        /// A data change inside a function is refused with error 443, as SQL Server refuses it.
+        /// </summary>
+        private static string TranslateCompile(string sql)
+        {
+            Match m = DeclaredQuery.Match(sql);
+            if (m.Success)
+            {
+                Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (Match set in Regex.Matches(m.Groups["set"].Value, @"SET\s+@(?<name>\w+)\s*=\s*(?<value>.*?)\s*$", RegexOptions.Multiline))
+                    values[set.Groups["name"].Value] = Regex.Replace(set.Groups["value"].Value, @"GETDATE\(\)", "LOCALTIMESTAMP", RegexOptions.IgnoreCase);
+                return Translate(Substitute(m.Groups["query"].Value, Declarations(m.Groups["declare"].Value),
+                    p => "CAST(" + (values.ContainsKey(p.Key) ? values[p.Key] : "NULL") + " AS " + p.Value + ")"));
+            }
+            m = IfExistsDrop.Match(sql);
+            if (m.Success)
+                return "DO $do$ BEGIN IF EXISTS (" + Translate(Regex.Replace(m.Groups["condition"].Value, @"(?<![\w'])N'", "'")) +
+                    ") THEN DROP FUNCTION " + Translate(m.Groups["name"].Value) + "; END IF; END $do$";
+            m = Grant.Match(sql);
+            if (m.Success)
+                return "GRANT EXECUTE ON FUNCTION " + Translate("[" + m.Groups["name"].Value + "]") + " TO PUBLIC";
+            m = CreateFunction.Match(sql);
+            if (m.Success)
+            {
+                string name = Translate("[" + m.Groups["name"].Value + "]");
+                string body = Regex.Replace(m.Groups["body"].Value, @"INSERT\s+@\w+", "", RegexOptions.IgnoreCase);
+                Match change = Regex.Match(body, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase);
+                if (change.Success)
+                    return "DO $do$ BEGIN RAISE EXCEPTION " + Literal("Invalid use of a side-effecting operator '" + change.Value.ToUpperInvariant() +
+                        "' within a function.") + " USING ERRCODE = 'SQ443'; END $do$";
+                List<KeyValuePair<string, string>> parameters = Declarations(m.Groups["parameters"].Value);
+                List<string> columns = new List<string>();
+                foreach (KeyValuePair<string, string> c in Declarations(m.Groups["columns"].Value, Column))
+                    columns.Add("\"" + c.Key.ToLowerInvariant() + "\" " + c.Value);
+                body = Translate(Substitute(body, parameters, p => "\"" + p.Key + "\"")).Trim().TrimEnd(';');
+                return "CREATE FUNCTION " + name + "(" + Arguments(parameters) + ") RETURNS TABLE (" + string.Join(", ", columns) +
+                    ") LANGUAGE sql AS " + Literal(body) + ";\nCOMMENT ON FUNCTION " + name + " IS " + Literal(sql);
+            }
+            m = CreateProcedure.Match(sql);
+            if (m.Success)
+            {
+                string name = Translate("[" + m.Groups["name"].Value + "]");
+                List<KeyValuePair<string, string>> parameters = Declarations(m.Groups["parameters"].Value);
+                string body = Translate(m.Groups["body"].Value).Trim().TrimEnd(';');
+                // The columns of the procedure's rows are learnt from a view over its query.
+                return "DO $do$ DECLARE columns text; BEGIN\n" +
+                    "CREATE TEMP VIEW procedure_columns AS SELECT * FROM (" + Substitute(body, parameters, p => "CAST(NULL AS " + p.Value + ")") + ") q;\n" +
+                    "SELECT string_agg(format('%I %s', attname, format_type(atttypid, atttypmod)), ', ' ORDER BY attnum) INTO columns " +
+                    "FROM pg_attribute WHERE attrelid = 'procedure_columns'::regclass AND attnum > 0;\n" +
+                    "DROP VIEW procedure_columns;\n" +
+                    "EXECUTE 'CREATE FUNCTION ' || " + Literal(name) + " || '(" + Arguments(parameters).Replace("'", "''") + ") RETURNS TABLE (' || columns || ') LANGUAGE sql AS ' || quote_literal(" +
+                    Literal(Substitute(body, parameters, p => "\"" + p.Key + "\"")) + ");\n" +
+                    "EXECUTE 'COMMENT ON FUNCTION ' || " + Literal(name) + " || ' IS ' || quote_literal(" + Literal(sql) + ");\nEND $do$";
+            }
+            return null;
         }
     }
 
@@ -441,6 +551,7 @@ namespace System.Data.SqlClient
         private static readonly Dictionary<string, int> numbers = new Dictionary<string, int>
         {
             { "23502", 515 },   // NULL into a NOT NULL column
+            { "SQ443", 443 },   // a data change inside a function (raised by the translation of CREATE Function)
         };
         private readonly SqlErrorCollection errors = new SqlErrorCollection();
 

@@ -14,9 +14,11 @@ DO $$ DECLARE f regprocedure; BEGIN
     END LOOP;
 END $$;
 
--- Functions of dbo (table-valued TF, scalar FN), its tables (U) and views (V).
+-- Functions of dbo (procedures P, table-valued TF, scalar FN), its tables (U) and views (V). A function
+-- made from T-SQL keeps that text as its comment.
 CREATE OR REPLACE VIEW sys.objects AS
-SELECT p.proname::citext AS name, p.oid::int AS object_id, CASE WHEN p.proretset THEN 'TF' ELSE 'FN' END AS type
+SELECT p.proname::citext AS name, p.oid::int AS object_id,
+    CASE WHEN obj_description(p.oid, 'pg_proc') ~* '^\s*(/\*.*?\*/)?\s*CREATE\s+Procedure' THEN 'P' WHEN p.proretset THEN 'TF' ELSE 'FN' END AS type
 FROM pg_proc p WHERE p.pronamespace = 'dbo'::regnamespace
 UNION ALL
 SELECT c.relname::citext, c.oid::int, CASE c.relkind WHEN 'v' THEN 'V' ELSE 'U' END
@@ -50,11 +52,11 @@ $$ SELECT regexp_replace(regexp_replace(objname, '^\[?dbo\]?\.', ''), '[][]', ''
 CREATE OR REPLACE FUNCTION dbo.object_id(objname text) RETURNS int LANGUAGE sql STABLE AS
 $$ SELECT object_id FROM sys.objects WHERE name = dbo.bare_object_name(objname) LIMIT 1 $$;
 
--- The definition of a function as rows of text ending in CR LF, in the shape of T-SQL:
--- CREATE FUNCTION [name](arguments) / RETURNS type / AS / body.
+-- The definition of a function as rows of text ending in CR LF: the T-SQL it was made from, or else
+-- in the shape of T-SQL: CREATE FUNCTION [name](arguments) / RETURNS type / AS / body.
 CREATE OR REPLACE FUNCTION dbo.sp_helptext(objname text) RETURNS TABLE ("Text" text) LANGUAGE sql STABLE AS
 $$ SELECT line || E'\r\n' FROM regexp_split_to_table((
-    SELECT 'CREATE FUNCTION [' || p.proname || '](' || pg_get_function_arguments(p.oid) || E')\nRETURNS '
-        || pg_get_function_result(p.oid) || E'\nAS\n' || p.prosrc
+    SELECT coalesce(obj_description(p.oid, 'pg_proc'), 'CREATE FUNCTION [' || p.proname || '](' || pg_get_function_arguments(p.oid)
+        || E')\nRETURNS ' || pg_get_function_result(p.oid) || E'\nAS\n' || p.prosrc)
     FROM pg_proc p
     WHERE p.pronamespace = 'dbo'::regnamespace AND p.proname::citext = dbo.bare_object_name(objname) LIMIT 1), E'\r?\n') AS line $$;

@@ -1,0 +1,121 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using SOLLAVIA.Common.TableManagement;
+using SOLLAVIA.DataAccessLayer;
+using Xunit;
+
+namespace SOLLAVIA.Tests
+{
+    public class QueryTests
+    {
+        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
+
+        public static DataTable Rows(string sql)
+        {
+            DataSet data = new DataSet();
+            new SqlDataAdapter(sql, DataAccessUtilities.ConnectionString).Fill(data);
+            return data.Tables[0];
+        }
+
+        /// <summary>Adds a query and gives each of its parameters the type Integer, as the query page does.</summary>
+        public static Query AddQuery(string name, Query.QueryType type, string text)
+        {
+            string message = "";
+            Query query = new Query { Name = name, Type = type };
+            query.QueryText = text;
+            Assert.True(TableManagement.AddQuery(query, ref message), message);
+            query = TableManagement.GetQueryByQueryName(name);
+            foreach (QueryParameter parameter in query.QueryParameters.Values)
+            {
+                parameter.Type = QueryParameter.QueryParameterType.Integer;
+                Assert.True(TableManagement.SaveQueryParameter(parameter, ref message), message);
+            }
+            return TableManagement.GetQueryByQueryID(query.ID);
+        }
+
+        [Fact]
+        public void QueriesAreAddedSavedAndRemoved()
+        {
+            string message = "", name = Unique("Users By Status ");
+            Query query = AddQuery(name, Query.QueryType.Query, "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @StatusID");
+            Assert.Equal(QueryParameter.QueryParameterType.Integer, query.QueryParameters["StatusID"].Type);
+            Assert.Contains(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Query).Keys);
+            Assert.DoesNotContain(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Statistics).Keys);
+
+            query.QueryText = "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status";
+            Assert.True(TableManagement.SaveQuery(query, ref message), message);
+            Assert.Equal(new[] { "Status" }, TableManagement.GetQueryByQueryID(query.ID).QueryParameters.Keys);
+
+            Database.Execute("INSERT INTO [Dynamic Mask] ([Dynamic Mask Name], [Query Name]) VALUES ('Users list', '" + name + "')");
+            Assert.Equal(new[] { "Dynamic mask Users list" }, TableManagement.GetQueryAssignedObjectsNames(query));
+            Assert.True(TableManagement.RemoveQuery(query, ref message), message);
+            Assert.Equal(0, TableManagement.GetQueryByQueryName(name).ID);
+        }
+
+        [Fact]
+        public void ParametersAreAddedOrderedAndRemoved()
+        {
+            string message = "";
+            Query query = AddQuery(Unique("Range "), Query.QueryType.Query, "SELECT 1 WHERE @Low < @High");
+            QueryParameter low = query.QueryParameters["Low"];
+            low.Order = 5;
+            Assert.True(TableManagement.SaveQueryParameterOrder(low, ref message), message);
+            QueryParameter extra = new QueryParameter { Name = "Extra", Type = QueryParameter.QueryParameterType.Text, Order = 3, VisibleName = "Extra" };
+            Assert.True(TableManagement.AddQueryParameter(query, extra, ref message), message);
+            Assert.Equal(new[] { "High", "Extra", "Low" }, TableManagement.GetQueryParametersByQuery(query).Keys);
+            Assert.True(TableManagement.RemoveQueryParameter(extra, ref message), message);
+            Assert.Equal(new[] { "High", "Low" }, TableManagement.GetQueryParametersByQuery(query).Keys);
+        }
+
+        [Fact]
+        public void CheckQueryAcceptsAValidTextAndRefusesABrokenOne()
+        {
+            string message = "";
+            Assert.True(TableManagement.CheckQuery(new Query { QueryText = "SELECT [User Name] FROM [User]" }, ref message));
+            Assert.Equal("Custom query is valid", message);
+            Assert.False(TableManagement.CheckQuery(new Query { QueryText = "SELECT FROM WHERE" }, ref message));
+            Assert.Contains("syntax error", message);
+        }
+
+        [Fact]
+        public void CompiledFunctionAnswersForItsArguments()
+        {
+            string message = "", name = Unique("Users By Status ");
+            Query query = AddQuery(name, Query.QueryType.Query, "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @StatusID");
+            Assert.True(TableManagement.CreateQuery(query, ref message), message);
+            Assert.True(TableManagement.GetQueryByQueryID(query.ID).Compiled);
+
+            Database.Execute("UPDATE [User] SET [FK User Status ID] = 1 WHERE [User Name] = 'admin'");
+            Assert.Contains("admin", Rows("SELECT * FROM [" + name + "](1)").Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.DoesNotContain("admin", Rows("SELECT * FROM [" + name + "](2)").Rows.Cast<DataRow>().Select(r => r[0]));
+            // Compiling again replaces the function.
+            Assert.True(TableManagement.CreateQuery(query, ref message), message);
+        }
+
+        [Fact]
+        public void DataChangesAreRefusedInACustomQuery()
+        {
+            string message = "";
+            int users = (int)Database.Scalar("SELECT COUNT(*) FROM [User]");
+            Query query = AddQuery(Unique("Delete "), Query.QueryType.Query, "DELETE FROM [User]");
+            Assert.False(TableManagement.CreateQuery(query, ref message));
+            Assert.Equal("You can not use INSERT, DELETE, UPDETE statements in custom query.", message);
+            Assert.Equal(users, Database.Scalar("SELECT COUNT(*) FROM [User]"));
+            Assert.False(TableManagement.GetQueryByQueryID(query.ID).Compiled);
+        }
+
+        [Fact]
+        public void RanAutogenerationQueryCompilesIntoAProcedure()
+        {
+            string message = "", name = Unique("Ran ");
+            Query query = AddQuery(name, Query.QueryType.RanAutogeneration,
+                "SELECT [PK User ID], [User Name] FROM [User] WHERE [PK User ID] > @Low AND [PK User ID] <= @High");
+            Assert.True(TableManagement.CreateQuery(query, ref message), message);
+            Assert.Equal(new[] { 1 }, Rows("EXEC [" + name + "] 0,1").Rows.Cast<DataRow>().Select(r => (int)r[0]));
+            Assert.Equal(2, Rows("EXEC [" + name + "] 0,2").Rows.Count);
+            Assert.Equal("P", Database.Scalar("SELECT [type] FROM sysobjects WHERE name = '" + name + "'"));
+        }
+    }
+}
