@@ -225,10 +225,11 @@ namespace System.Data.SqlClient
         private static readonly Regex Grant = new Regex(@"^\s*GRANT\s+\w+\s+ON\s+\[(?<name>[^\]]+)\]\s+TO\s+PUBLIC\s*$", Block);
         private static readonly Regex Declaration = new Regex(@"@(?<name>\w+)\s+\[?(?<type>\w+(?:\(max\))?)\]?", RegexOptions.IgnoreCase);
         private static readonly Regex Column = new Regex(@"\[(?<name>[^\]]+)\]\s+\[?(?<type>\w+(?:\(max\))?)\]?", RegexOptions.IgnoreCase);
+        // sql_variant is what the code declares for the user, key and preselection parameters: ids.
         private static readonly Dictionary<string, string> types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "int", "int" }, { "nvarchar(max)", "text" }, { "datetime", "timestamp" }, { "float", "float8" },
-            { "real", "real" }, { "xml", "xml" }, { "sql_variant", "text" },
+            { "real", "real" }, { "xml", "xml" }, { "sql_variant", "int" },
         };
 
         private static string PostgresType(string type)

@@ -15,7 +15,8 @@ namespace SOLLAVIA.Tests
         public static Field NewField(string name, string type, string size, Table related, int order)
         {
             Field field = new Field { Name = name, RelatedTable = related, Order = order };
-            field.TypeText = type;
+            // The page offers the types that TableManagement loads.
+            field.TypeText = TableManagement.FieldTypes[type].VisibleName;
             field.SizeText = size;
             field.NecessityText = "Required";
             return field;
@@ -26,7 +27,7 @@ namespace SOLLAVIA.Tests
         {
             string message = "";
             Table table = new Table { Name = name, NeedsValidation = needsValidation };
-            table.TypeText = "Single";
+            table.TypeText = TableManagement.TableTypes["Single"].VisibleName;
             Assert.True(TableManagement.AddTable(table, TableManagement.TableGroups["Custom Tables"], null, 0, null, null, false, false, ref message), message);
             foreach (Field field in fields)
                 Assert.True(TableManagement.AddField(table, field, ref message), message);
