@@ -63,6 +63,7 @@ namespace System.Data.SqlClient
         private readonly SqlParameterCollection parameters = new SqlParameterCollection();
         /// <summary>Set for the commands that SqlCommandBuilder makes: they carry their own parameters.</summary>
         internal NpgsqlCommand Generated;
+        internal string GeneratedText;
 
         public SqlCommand() : this("", null) { }
 
@@ -105,7 +106,11 @@ namespace System.Data.SqlClient
         {
             if (Generated != null)
             {
-                Generated.CommandText = Translate(commandText);
+                // The generated statement runs as it is; T-SQL appended to it (the key select
+                // after an INSERT) follows as a statement of its own.
+                string rest = commandText.StartsWith(GeneratedText) ? commandText.Substring(GeneratedText.Length) : null;
+                Generated.CommandText = rest == null ? Translate(commandText) :
+                    GeneratedText + (rest.Trim().Length == 0 ? "" : ";\n" + Translate(rest));
                 return Generated;
             }
             NpgsqlCommand command = new NpgsqlCommand();
@@ -175,10 +180,14 @@ namespace System.Data.SqlClient
         /// (lower case, as PostgreSQL folds plain names, so that names compare without regard to
         /// case as in SQL Server; string literals are left alone), INSERT without INTO, EXEC name args and a bare
         /// procedure call, @@IDENTITY, $IDENTITY, a SET LANGUAGE line, a number glued to a keyword,
-        /// and table-qualified ORDER BY columns after a UNION.
+        /// table-qualified columns of an INSERT, table-qualified ORDER BY columns after a UNION,
+        /// and the compile forms of TranslateCompile.
         /// </summary>
         public static string Translate(string sql)
         {
+            // On Linux the en-US time format puts a narrow no-break space before AM/PM, where
+            // Windows, and so the dates the code writes for SQL Server, have a plain space.
+            sql = sql.Replace('\u202F', ' ');
             string compiled = TranslateCompile(sql);
             if (compiled != null) return compiled;
             sql = Regex.Replace(sql, @"(?im)^\s*SET\s+LANGUAGE\s+\w+\s*$\n?", "");
@@ -207,6 +216,9 @@ namespace System.Data.SqlClient
             sql = result.ToString();
             sql = sql.Replace("@@IDENTITY", "lastval()").Replace("$IDENTITY", "NULL");
             sql = Regex.Replace(sql, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", RegexOptions.IgnoreCase);
+            // Columns of an INSERT named with their table: [T].[C] becomes "c".
+            sql = Regex.Replace(sql, @"(INSERT INTO\s+(""[^""]+"")\s*\()([^)]*)", m => m.Groups[1].Value + m.Groups[3].Value.Replace(m.Groups[2].Value + ".", ""),
+                RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"(=\s*\d+)(?=[A-Za-z])", "$1 ");
             sql = Regex.Replace(sql, @"^\s*(?:EXEC\s+(""[^""]+""|[\w.]+)|(sp_\w+))\s*(.*?)\s*$", "SELECT * FROM $1$2($3)",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -538,6 +550,7 @@ namespace System.Data.SqlClient
             NpgsqlCommand command = get(builder);
             SqlCommand wrapper = new SqlCommand(command.CommandText, adapter.SelectCommand.Connection);
             wrapper.Generated = command;
+            wrapper.GeneratedText = command.CommandText;
             return wrapper;
         }
 

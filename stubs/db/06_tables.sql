@@ -4,7 +4,7 @@
 -- [Name] keyed by [PK Name ID]; [Name Validation] keyed by [PK Name Validation ID] with [FK Name ID],
 -- [FK User ID], [FK Validation Status ID]; each with SOLLAVIA_TIME_STAMP and a column a field
 -- (a lookup as the related table's [FK ... ID]); a multiple lookup as the link table [Name Related]
--- (and [Name Related Validation]); [Name History] made by usp_CreateHistoryTable.
+-- keyed by [PK Name Related ID] (and [Name Related Validation]); [Name History] made by usp_CreateHistoryTable.
 SET client_min_messages = warning;
 SET search_path = dbo, public;
 
@@ -165,13 +165,36 @@ BEGIN
         IF f."field type name" IN ('SingleLookup', 'LookupReadOnly', 'MultiLookupReadOnly') THEN
             EXECUTE format('ALTER TABLE %I ADD COLUMN IF NOT EXISTS %I int', lower(t.name), lower(f."foreign key field name"));
         ELSIF f."field type name" = 'MultipleLookup' AND NOT t.validation THEN
-            EXECUTE format('CREATE TABLE IF NOT EXISTS %I (%I int NOT NULL, %I int NOT NULL)', lower(owner || ' ' || f."table name"),
-                lower('FK ' || owner || ' ID'), lower(f."foreign key field name"));
+            EXECUTE format('CREATE TABLE IF NOT EXISTS %I (%I serial PRIMARY KEY, %I int NOT NULL, %I int NOT NULL)', lower(owner || ' ' || f."table name"),
+                lower('PK ' || owner || ' ' || f."table name" || ' ID'), lower('FK ' || owner || ' ID'), lower(f."foreign key field name"));
         ELSIF f."field type name" = 'MultipleLookup' THEN
-            EXECUTE format('CREATE TABLE IF NOT EXISTS %I (%I int NOT NULL, %I int, %I int NOT NULL, "fk modification type id" int)',
-                lower(owner || ' ' || f."table name" || ' Validation'), lower('FK ' || owner || ' Validation ID'),
+            EXECUTE format('CREATE TABLE IF NOT EXISTS %I (%I serial PRIMARY KEY, %I int NOT NULL, %I int, %I int NOT NULL, "fk modification type id" int)',
+                lower(owner || ' ' || f."table name" || ' Validation'), lower('PK ' || owner || ' ' || f."table name" || ' Validation ID'),
+                lower('FK ' || owner || ' Validation ID'),
                 lower('FK ' || owner || ' ID'), lower(f."foreign key field name"));
         END IF;
+    END LOOP;
+END $$;
+
+-- A lookup's key column is named after the related table, or after the field while another field of
+-- the table looks up the same table (Field.ForeignKeyFieldName): renames the key columns that a
+-- change of the table's fields has renamed.
+CREATE OR REPLACE FUNCTION sync_foreign_keys(tableid int) RETURNS void LANGUAGE plpgsql AS $$
+DECLARE f "field data"; t record; place text; other text;
+BEGIN
+    FOR f IN SELECT * FROM "field data" WHERE "fk table id" = tableid AND "foreign key field name" IS NOT NULL LOOP
+        other := CASE WHEN f."foreign key field name" = 'FK ' || f."field name" || ' ID' THEN 'FK ' || f."table name" || ' ID'
+            ELSE 'FK ' || f."field name" || ' ID' END;
+        FOR t IN SELECT * FROM real_tables(tableid) LOOP
+            place := CASE WHEN f."field type name" <> 'MultipleLookup' THEN t.name
+                ELSE (SELECT "table name" FROM "sollavia table" WHERE "pk table id" = tableid) || ' ' || f."table name"
+                    || CASE WHEN t.validation THEN ' Validation' ELSE '' END END;
+            IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'dbo' AND table_name = lower(place) AND column_name = lower(other))
+                AND NOT EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'dbo' AND table_name = lower(place)
+                    AND column_name = lower(f."foreign key field name")) THEN
+                EXECUTE format('ALTER TABLE %I RENAME COLUMN %I TO %I', lower(place), lower(other), lower(f."foreign key field name"));
+            END IF;
+        END LOOP;
     END LOOP;
 END $$;
 
@@ -243,6 +266,7 @@ BEGIN
         necessitytypeid, usp_addfield."order", isnamefield <> 0, systemfield <> 0, visibleonforms <> 0, uniquevalue <> 0,
         needstranslation <> 0, usp_addfield.multiline <> 0, highfield <> 0, readonly <> 0, relatedtableid)
     RETURNING "pk field id" INTO fieldid;
+    PERFORM sync_foreign_keys(tableid);
     PERFORM apply_field(fieldid);
     RETURN NEXT;
 END $$;
@@ -283,9 +307,11 @@ $$ UPDATE "sollavia field" SET "order" = usp_updatefield_order."order" WHERE "pk
 CREATE OR REPLACE FUNCTION usp_updatefield_queryname(fieldid int, queryname text) RETURNS void LANGUAGE sql AS
 $$ UPDATE "sollavia field" SET "query name" = queryname WHERE "pk field id" = fieldid $$;
 CREATE OR REPLACE FUNCTION usp_deletefield(fieldid int) RETURNS void LANGUAGE plpgsql AS $$
+DECLARE tableid int := (SELECT "fk table id" FROM "sollavia field" WHERE "pk field id" = fieldid);
 BEGIN
     PERFORM apply_field(fieldid, true);
     DELETE FROM "sollavia field" WHERE "pk field id" = fieldid;
+    PERFORM sync_foreign_keys(tableid);
 END $$;
 
 -- Gives a table the history table [Name History]: described like the table, with the same fields,

@@ -77,7 +77,7 @@ namespace SOLLAVIA.Tests
             // [PK] and time stamp, Serial, Made, [FK Nuclide ID]; the twin adds its key, the user and the status.
             Assert.Equal(5, Columns(sources));
             Assert.Equal(8, Columns(sources + " Validation"));
-            Assert.Equal(2, Columns(sources + " " + nuclide));
+            Assert.Equal(3, Columns(sources + " " + nuclide));
 
             Field serial = table.Fields["Serial"], made = table.Fields["Made"];
             serial.Order = 2;
