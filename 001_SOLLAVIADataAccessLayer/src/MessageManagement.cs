@@ -816,15 +816,17 @@ namespace SOLLAVIA.DataAccessLayer
             {
                 // Fill the dataset only with direct values, do not even touch the multiple lookup shadow fields
                 if (rowValue.Field.Type != Field.FieldType.MultipleLookup &&
+                    rowValue.Field.Type != Field.FieldType.SingleLookup &&
                     rowValue.Field.Type != Field.FieldType.Relation_1_to_1_Type1 &&
                     rowValue.Field.Type != Field.FieldType.Relation_1_to_1_Type2)
                 {
                     dataSet.Tables[0].Rows[0][rowValue.Field.Name] = validationDataSet.Tables[0].Rows[0][rowValue.Field.Name];
                 }
 
-                // Relation and tree fields also carry a separate foreign key column, which has to
-                // be copied for the link to change.
-                if (rowValue.Field.Type == Field.FieldType.Relation_1_to_1_Type1 ||
+                // A lookup is stored as its foreign key column only; relation and tree fields also
+                // carry one. It has to be copied for the link to change.
+                if (rowValue.Field.Type == Field.FieldType.SingleLookup ||
+                    rowValue.Field.Type == Field.FieldType.Relation_1_to_1_Type1 ||
                     rowValue.Field.Type == Field.FieldType.Relation_1_to_N ||
                     rowValue.Field.Type == Field.FieldType.Tree)
                 {

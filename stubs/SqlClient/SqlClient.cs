@@ -528,9 +528,17 @@ namespace System.Data.SqlClient
             catch (NpgsqlException e) { throw new SqlException(e); }
         }
 
+        /// <summary>Set by a SqlCommandBuilder made on this adapter: it makes the commands that are not set.</summary>
+        internal bool HasBuilder;
+
         public int Update(DataSet dataSet)
         {
-            try { return ToNpgsql().Update(dataSet); }
+            try
+            {
+                NpgsqlDataAdapter adapter = ToNpgsql();
+                if (HasBuilder) new NpgsqlCommandBuilder(adapter);
+                return adapter.Update(dataSet);
+            }
             catch (NpgsqlException e) { throw new SqlException(e); }
         }
 
@@ -542,7 +550,11 @@ namespace System.Data.SqlClient
         private readonly SqlDataAdapter adapter;
         private NpgsqlCommandBuilder builder;
 
-        public SqlCommandBuilder(SqlDataAdapter adapter) { this.adapter = adapter; }
+        public SqlCommandBuilder(SqlDataAdapter adapter)
+        {
+            this.adapter = adapter;
+            adapter.HasBuilder = true;
+        }
 
         private SqlCommand Wrap(Func<NpgsqlCommandBuilder, NpgsqlCommand> get)
         {

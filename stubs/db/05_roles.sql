@@ -9,6 +9,9 @@ CREATE TABLE IF NOT EXISTS "data role restriction" (
 
 ALTER TABLE "functional role" ADD COLUMN IF NOT EXISTS "predefined" smallint NOT NULL DEFAULT 0;
 UPDATE "functional role" SET "predefined" = 1 WHERE "pk functional role id" = 1;
+-- The predefined role of the regulators who validate the changes held for validation.
+INSERT INTO "functional role" ("functional role name", "fk functional role validation type id", "fk functional role type id", "predefined")
+VALUES ('Regulator', 2, 2, 1) ON CONFLICT DO NOTHING;
 
 -- A restriction on category, subcategory and mask; 0 stands for all of them.
 CREATE TABLE IF NOT EXISTS "functional role restriction" (
@@ -16,13 +19,15 @@ CREATE TABLE IF NOT EXISTS "functional role restriction" (
     "fk category id" int NOT NULL, "fk subcategory id" int NOT NULL, "fk mask id" int NOT NULL,
     "view access" boolean NOT NULL, "add access" boolean NOT NULL, "edit access" boolean NOT NULL, "delete access" boolean NOT NULL,
     PRIMARY KEY ("fk functional role id", "fk category id", "fk subcategory id", "fk mask id"));
--- The administrator may open every mask.
-INSERT INTO "functional role restriction" VALUES (1, 0, 0, 0, true, true, true, true) ON CONFLICT DO NOTHING;
+-- The administrator and the regulators may open every mask.
+INSERT INTO "functional role restriction" SELECT "pk functional role id", 0, 0, 0, true, true, true, true
+FROM "functional role" WHERE "functional role name" IN ('Administrator', 'Regulator') ON CONFLICT DO NOTHING;
 
 CREATE TABLE IF NOT EXISTS "user type functional role" (
     "fk functional role id" int NOT NULL REFERENCES "functional role" ON DELETE CASCADE,
     "fk user type id" int NOT NULL REFERENCES "user type", PRIMARY KEY ("fk functional role id", "fk user type id"));
-INSERT INTO "user type functional role" VALUES (1, 1) ON CONFLICT DO NOTHING;
+INSERT INTO "user type functional role" SELECT "pk functional role id", "fk functional role type id"
+FROM "functional role" WHERE "functional role name" IN ('Administrator', 'Regulator') ON CONFLICT DO NOTHING;
 
 DROP VIEW IF EXISTS "functional role data" CASCADE;
 CREATE VIEW "functional role data" AS
