@@ -14,14 +14,13 @@ namespace SOLLAVIA.Tests
 {
     public class DataEntryTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         private static UserData Admin { get { return UserManagement.GetUserData("admin"); } }
 
         /// <summary>A table of nuclides (keys 101 to 103) and a table of sources with its mask: Serial, Made, Nuclide, Others.</summary>
         public static Mask SourcesMask(string sources, bool needsValidation, out Table nuclides)
         {
-            nuclides = TableManagementTests.AddTable(Unique("Nuclide"), false, TableManagementTests.NewField("Nuclide Name", "Text", "Small (50)", null, 1));
+            nuclides = TableManagementTests.AddTable(Database.Unique("Nuclide"), false, TableManagementTests.NewField("Nuclide Name", "Text", "Small (50)", null, 1));
             Database.Execute("INSERT INTO [" + nuclides.Name + "] ([PK " + nuclides.Name + " ID], [Nuclide Name]) VALUES (101, 'Co-60'), (102, 'Cs-137'), (103, 'Am-241')");
             return MaskDefinitionTests.AddTableWithMask(sources, needsValidation,
                 TableManagementTests.NewField("Serial", "Text", "Small (50)", null, 1), TableManagementTests.NewField("Made", "Date", "", null, 2),
@@ -54,7 +53,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void RecordIsCreatedEditedWithItsHistoryAndDeleted()
         {
-            string message = "", sources = Unique("Sources");
+            string message = "", sources = Database.Unique("Sources");
             Table nuclides;
             Mask mask = SourcesMask(sources, false, out nuclides);
             DynamicMaskData data = NewRow(mask, Admin, "S-1", "2026-03-01", 101, 101, 102);
@@ -91,7 +90,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void SaveRefusedByAConsistencyCheckWritesNothing()
         {
-            string message = "", sources = Unique("Sources");
+            string message = "", sources = Database.Unique("Sources");
             Table nuclides;
             Mask mask = SourcesMask(sources, false, out nuclides);
             Database.Execute("CREATE FUNCTION [" + sources + " Old](made text) RETURNS TABLE (n int) LANGUAGE sql AS $$ SELECT 1 WHERE made::date < '2000-01-01' $$");
@@ -111,13 +110,13 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void LookupsThroughQueriesAndTheSession()
         {
-            string message = "", sources = Unique("Sources");
+            string message = "", sources = Database.Unique("Sources");
             Table nuclides;
             Mask mask = SourcesMask(sources, false, out nuclides);
-            Query choices = QueryTests.AddQuery(Unique("Nuclides "), Query.QueryType.Query,
+            Query choices = QueryTests.AddQuery(Database.Unique("Nuclides "), Query.QueryType.Query,
                 "SELECT [PK " + nuclides.Name + " ID], [Nuclide Name] FROM [" + nuclides.Name + "] WHERE [PK " + nuclides.Name + " ID] > @Above + 100");
             Assert.True(TableManagement.CreateQuery(choices, ref message), message);
-            Query ran = QueryTests.AddQuery(Unique("Serial Number "), Query.QueryType.RanAutogeneration, "SELECT 'RAN-' || CAST(@Facility AS text)");
+            Query ran = QueryTests.AddQuery(Database.Unique("Serial Number "), Query.QueryType.RanAutogeneration, "SELECT 'RAN-' || CAST(@Facility AS text)");
             ran.QueryParameters["Facility"].VisibleName = "Facility";
             TableManagement.SaveQueryParameter(ran.QueryParameters["Facility"], ref message);
             Assert.True(TableManagement.CreateQuery(TableManagement.GetQueryByQueryID(ran.ID), ref message), message);
@@ -140,11 +139,11 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void ListWithFilterByDateRangeAndDeleteFromList()
         {
-            string message = "", sources = Unique("Sources");
+            string message = "", sources = Database.Unique("Sources");
             Table nuclides;
             Mask mask = SourcesMask(sources, false, out nuclides);
             Database.Execute("INSERT INTO [" + sources + "] ([Serial], [Made]) VALUES ('A', '2026-03-01 18:30'), ('B', '2026-03-02'), ('C', '2026-02-27')");
-            Query byDate = QueryTests.AddQuery(Unique("Sources By Date "), Query.QueryType.Query,
+            Query byDate = QueryTests.AddQuery(Database.Unique("Sources By Date "), Query.QueryType.Query,
                 "SELECT [PK " + sources + " ID], [Serial], [Made] FROM [" + sources + "] WHERE [Made] BETWEEN @StartDate AND @EndDate");
             byDate.QueryParameters["StartDate"].Type = QueryParameter.QueryParameterType.DatesRangeStartDate;
             byDate.QueryParameters["EndDate"].Type = QueryParameter.QueryParameterType.DatesRangeEndDate;

@@ -10,7 +10,6 @@ namespace SOLLAVIA.Tests
 {
     public class LocalisationTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
         private static Culture English { get { return Localisation.SupportedLanguages["English (United Kingdom)"]; } }
 
@@ -41,7 +40,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void TextsAreTranslatedOnceSaved()
         {
-            string message = "", context = Unique("Page ");
+            string message = "", context = Database.Unique("Page ");
             Culture german = Added(3079);
             // A text without translation cannot be translated; it is then listed for translation.
             Exception e = Assert.Throws<Exception>(() => Localisation.Translate(context, "Hello", English.EnglishName, german.EnglishName));

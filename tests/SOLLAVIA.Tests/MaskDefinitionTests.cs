@@ -11,14 +11,13 @@ namespace SOLLAVIA.Tests
 {
     public class MaskDefinitionTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         public static FunctionRole.Category Input { get { return UserManagement.FunctionalRoleCategories["Input"]; } }
 
         public static FunctionRole.Subcategory NewSubcategory()
         {
             string message = "";
-            FunctionRole.Subcategory subcategory = new FunctionRole.Subcategory { Name = Unique("Register "), Parent = Input };
+            FunctionRole.Subcategory subcategory = new FunctionRole.Subcategory { Name = Database.Unique("Register "), Parent = Input };
             Assert.True(UserManagement.AddSubcategory(subcategory, ref message), message);
             return subcategory;
         }
@@ -47,7 +46,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void MaskOfATableWithItsFields()
         {
-            string name = Unique("Devices");
+            string name = Database.Unique("Devices");
             Mask mask = AddTableWithMask(name, false, TableManagementTests.NewField("Device Name", "Text", "Small (50)", null, 1));
             DynamicMask tab = DynamicManagementTabs(mask).Single();
             Assert.Equal(DynamicMask.DynamicMaskType.SingleRowMaskWithList, tab.Type);
@@ -66,13 +65,13 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void ReportMaskWithFiltersIsAddedSavedAndRemoved()
         {
-            string message = "", statuses = Unique("Statuses ");
+            string message = "", statuses = Database.Unique("Statuses ");
             FunctionRole.Subcategory subcategory = NewSubcategory();
             Query lookup = QueryTests.AddQuery(statuses, Query.QueryType.Query, "SELECT [PK User Status ID], [User Status Name] FROM [User Status] WHERE @UserID > 0");
             lookup.QueryParameters["UserID"].Type = QueryParameter.QueryParameterType.UserID;
             TableManagement.SaveQueryParameter(lookup.QueryParameters["UserID"], ref message);
             Assert.True(TableManagement.CreateQuery(TableManagement.GetQueryByQueryID(lookup.ID), ref message), message);
-            Query report = QueryTests.AddQuery(Unique("Users "), Query.QueryType.Query, "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status");
+            Query report = QueryTests.AddQuery(Database.Unique("Users "), Query.QueryType.Query, "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status");
             QueryParameter status = report.QueryParameters["Status"];
             status.Type = QueryParameter.QueryParameterType.LookupFromQuery;
             status.RelatedQuery = TableManagement.GetQueryByQueryID(lookup.ID);
@@ -101,7 +100,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void ConsistencyChecksFailWhenTheirQueryReturnsARow()
         {
-            string message = "", name = Unique("Devices");
+            string message = "", name = Database.Unique("Devices");
             Mask mask = AddTableWithMask(name, false, TableManagementTests.NewField("Serial", "Text", "Small (50)", null, 1));
             Database.Execute("INSERT INTO [" + name + "] ([Serial]) VALUES ('')");
             Database.Execute("CREATE FUNCTION [" + name + " No Serial](pk int) RETURNS TABLE (n int) LANGUAGE sql AS $$ SELECT 1 FROM [" + name +
@@ -130,7 +129,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void ProtectorRecordTypesAndNonComplianceCategories()
         {
-            string table = Unique("Sources"), major = Unique("Safety ");
+            string table = Database.Unique("Sources"), major = Database.Unique("Safety ");
             Database.Execute("INSERT INTO [Protector] VALUES ('" + table + "', 4, 'Cannot delete', 'Cannot rename')");
             Assert.NotNull(DynamicMaskManagement.GetProtector(table, 4));
             Assert.Null(DynamicMaskManagement.GetProtector(table, 5));

@@ -9,12 +9,11 @@ namespace SOLLAVIA.Tests
 {
     public class OrganisationTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
         [Fact]
         public void RegionsDistrictsFacilitiesAndDepartments()
         {
-            string region = Unique("region ");
+            string region = Database.Unique("region ");
             Database.Execute("INSERT INTO [region] ([region name]) VALUES ('" + region + "'), ('" + region + " 2')");
             Database.Execute("INSERT INTO [district] ([district name], [fk region id]) SELECT 'District of ' || [region name], [pk region id] FROM [region] WHERE [region name] LIKE '" + region + "%'");
             Database.Execute("INSERT INTO [facility] ([facility name], [fk region id], [fk district id]) SELECT 'Facility in ' || [district name], [fk region id], [pk district id] FROM [district] WHERE [district name] LIKE '%" + region + "%'");
@@ -36,7 +35,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void SubcategoriesMasksAndSiteMap()
         {
-            string message = "", name = Unique("menu ");
+            string message = "", name = Database.Unique("menu ");
             FunctionRole.Category input = UserManagement.FunctionalRoleCategories["Input"];
             Assert.Contains("Input", UserManagement.GetAllowCustomizationCategories().Keys);
             Assert.DoesNotContain("Administration", UserManagement.GetAllowCustomizationCategories().Keys);
@@ -59,7 +58,7 @@ namespace SOLLAVIA.Tests
             string categoryID, subcategoryID, maskID;
             UserManagement.GetMaskByReference(name, out categoryID, out subcategoryID, out maskID);
             Assert.Equal(input.ID + " " + first.ID + " " + UserManagement.GetMasks(input, first)["Sources"].ID, categoryID + " " + subcategoryID + " " + maskID);
-            UserManagement.GetMaskByReference(Unique("none"), out categoryID, out subcategoryID, out maskID);
+            UserManagement.GetMaskByReference(Database.Unique("none"), out categoryID, out subcategoryID, out maskID);
             Assert.Null(maskID);
 
             XmlDocument siteMap = UserManagement.GetSiteMapByUser(UserManagement.GetUserData("admin"), false);
@@ -73,16 +72,16 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void SiteMapOfARoleThatMayOpenNoMask()
         {
-            string message = "", name = Unique("role ");
+            string message = "", name = Database.Unique("role ");
             UserManagement.AddFunctionRole(name, ref message);
-            UserData user = new UserData { Login = Unique("menuless"), FunctionalRole = UserManagement.FunctionalRoles[name] };
+            UserData user = new UserData { Login = Database.Unique("menuless"), FunctionalRole = UserManagement.FunctionalRoles[name] };
             Assert.Null(UserManagement.GetSiteMapByUser(user, false).DocumentElement);
         }
 
         [Fact]
         public void ContextVisibleNameAndDelete()
         {
-            string name = Unique("context ");
+            string name = Database.Unique("context ");
             Database.Execute("INSERT INTO [context] ([context name]) VALUES ('" + name + "')");
             UserManagement.UpdateContextVisibleName(name, "Shown");
             Assert.Equal("Shown", Database.Scalar("SELECT [context visible name] FROM [context] WHERE [context name] = '" + name + "'"));

@@ -10,7 +10,6 @@ namespace SOLLAVIA.Tests
 {
     public class QueryTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         public static DataTable Rows(string sql)
         {
@@ -38,7 +37,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void QueriesAreAddedSavedAndRemoved()
         {
-            string message = "", name = Unique("Users By Status ");
+            string message = "", name = Database.Unique("Users By Status ");
             Query query = AddQuery(name, Query.QueryType.Query, "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @StatusID");
             Assert.Equal(QueryParameter.QueryParameterType.Integer, query.QueryParameters["StatusID"].Type);
             Assert.Contains(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Query).Keys);
@@ -58,7 +57,7 @@ namespace SOLLAVIA.Tests
         public void ParametersAreAddedOrderedAndRemoved()
         {
             string message = "";
-            Query query = AddQuery(Unique("Range "), Query.QueryType.Query, "SELECT 1 WHERE @Low < @High");
+            Query query = AddQuery(Database.Unique("Range "), Query.QueryType.Query, "SELECT 1 WHERE @Low < @High");
             QueryParameter low = query.QueryParameters["Low"];
             low.Order = 5;
             Assert.True(TableManagement.SaveQueryParameterOrder(low, ref message), message);
@@ -82,7 +81,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void CompiledFunctionAnswersForItsArguments()
         {
-            string message = "", name = Unique("Users By Status ");
+            string message = "", name = Database.Unique("Users By Status ");
             Query query = AddQuery(name, Query.QueryType.Query, "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @StatusID");
             Assert.True(TableManagement.CreateQuery(query, ref message), message);
             Assert.True(TableManagement.GetQueryByQueryID(query.ID).Compiled);
@@ -99,7 +98,7 @@ namespace SOLLAVIA.Tests
         {
             string message = "";
             int users = (int)Database.Scalar("SELECT COUNT(*) FROM [User]");
-            Query query = AddQuery(Unique("Delete "), Query.QueryType.Query, "DELETE FROM [User]");
+            Query query = AddQuery(Database.Unique("Delete "), Query.QueryType.Query, "DELETE FROM [User]");
             Assert.False(TableManagement.CreateQuery(query, ref message));
             Assert.Equal("You can not use INSERT, DELETE, UPDETE statements in custom query.", message);
             Assert.Equal(users, Database.Scalar("SELECT COUNT(*) FROM [User]"));
@@ -109,7 +108,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void RanAutogenerationQueryCompilesIntoAProcedure()
         {
-            string message = "", name = Unique("Ran ");
+            string message = "", name = Database.Unique("Ran ");
             Query query = AddQuery(name, Query.QueryType.RanAutogeneration,
                 "SELECT [PK User ID], [User Name] FROM [User] WHERE [PK User ID] > @Low AND [PK User ID] <= @High");
             Assert.True(TableManagement.CreateQuery(query, ref message), message);

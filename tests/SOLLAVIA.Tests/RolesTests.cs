@@ -8,12 +8,11 @@ namespace SOLLAVIA.Tests
 {
     public class RolesTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
         [Fact]
         public void DataRolesWithRestrictions()
         {
-            string message = "", name = Unique("data role "), facility = Unique("facility ");
+            string message = "", name = Database.Unique("data role "), facility = Database.Unique("facility ");
             Database.Execute("INSERT INTO [facility] ([facility name]) VALUES ('" + facility + "')");
             Facility restricted = UserManagement.Facilities[facility];
 
@@ -37,7 +36,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void FunctionalRoleWithRestrictionAndUserTypes()
         {
-            string message = "", name = Unique("role ");
+            string message = "", name = Database.Unique("role ");
             UserTypeData licensee = UserManagement.UserTypes["Licensee"], guest = UserManagement.UserTypes["Guest"];
             Assert.True(UserManagement.AddFunctionRole(name, ref message), message);
             FunctionRole role = UserManagement.FunctionalRoles[name];
@@ -76,12 +75,12 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void UserTypeCannotBeRemovedWhileAUserOfItHoldsTheRole()
         {
-            string message = "", name = Unique("role ");
+            string message = "", name = Database.Unique("role ");
             UserTypeData licensee = UserManagement.UserTypes["Licensee"], guest = UserManagement.UserTypes["Guest"];
             UserManagement.AddFunctionRole(name, ref message);
             FunctionRole role = UserManagement.FunctionalRoles[name];
             UserManagement.AddUserType(role, licensee, ref message);
-            UserData user = new UserData { Login = Unique("holder"), Password = "p", Name = "Holder", Email = "h@example.org",
+            UserData user = new UserData { Login = Database.Unique("holder"), Password = "p", Name = "Holder", Email = "h@example.org",
                 TypeText = licensee.VisibleName, Status = UserData.UserStatus.Active, FunctionalRole = role };
             Assert.True(UserManagement.AddUser(user, ref message), message);
 

@@ -11,12 +11,11 @@ namespace SOLLAVIA.Tests
 {
     public class SearchTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         [Fact]
         public void SearchItemsFindRowsAndAreDeleted()
         {
-            string message = "", item = Unique("Users ");
+            string message = "", item = Database.Unique("Users ");
             SearchManagement.AddSearchItem(item, "User name", "Input", "Users", 0,
                 "SELECT [PK User ID], [User Name] FROM [User] WHERE [User Name] LIKE '%' || @SearchText || '%' AND @UserID > 0");
             SearchManagement.AddSearchItem(item, "Email", "Input", "Users", 0, "SELECT [Email], [PK User ID] FROM [User]");
@@ -39,8 +38,8 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void RadevSearchGroupsPracticesOfAnEventAndSavesCriteria()
         {
-            string region = Unique("Region ");
-            Database.Execute("INSERT INTO [RADEV Event Master] ([IAEAEventID], [Region]) VALUES ('" + Unique("E-") + "', '" + region + "')");
+            string region = Database.Unique("Region ");
+            Database.Execute("INSERT INTO [RADEV Event Master] ([IAEAEventID], [Region]) VALUES ('" + Database.Unique("E-") + "', '" + region + "')");
             Assert.Contains(region, RADEVSearch.GetValueList("[RADEV List - Regions]()").Values);
             Assert.Equal("South", RADEVSearch.GetValueListFromQuery("SELECT 7 AS ID, 'South' AS Name")[7]);
 
@@ -59,7 +58,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void RadevReportTablesAreReadAndFilteredByCriteria()
         {
-            string id = Unique("E-");
+            string id = Database.Unique("E-");
             Database.Execute("INSERT INTO [RADEV Event Master] ([IAEAEventID], [EventDate], [Region], [ExtWidespread]) VALUES ('" + id + "', '2026-02-01', 'North', true)");
             foreach (string table in new[] { "Event Persons Dosimetry", "Radiation Generators", "Radiation Devices", "Event Consequences", "Event Causes" })
                 Database.Execute("INSERT INTO [RADEV " + table + "] ([IAEAEventID]) VALUES ('" + id + "'), ('other')");
@@ -83,7 +82,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void SealedSourceActivityHalvesAfterOneHalfLife()
         {
-            string isotope = Unique("Co-60 "), number = Unique("RA-");
+            string isotope = Database.Unique("Co-60 "), number = Database.Unique("RA-");
             Database.Execute("INSERT INTO [Nuclide] ([Isotope], [Half Life], [FK Time Interval ID]) SELECT '" + isotope + "', 10, [PK Time Interval ID] FROM [Time Interval] WHERE [Interval] = 'day'");
             Database.Execute("INSERT INTO [Sealed Source] ([Regulatory Authority Source No], [Activity], [Activity Date], [FK Activity Unit ID]) " +
                 "SELECT '" + number + "', 800, '2026-01-01', [PK Activity Unit ID] FROM [Activity Unit] WHERE [Name] = 'GBq'");

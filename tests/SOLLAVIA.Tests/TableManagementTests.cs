@@ -10,7 +10,6 @@ namespace SOLLAVIA.Tests
 {
     public class TableManagementTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         public static Field NewField(string name, string type, string size, Table related, int order)
         {
@@ -64,7 +63,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void TablesAndFieldsWithTheirRealTables()
         {
-            string message = "", nuclide = Unique("Nuclide"), sources = Unique("Sources");
+            string message = "", nuclide = Database.Unique("Nuclide"), sources = Database.Unique("Sources");
             Table related = AddTable(nuclide, false, NewField("Nuclide Name", "Text", "Small (50)", null, 1));
             Table table = AddTable(sources, true, NewField("Serial", "Text", "Medium (128)", null, 1), NewField("Made", "Date", "", null, 2),
                 NewField("Nuclide", "Lookup", "", related, 3), NewField("Other Nuclides", "Multiple Lookup", "", related, 4));
@@ -108,7 +107,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void HistoryTableAndEmptinessChecks()
         {
-            string message = "", name = Unique("Inspections");
+            string message = "", name = Database.Unique("Inspections");
             Table table = AddTable(name, false, NewField("Note", "Text", "Large (256)", null, 1), NewField("Count", "Numeric", "Integer", null, 2));
             Assert.False(TableManagement.IsTableContainData(table));
             Assert.True(TableManagement.IsEmptyFelds(name, "Note"));

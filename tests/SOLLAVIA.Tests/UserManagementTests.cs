@@ -21,13 +21,12 @@ namespace SOLLAVIA.Tests
             return user;
         }
 
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
         [Fact]
         public void AddsFindsLogsInAndModifiesUsers()
         {
             string message = "";
-            UserData added = NewUser(Unique("user"), UserData.UserStatus.Active);
+            UserData added = NewUser(Database.Unique("user"), UserData.UserStatus.Active);
             added.FunctionalRole = UserManagement.GetUserData("admin").FunctionalRole;
 
             Assert.True(UserManagement.AddUser(added, ref message), message);
@@ -61,8 +60,8 @@ namespace SOLLAVIA.Tests
         public void AccountRequestIsReleasedOrRejected()
         {
             string message = "";
-            UserData released = NewUser(Unique("request"), UserData.UserStatus.NotActive);
-            UserData rejected = NewUser(Unique("request"), UserData.UserStatus.NotActive);
+            UserData released = NewUser(Database.Unique("request"), UserData.UserStatus.NotActive);
+            UserData rejected = NewUser(Database.Unique("request"), UserData.UserStatus.NotActive);
             released.AccountRequestComment = "Please let me in";
 
             Assert.True(UserManagement.AddAccountRequest(released, ref message), message);
@@ -91,7 +90,7 @@ namespace SOLLAVIA.Tests
         [Fact]
         public void UnknownUserAndFailedLogin()
         {
-            string login = Unique("nobody");
+            string login = Database.Unique("nobody");
 
             Assert.False(UserManagement.UserExists(login));
             Exception e = Assert.Throws<Exception>(() => UserManagement.GetUserData(login));

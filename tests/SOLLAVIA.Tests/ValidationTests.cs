@@ -12,12 +12,11 @@ namespace SOLLAVIA.Tests
 {
     public class ValidationTests
     {
-        private static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         private static UserData NewUser(FunctionRole role)
         {
             string message = "";
-            UserData user = new UserData { Login = Unique("user"), Password = "p", Name = "Name", Email = "e@example.org",
+            UserData user = new UserData { Login = Database.Unique("user"), Password = "p", Name = "Name", Email = "e@example.org",
                 TypeText = UserManagement.UserTypes["Regulator"].VisibleName, Status = UserData.UserStatus.Active, FunctionalRole = role };
             Assert.True(UserManagement.AddUser(user, ref message), message);
             return UserManagement.GetUserData(user.Login);
@@ -26,11 +25,11 @@ namespace SOLLAVIA.Tests
         /// <summary>A clerk whose role needs validation, a validator, and the mask of a table that needs validation.</summary>
         private static Mask Setup(out UserData clerk, out UserData validator, out string sources)
         {
-            string message = "", role = Unique("Clerks ");
+            string message = "", role = Database.Unique("Clerks ");
             UserManagement.AddFunctionRole(role, ref message);
             clerk = NewUser(UserManagement.FunctionalRoles[role]);
             validator = NewUser(UserManagement.FunctionalRoles["Regulator"]);
-            sources = Unique("Sources");
+            sources = Database.Unique("Sources");
             Table nuclides;
             return DataEntryTests.SourcesMask(sources, true, out nuclides);
         }
