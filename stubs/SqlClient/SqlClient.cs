@@ -230,7 +230,7 @@ namespace System.Data.SqlClient
         // The T-SQL that TableManagement sends to compile a custom query into a function or a
         // procedure, and to try a query with its parameters declared.
         private const RegexOptions Block = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-        private static readonly Regex DeclaredQuery = new Regex(@"^\s*DECLARE\s+(?<declare>.*?)(?<set>(?:^SET\s+@[^\n]*\n)+)(?<query>.*)$", Block | RegexOptions.Multiline);
+        private static readonly Regex DeclaredQuery = new Regex(@"\A\s*DECLARE\s+(?<declare>.*?)(?<set>(?:^SET\s+@[^\n]*\n)+)(?<query>.*)$", Block | RegexOptions.Multiline);
         private static readonly Regex IfExistsDrop = new Regex(@"^\s*IF\s+EXISTS\s*\((?<condition>.*)\)\s*DROP\s+(?:FUNCTION|PROCEDURE)\s+(?<name>.+?)\s*$", Block);
         private static readonly Regex CreateFunction = new Regex(@"^\s*(?:/\*.*?\*/)?\s*CREATE\s+Function\s+\[(?<name>[^\]]+)\]\s*\((?<parameters>.*?)\)\s*RETURNS\s+@\w+\s+TABLE\s*\((?<columns>.*?)\)\s*AS\s+BEGIN\s+(?<body>.*)\s+RETURN\s+END\s*$", Block);
         private static readonly Regex CreateProcedure = new Regex(@"^\s*(?:/\*.*?\*/)?\s*CREATE\s+Procedure\s+\[(?<name>[^\]]+)\](?<parameters>.*?)\r?\nAS\r?\n(?<body>.*)$", Block);
