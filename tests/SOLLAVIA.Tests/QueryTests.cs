@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using SOLLAVIA.Common.TableManagement;
+using SOLLAVIA.Common.UserManagement;
 using SOLLAVIA.DataAccessLayer;
 using Xunit;
 
@@ -112,8 +113,12 @@ namespace SOLLAVIA.Tests
             Query query = AddQuery(name, Query.QueryType.RanAutogeneration,
                 "SELECT [PK User ID], [User Name] FROM [User] WHERE [PK User ID] > @Low AND [PK User ID] <= @High");
             Assert.True(TableManagement.CreateQuery(query, ref message), message);
-            Assert.Equal(new[] { 1 }, Rows("EXEC [" + name + "] 0,1").Rows.Cast<DataRow>().Select(r => (int)r[0]));
-            Assert.Equal(2, Rows("EXEC [" + name + "] 0,2").Rows.Count);
+            // The users it counts are its own; the tests run one at a time, so their keys follow each other.
+            UserData first = ValidationTests.NewUser(UserManagement.FunctionalRoles["Regulator"]);
+            UserData second = ValidationTests.NewUser(UserManagement.FunctionalRoles["Regulator"]);
+            string low = (first.ID - 1) + ",";
+            Assert.Equal(new[] { first.ID }, Rows("EXEC [" + name + "] " + low + first.ID).Rows.Cast<DataRow>().Select(r => (int)r[0]));
+            Assert.Equal(new[] { first.ID, second.ID }, Rows("EXEC [" + name + "] " + low + second.ID).Rows.Cast<DataRow>().Select(r => (int)r[0]).OrderBy(k => k));
             Assert.Equal("P", Database.Scalar("SELECT [type] FROM sysobjects WHERE name = '" + name + "'"));
         }
     }

@@ -13,7 +13,7 @@ namespace SOLLAVIA.Tests
     public class ValidationTests
     {
 
-        private static UserData NewUser(FunctionRole role)
+        public static UserData NewUser(FunctionRole role)
         {
             string message = "";
             UserData user = new UserData { Login = Database.Unique("user"), Password = "p", Name = "Name", Email = "e@example.org",
