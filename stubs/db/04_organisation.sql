@@ -97,13 +97,14 @@ $$ DELETE FROM "subcategory" WHERE "pk subcategory id" = subcategoryid $$;
 CREATE OR REPLACE FUNCTION usp_getmasksbycategoryidandsubcategoryid(categoryid int, subcategoryid int, withall int DEFAULT 1,
     withhidden int DEFAULT 0, dynamicmasktypeid int DEFAULT NULL)
 RETURNS TABLE ("pk mask id" int, "mask name" text, "reference" text, "pk dynamic mask id" int, "pk subcategory id" int,
-    "subcategory name" text, "custom subcategory" smallint, "order" int, "pk category id" int, "category name" text) LANGUAGE sql AS
+    "subcategory name" text, "custom subcategory" smallint, "order" int, "image index" int, "pk category id" int, "category name" text)
+LANGUAGE sql AS
 $$ SELECT 0, 'All Menu items', NULL, NULL, s."pk subcategory id", s."subcategory name", s."custom subcategory", s."order",
-        s."pk category id", s."category name"
+        s."image index", s."pk category id", s."category name"
     FROM usp_getsubcategoriesbycategoryid(categoryid) s WHERE withall = 1 AND s."pk subcategory id" = subcategoryid
    UNION ALL
    (SELECT m."pk mask id", m."mask name", m."reference", m."pk dynamic mask id", m."pk subcategory id", m."subcategory name",
-        m."custom subcategory", m."order", m."pk category id", m."category name"
+        m."custom subcategory", m."order", m."image index", m."pk category id", m."category name"
     FROM "mask data" m WHERE m."pk category id" = categoryid AND (subcategoryid = -1 OR m."pk subcategory id" = subcategoryid)
         AND (m."hidden" = 0 OR withhidden = 1)
         AND (dynamicmasktypeid IS NULL OR EXISTS (SELECT 1 FROM "dynamic mask" d

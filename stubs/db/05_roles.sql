@@ -19,6 +19,19 @@ CREATE TABLE IF NOT EXISTS "functional role restriction" (
     "fk category id" int NOT NULL, "fk subcategory id" int NOT NULL, "fk mask id" int NOT NULL,
     "view access" boolean NOT NULL, "add access" boolean NOT NULL, "edit access" boolean NOT NULL, "delete access" boolean NOT NULL,
     PRIMARY KEY ("fk functional role id", "fk category id", "fk subcategory id", "fk mask id"));
+-- The restrictions on a subcategory or a mask go with it, as a key's ON DELETE CASCADE would take them
+-- (a key cannot be declared: 0 stands for all).
+CREATE OR REPLACE FUNCTION remove_restrictions() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    IF TG_TABLE_NAME = 'subcategory' THEN
+        DELETE FROM "functional role restriction" WHERE "fk subcategory id" = OLD."pk subcategory id";
+    ELSE
+        DELETE FROM "functional role restriction" WHERE "fk mask id" = OLD."pk mask id";
+    END IF;
+    RETURN OLD;
+END $$;
+CREATE OR REPLACE TRIGGER "remove restrictions" AFTER DELETE ON "subcategory" FOR EACH ROW EXECUTE FUNCTION remove_restrictions();
+CREATE OR REPLACE TRIGGER "remove restrictions" AFTER DELETE ON "mask" FOR EACH ROW EXECUTE FUNCTION remove_restrictions();
 -- The administrator and the regulators may open every mask.
 INSERT INTO "functional role restriction" SELECT "pk functional role id", 0, 0, 0, true, true, true, true
 FROM "functional role" WHERE "functional role name" IN ('Administrator', 'Regulator') ON CONFLICT DO NOTHING;
@@ -78,11 +91,11 @@ $$ DELETE FROM "functional role" WHERE "pk functional role id" = functionalrolei
 CREATE OR REPLACE FUNCTION usp_getfunctionalrolerestrictionsbyfunctionalroleid(functionalroleid int)
 RETURNS TABLE ("view access" boolean, "add access" boolean, "edit access" boolean, "delete access" boolean,
     "pk category id" int, "category name" text, "pk subcategory id" int, "subcategory name" text, "custom subcategory" smallint,
-    "order" int, "pk mask id" int, "mask name" text, "reference" text, "pk dynamic mask id" int) LANGUAGE sql AS
+    "order" int, "image index" int, "pk mask id" int, "mask name" text, "reference" text, "pk dynamic mask id" int) LANGUAGE sql AS
 $$ SELECT r."view access", r."add access", r."edit access", r."delete access",
         r."fk category id", coalesce(c."category name", 'All Main menus'),
         r."fk subcategory id", coalesce(s."subcategory name", 'All Submenus'), coalesce(s."custom subcategory", 0::smallint),
-        coalesce(s."order", 0), r."fk mask id", coalesce(m."mask name", 'All Menu items'), m."reference", m."pk dynamic mask id"
+        coalesce(s."order", 0), coalesce(s."image index", 0), r."fk mask id", coalesce(m."mask name", 'All Menu items'), m."reference", m."pk dynamic mask id"
     FROM "functional role restriction" r LEFT JOIN "category" c ON c."pk category id" = r."fk category id"
     LEFT JOIN "subcategory" s ON s."pk subcategory id" = r."fk subcategory id" LEFT JOIN "mask data" m ON m."pk mask id" = r."fk mask id"
     WHERE r."fk functional role id" = functionalroleid $$;

@@ -176,6 +176,19 @@ BEGIN
     END LOOP;
 END $$;
 
+-- The live table's column of a Required field takes no NULL, so that a NULL there is refused with
+-- SQL Server's error 515; the column of any other field takes NULL again.
+CREATE OR REPLACE FUNCTION apply_necessity(fieldid int) RETURNS void LANGUAGE plpgsql AS $$
+DECLARE f "field data" := (SELECT d FROM "field data" d WHERE d."pk field id" = fieldid); col text;
+BEGIN
+    col := CASE WHEN field_column_type(f."field type name", f."field size name") IS NOT NULL THEN f."field name"
+        WHEN f."field type name" IN ('SingleLookup', 'LookupReadOnly', 'MultiLookupReadOnly') THEN f."foreign key field name" END;
+    IF col IS NOT NULL THEN
+        EXECUTE format('ALTER TABLE %I ALTER COLUMN %I %s NOT NULL', lower((SELECT "table name" FROM "sollavia table"
+            WHERE "pk table id" = f."fk table id")), lower(col), CASE WHEN f."necessity type name" = 'Required' THEN 'SET' ELSE 'DROP' END);
+    END IF;
+END $$;
+
 -- A lookup's key column is named after the related table, or after the field while another field of
 -- the table looks up the same table (Field.ForeignKeyFieldName): renames the key columns that a
 -- change of the table's fields has renamed.
@@ -268,6 +281,7 @@ BEGIN
     RETURNING "pk field id" INTO fieldid;
     PERFORM sync_foreign_keys(tableid);
     PERFORM apply_field(fieldid);
+    PERFORM apply_necessity(fieldid);
     RETURN NEXT;
 END $$;
 
@@ -277,6 +291,7 @@ CREATE OR REPLACE FUNCTION usp_updatefield(fieldid int, fieldname text, locallan
     uniquevalue int, needstranslation int, multiline int, highfield int, readonly int, relatedtableid int DEFAULT NULL)
 RETURNS void LANGUAGE plpgsql AS $$
 DECLARE old "field data" := (SELECT f FROM "field data" f WHERE f."pk field id" = fieldid); new "field data"; t record; coltype text;
+    owner text := (SELECT "table name" FROM "sollavia table" WHERE "pk table id" = old."fk table id");
 BEGIN
     UPDATE "sollavia field" SET "field name" = fieldname, "local language field name" = locallanguagefieldname,
         "field purpose" = fieldpurpose, "local language field purpose" = locallanguagefieldpurpose, "fk field size id" = fieldsizeid,
@@ -295,11 +310,14 @@ BEGIN
             EXECUTE format('ALTER TABLE %I ALTER COLUMN %I TYPE %s USING %I::text::%s', lower(t.name), lower(new."field name"),
                 coltype, lower(new."field name"), coltype);
         END IF;
-        IF old."foreign key field name" <> new."foreign key field name" AND new."field type name" <> 'MultipleLookup' THEN
-            EXECUTE format('ALTER TABLE %I RENAME COLUMN %I TO %I', lower(t.name), lower(old."foreign key field name"),
-                lower(new."foreign key field name"));
+        -- A multiple lookup's key column is in its link tables.
+        IF old."foreign key field name" <> new."foreign key field name" THEN
+            EXECUTE format('ALTER TABLE %I RENAME COLUMN %I TO %I', lower(CASE WHEN new."field type name" <> 'MultipleLookup' THEN t.name
+                ELSE owner || ' ' || new."table name" || CASE WHEN t.validation THEN ' Validation' ELSE '' END END),
+                lower(old."foreign key field name"), lower(new."foreign key field name"));
         END IF;
     END LOOP;
+    PERFORM apply_necessity(fieldid);
 END $$;
 
 CREATE OR REPLACE FUNCTION usp_updatefield_order(fieldid int, "order" int) RETURNS void LANGUAGE sql AS

@@ -40,7 +40,7 @@ namespace SOLLAVIA.Tests
             Assert.Contains("Input", UserManagement.GetAllowCustomizationCategories().Keys);
             Assert.DoesNotContain("Administration", UserManagement.GetAllowCustomizationCategories().Keys);
             FunctionRole.Subcategory first = new FunctionRole.Subcategory { Name = name, Parent = input };
-            FunctionRole.Subcategory second = new FunctionRole.Subcategory { Name = name + " 2", Parent = input };
+            FunctionRole.Subcategory second = new FunctionRole.Subcategory { Name = name + " 2", Parent = input, ImageIndex = 2 };
             Assert.True(UserManagement.AddSubcategory(first, ref message), message);
             Assert.True(UserManagement.AddSubcategory(second, ref message), message);
             second.Name = name + " first";
@@ -49,8 +49,14 @@ namespace SOLLAVIA.Tests
             Assert.True(UserManagement.SaveSubcategoryOrder(second, ref message), message);
             Assert.Equal(new[] { "All Submenus", name + " first" }, UserManagement.GetFunctionalRoleSubcategories(input).Keys.Take(2));
             Assert.DoesNotContain("All Submenus", UserManagement.GetFunctionalRoleSubcategories(input, false).Keys);
+            Assert.Equal(2, UserManagement.GetFunctionalRoleSubcategories(input)[name + " first"].ImageIndex);
+            // The restrictions on a subcategory go with it.
+            UserManagement.AddFunctionRole(name, ref message);
+            FunctionRoleAttribute restriction = new FunctionRoleAttribute { Category = input, Subcategory = second, Mask = new Mask { Name = "All Menu items" }, AccessView = true };
+            Assert.True(UserManagement.AddFunctionRoleAttribute(UserManagement.FunctionalRoles[name], restriction, ref message), message);
             Assert.True(UserManagement.RemoveSubcategory(second.ID, ref message), message);
             Assert.DoesNotContain(name + " first", UserManagement.GetFunctionalRoleSubcategories(input).Keys);
+            Assert.Empty(UserManagement.FunctionalRoles[name].Attributes);
 
             Database.Execute("INSERT INTO [mask] ([mask name], [reference], [fk subcategory id], [hidden]) VALUES ('Sources', '" + name + "', " + first.ID + ", 0), ('Hidden', NULL, " + first.ID + ", 1)");
             Assert.Equal(new[] { "All Menu items", "Sources" }, UserManagement.GetMasks(input, first).Keys);

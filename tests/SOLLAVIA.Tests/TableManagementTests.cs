@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Xml;
 using SOLLAVIA.Common.DynamicMaskManagement;
@@ -17,7 +18,7 @@ namespace SOLLAVIA.Tests
             // The page offers the types that TableManagement loads.
             field.TypeText = TableManagement.FieldTypes[type].VisibleName;
             field.SizeText = size;
-            field.NecessityText = "Required";
+            field.NecessityText = "Suggested";
             return field;
         }
 
@@ -87,7 +88,12 @@ namespace SOLLAVIA.Tests
             Assert.True(TableManagement.SaveField(serial, ref message), message);
             serial.QueryName = "Serial Query";
             Assert.True(TableManagement.SaveFieldQueryName(serial, ref message), message);
-            Assert.True(TableManagement.RemoveField(table.Fields["Other Nuclides"], ref message), message);
+            // Two fields look up Nuclide, so the multiple lookup's key is named after the field and follows its new name in both link tables.
+            Field others = table.Fields["Other Nuclides"];
+            others.Name = "Others";
+            Assert.True(TableManagement.SaveField(others, ref message), message);
+            Assert.Equal(2, Database.Scalar("SELECT COUNT(*) FROM information_schema.columns WHERE column_name = 'fk others id' AND table_name LIKE lower('" + sources + " " + nuclide + "%')"));
+            Assert.True(TableManagement.RemoveField(others, ref message), message);
 
             table = TableManagement.GetTableByTableID(table.ID);
             Assert.Equal(new[] { "Made", "Serial Number", "Nuclide" }, table.Fields.Keys);
@@ -117,6 +123,16 @@ namespace SOLLAVIA.Tests
             // A field of a table that holds data can be removed.
             Assert.True(TableManagement.RemoveField(table.Fields["Count"], ref message), message);
             Assert.Equal("first", Database.Scalar("SELECT [Note] FROM [" + name + "]"));
+
+            // A field becomes Required only once no row holds NULL in it; then its column refuses NULL.
+            Database.Execute("INSERT INTO [" + name + "] ([Note]) VALUES (NULL)");
+            Field note = table.Fields["Note"];
+            note.NecessityText = "Required";
+            Assert.False(TableManagement.SaveField(note, ref message));
+            Assert.StartsWith("It is not possible to change a necessity type to Required", message);
+            Database.Execute("UPDATE [" + name + "] SET [Note] = 'second' WHERE [Note] IS NULL");
+            Assert.True(TableManagement.SaveField(note, ref message), message);
+            Assert.Equal(515, Assert.Throws<SqlException>(() => Database.Execute("INSERT INTO [" + name + "] ([Note]) VALUES (NULL)")).Number);
 
             Assert.True(TableManagement.CreateHistoryTable(table, ref message), message);
             table = TableManagement.GetTableByTableID(table.ID);

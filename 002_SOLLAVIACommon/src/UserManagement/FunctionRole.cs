@@ -93,6 +93,7 @@ namespace SOLLAVIA.Common.UserManagement
 				// non-numeric value throws.
 				this.customSubcategory = int.Parse(record["Custom Subcategory"].ToString()) == 1;
 				this.order = (int)record["Order"];
+				this.imageIndex = (int)record["Image Index"];
 			}
 
 			public bool RestricitonsConflict(Subcategory subcategory)
