@@ -7,6 +7,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Transactions;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -14,7 +15,42 @@ namespace System.Data.SqlClient
 {
     public class SqlConnection : DbConnection
     {
-        internal readonly NpgsqlConnection Inner;
+        private readonly NpgsqlConnection own;
+        private readonly string npgsqlConnectionString;
+        private static readonly Dictionary<string, NpgsqlConnection> shared = new Dictionary<string, NpgsqlConnection>();
+
+        /// <summary>
+        /// The connection that does the work. SQL Server's connections in one System.Transactions
+        /// transaction see each other's changes; here, a connection that is not open of its own
+        /// (opened, or left to an adapter, inside a transaction) works on the transaction's one
+        /// shared connection for its connection string.
+        /// </summary>
+        internal NpgsqlConnection Inner
+        {
+            get
+            {
+                Transaction transaction = Transaction.Current;
+                return transaction == null || own.State != ConnectionState.Closed ? own : Shared(transaction);
+            }
+        }
+
+        /// <summary>The open connection of a transaction for this connection string; it ends with the transaction.</summary>
+        private NpgsqlConnection Shared(Transaction transaction)
+        {
+            string key = transaction.TransactionInformation.LocalIdentifier + ";" + npgsqlConnectionString;
+            lock (shared)
+            {
+                NpgsqlConnection connection;
+                if (!shared.TryGetValue(key, out connection))
+                {
+                    connection = new NpgsqlConnection(npgsqlConnectionString);
+                    connection.Open();
+                    shared.Add(key, connection);
+                    transaction.TransactionCompleted += (sender, e) => { lock (shared) shared.Remove(key); connection.Dispose(); };
+                }
+                return connection;
+            }
+        }
 
         /// <summary>Takes a SQL Server connection string (Data Source, Initial Catalog, User ID, Password).</summary>
         public SqlConnection(string connectionString)
@@ -36,25 +72,30 @@ namespace System.Data.SqlClient
                     case "password": case "pwd": npgsql.Password = value; break;
                 }
             }
-            Inner = new NpgsqlConnection(npgsql.ConnectionString);
+            npgsqlConnectionString = npgsql.ConnectionString;
+            own = new NpgsqlConnection(npgsqlConnectionString);
         }
 
         public override void Open()
         {
-            try { Inner.Open(); }
+            try
+            {
+                Transaction transaction = Transaction.Current;
+                if (transaction == null) own.Open(); else Shared(transaction);
+            }
             catch (NpgsqlException e) { throw new SqlException(e); }
         }
 
-        public override void Close() { Inner.Close(); }
-        public override string ConnectionString { get { return Inner.ConnectionString; } set { Inner.ConnectionString = value; } }
-        public override string Database { get { return Inner.Database; } }
-        public override string DataSource { get { return Inner.DataSource; } }
+        public override void Close() { own.Close(); }
+        public override string ConnectionString { get { return own.ConnectionString; } set { own.ConnectionString = value; } }
+        public override string Database { get { return own.Database; } }
+        public override string DataSource { get { return own.DataSource; } }
         public override string ServerVersion { get { return Inner.ServerVersion; } }
         public override ConnectionState State { get { return Inner.State; } }
-        public override void ChangeDatabase(string databaseName) { Inner.ChangeDatabase(databaseName); }
+        public override void ChangeDatabase(string databaseName) { own.ChangeDatabase(databaseName); }
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) { return Inner.BeginTransaction(isolationLevel); }
         protected override DbCommand CreateDbCommand() { return new SqlCommand("", this); }
-        protected override void Dispose(bool disposing) { if (disposing) Inner.Dispose(); base.Dispose(disposing); }
+        protected override void Dispose(bool disposing) { if (disposing) own.Dispose(); base.Dispose(disposing); }
     }
 
     public class SqlCommand : DbCommand
@@ -108,6 +149,7 @@ namespace System.Data.SqlClient
             {
                 // The generated statement runs as it is; T-SQL appended to it (the key select
                 // after an INSERT) follows as a statement of its own.
+                Generated.Connection = Connection.Inner;
                 string rest = commandText.StartsWith(GeneratedText) ? commandText.Substring(GeneratedText.Length) : null;
                 Generated.CommandText = rest == null ? Translate(commandText) :
                     GeneratedText + (rest.Trim().Length == 0 ? "" : ";\n" + Translate(rest));
@@ -161,9 +203,10 @@ namespace System.Data.SqlClient
 
         public new SqlDataReader ExecuteReader()
         {
-            return new SqlDataReader(Run(c => c.ExecuteReader()));
+            return Run(c => new SqlDataReader(c.ExecuteReader()));
         }
 
+        /// <summary>As SQL Server's: null when there is no row, DBNull for a NULL value.</summary>
         public override object ExecuteScalar()
         {
             return SqlDataReader.FromPostgres(Run(c => c.ExecuteScalar()));
@@ -237,7 +280,8 @@ namespace System.Data.SqlClient
         private static readonly Regex Grant = new Regex(@"^\s*GRANT\s+\w+\s+ON\s+\[(?<name>[^\]]+)\]\s+TO\s+PUBLIC\s*$", Block);
         private static readonly Regex Declaration = new Regex(@"@(?<name>\w+)\s+\[?(?<type>\w+(?:\(max\))?)\]?", RegexOptions.IgnoreCase);
         private static readonly Regex Column = new Regex(@"\[(?<name>[^\]]+)\]\s+\[?(?<type>\w+(?:\(max\))?)\]?", RegexOptions.IgnoreCase);
-        // sql_variant is what the code declares for the user, key and preselection parameters: ids.
+        // sql_variant is what the code declares for the user, key and preselection parameters (ids),
+        // and for a result column of another type (see TranslateCompile).
         private static readonly Dictionary<string, string> types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "int", "int" }, { "nvarchar(max)", "text" }, { "datetime", "timestamp" }, { "float", "float8" },
@@ -253,10 +297,10 @@ namespace System.Data.SqlClient
         private static string Literal(string text) { return "'" + text.Replace("'", "''") + "'"; }
 
         /// <summary>The parameters of a declaration as PostgreSQL arguments, "Name" type, in order.</summary>
-        private static List<KeyValuePair<string, string>> Declarations(string block, Regex declaration = null)
+        private static List<KeyValuePair<string, string>> Declarations(string block)
         {
             List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
-            foreach (Match m in (declaration ?? Declaration).Matches(block))
+            foreach (Match m in Declaration.Matches(block))
                 result.Add(new KeyValuePair<string, string>(m.Groups["name"].Value, PostgresType(m.Groups["type"].Value)));
             return result;
         }
@@ -274,6 +318,25 @@ namespace System.Data.SqlClient
             List<string> arguments = new List<string>();
             foreach (KeyValuePair<string, string> p in parameters) arguments.Add("\"" + p.Key + "\" " + p.Value);
             return string.Join(", ", arguments);
+        }
+
+        /// <summary>
+        /// A DO block that makes the function name(parameters) RETURNS TABLE (columns, an expression)
+        /// over the query body and keeps the T-SQL text as its comment. Where the columns are learnt,
+        /// they come from a temporary view over the query (its parameters typed NULLs): columns then
+        /// holds them all with their types, and types[i] the type of the i-th.
+        /// </summary>
+        private static string CreateFromQuery(string name, List<KeyValuePair<string, string>> parameters, string body, string columns, bool learn, string sql)
+        {
+            string block = "DO $do$ DECLARE columns text; types text[]; BEGIN\n";
+            if (learn)
+                block += "CREATE TEMP VIEW query_columns AS SELECT * FROM (" + Substitute(body, parameters, p => "CAST(NULL AS " + p.Value + ")") + ") q;\n" +
+                    "SELECT string_agg(format('%I %s', attname, format_type(atttypid, atttypmod)), ', ' ORDER BY attnum), " +
+                    "array_agg(format_type(atttypid, atttypmod) ORDER BY attnum) INTO columns, types " +
+                    "FROM pg_attribute WHERE attrelid = 'query_columns'::regclass AND attnum > 0;\nDROP VIEW query_columns;\n";
+            return block + "EXECUTE 'CREATE FUNCTION ' || " + Literal(name + "(" + Arguments(parameters) + ")") + " || ' RETURNS TABLE (' || " + columns +
+                " || ') LANGUAGE sql AS ' || quote_literal(" + Literal(Substitute(body, parameters, p => "\"" + p.Key + "\"")) + ");\n" +
+                "EXECUTE 'COMMENT ON FUNCTION ' || " + Literal(name) + " || ' IS ' || quote_literal(" + Literal(sql) + ");\nEND $do$";
         }
 
         /// <summary>
@@ -304,36 +367,31 @@ namespace System.Data.SqlClient
             m = CreateFunction.Match(sql);
             if (m.Success)
             {
-                string name = Translate("[" + m.Groups["name"].Value + "]");
                 string body = Regex.Replace(m.Groups["body"].Value, @"INSERT\s+@\w+", "", RegexOptions.IgnoreCase);
-                Match change = Regex.Match(body, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase);
+                // A name in brackets or a text in quotes is no statement.
+                Match change = Regex.Match(Regex.Replace(body, @"\[[^\]]*\]|'(?:[^']|'')*'", ""), @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase);
                 if (change.Success)
                     return "DO $do$ BEGIN RAISE EXCEPTION " + Literal("Invalid use of a side-effecting operator '" + change.Value.ToUpperInvariant() +
                         "' within a function.") + " USING ERRCODE = 'SQ443'; END $do$";
-                List<KeyValuePair<string, string>> parameters = Declarations(m.Groups["parameters"].Value);
+                // A result column declared sql_variant keeps the query's own values, as SQL Server
+                // keeps them: its type is learnt from the query.
                 List<string> columns = new List<string>();
-                foreach (KeyValuePair<string, string> c in Declarations(m.Groups["columns"].Value, Column))
-                    columns.Add("\"" + c.Key.ToLowerInvariant() + "\" " + c.Value);
-                body = Translate(Substitute(body, parameters, p => "\"" + p.Key + "\"")).Trim().TrimEnd(';');
-                return "CREATE FUNCTION " + name + "(" + Arguments(parameters) + ") RETURNS TABLE (" + string.Join(", ", columns) +
-                    ") LANGUAGE sql AS " + Literal(body) + ";\nCOMMENT ON FUNCTION " + name + " IS " + Literal(sql);
+                bool learn = false;
+                foreach (Match c in Column.Matches(m.Groups["columns"].Value))
+                {
+                    bool variant = c.Groups["type"].Value.Equals("sql_variant", StringComparison.OrdinalIgnoreCase);
+                    string column = "\"" + c.Groups["name"].Value.ToLowerInvariant() + "\" ";
+                    columns.Add(variant ? Literal(column) + " || types[" + (columns.Count + 1) + "]" : Literal(column + PostgresType(c.Groups["type"].Value)));
+                    learn |= variant;
+                }
+                return CreateFromQuery(Translate("[" + m.Groups["name"].Value + "]"), Declarations(m.Groups["parameters"].Value),
+                    Translate(body).Trim().TrimEnd(';'), string.Join(" || ', ' || ", columns), learn, sql);
             }
             m = CreateProcedure.Match(sql);
             if (m.Success)
-            {
-                string name = Translate("[" + m.Groups["name"].Value + "]");
-                List<KeyValuePair<string, string>> parameters = Declarations(m.Groups["parameters"].Value);
-                string body = Translate(m.Groups["body"].Value).Trim().TrimEnd(';');
-                // The columns of the procedure's rows are learnt from a view over its query.
-                return "DO $do$ DECLARE columns text; BEGIN\n" +
-                    "CREATE TEMP VIEW procedure_columns AS SELECT * FROM (" + Substitute(body, parameters, p => "CAST(NULL AS " + p.Value + ")") + ") q;\n" +
-                    "SELECT string_agg(format('%I %s', attname, format_type(atttypid, atttypmod)), ', ' ORDER BY attnum) INTO columns " +
-                    "FROM pg_attribute WHERE attrelid = 'procedure_columns'::regclass AND attnum > 0;\n" +
-                    "DROP VIEW procedure_columns;\n" +
-                    "EXECUTE 'CREATE FUNCTION ' || " + Literal(name) + " || '(" + Arguments(parameters).Replace("'", "''") + ") RETURNS TABLE (' || columns || ') LANGUAGE sql AS ' || quote_literal(" +
-                    Literal(Substitute(body, parameters, p => "\"" + p.Key + "\"")) + ");\n" +
-                    "EXECUTE 'COMMENT ON FUNCTION ' || " + Literal(name) + " || ' IS ' || quote_literal(" + Literal(sql) + ");\nEND $do$";
-            }
+                // The columns of the procedure's rows are those of its query.
+                return CreateFromQuery(Translate("[" + m.Groups["name"].Value + "]"), Declarations(m.Groups["parameters"].Value),
+                    Translate(m.Groups["body"].Value).Trim().TrimEnd(';'), "columns", true, sql);
             return null;
         }
     }
@@ -451,36 +509,80 @@ namespace System.Data.SqlClient
 
     /// <summary>
     /// Gives values back as the .NET types that SQL Server gives: smallint (the stand-in's tinyint)
-    /// as byte, bigint (COUNT(*)) as int where it fits.
+    /// as byte, bigint (COUNT(*)) as int where it fits. The rows are read at once, so that the
+    /// connection is free for the next command while they are read, as a connection shared in a
+    /// transaction must be (see SqlConnection.Inner).
     /// </summary>
     public class SqlDataReader : DbDataReader
     {
-        private readonly NpgsqlDataReader inner;
+        private class Result
+        {
+            public string[] Names;
+            public string[] TypeNames;
+            public readonly List<object[]> Rows = new List<object[]>();
+        }
 
-        internal SqlDataReader(NpgsqlDataReader inner) { this.inner = inner; }
+        private readonly List<Result> results = new List<Result>();
+        private readonly int recordsAffected;
+        private int result, row = -1;
+        private bool closed;
+
+        internal SqlDataReader(NpgsqlDataReader inner)
+        {
+            using (inner)
+            {
+                do
+                {
+                    Result r = new Result { Names = new string[inner.FieldCount], TypeNames = new string[inner.FieldCount] };
+                    for (int i = 0; i < inner.FieldCount; i++)
+                    {
+                        r.Names[i] = inner.GetName(i);
+                        r.TypeNames[i] = inner.GetDataTypeName(i);
+                    }
+                    while (inner.Read())
+                    {
+                        object[] values = new object[inner.FieldCount];
+                        for (int i = 0; i < values.Length; i++) values[i] = FromPostgres(inner.GetValue(i));
+                        r.Rows.Add(values);
+                    }
+                    results.Add(r);
+                } while (inner.NextResult());
+                recordsAffected = inner.RecordsAffected;
+            }
+        }
 
         internal static object FromPostgres(object value)
         {
             if (value is short && (short)value >= 0 && (short)value <= byte.MaxValue) return (byte)(short)value;
             if (value is long && (long)value >= int.MinValue && (long)value <= int.MaxValue) return (int)(long)value;
-            return value ?? DBNull.Value;
+            return value;
         }
 
-        public override object GetValue(int ordinal) { return FromPostgres(inner.GetValue(ordinal)); }
+        private Result Current { get { return results[result]; } }
+        public override object GetValue(int ordinal) { return Current.Rows[row][ordinal]; }
         public override object this[int ordinal] { get { return GetValue(ordinal); } }
-        public override object this[string name] { get { return GetValue(inner.GetOrdinal(name)); } }
-        public override int FieldCount { get { return inner.FieldCount; } }
-        public override bool HasRows { get { return inner.HasRows; } }
-        public override bool IsClosed { get { return inner.IsClosed; } }
-        public override int RecordsAffected { get { return inner.RecordsAffected; } }
+        public override object this[string name] { get { return GetValue(GetOrdinal(name)); } }
+        public override int FieldCount { get { return Current.Names.Length; } }
+        public override bool HasRows { get { return Current.Rows.Count > 0; } }
+        public override bool IsClosed { get { return closed; } }
+        public override int RecordsAffected { get { return recordsAffected; } }
         public override int Depth { get { return 0; } }
-        public override bool Read() { return inner.Read(); }
-        public override bool NextResult() { return inner.NextResult(); }
-        public override void Close() { inner.Close(); }
-        public override string GetName(int ordinal) { return inner.GetName(ordinal); }
-        public override int GetOrdinal(string name) { return inner.GetOrdinal(name); }
-        public override bool IsDBNull(int ordinal) { return inner.IsDBNull(ordinal); }
-        public override string GetDataTypeName(int ordinal) { return inner.GetDataTypeName(ordinal); }
+        public override bool Read() { return ++row < Current.Rows.Count; }
+        public override bool NextResult() { row = -1; return ++result < results.Count; }
+        public override void Close() { closed = true; }
+        public override string GetName(int ordinal) { return Current.Names[ordinal]; }
+
+        /// <summary>A name as it is, else without regard to case.</summary>
+        public override int GetOrdinal(string name)
+        {
+            int ordinal = Array.IndexOf(Current.Names, name);
+            if (ordinal < 0) ordinal = Array.FindIndex(Current.Names, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+            if (ordinal < 0) throw new IndexOutOfRangeException(name);
+            return ordinal;
+        }
+
+        public override bool IsDBNull(int ordinal) { return GetValue(ordinal) is DBNull; }
+        public override string GetDataTypeName(int ordinal) { return Current.TypeNames[ordinal]; }
         public override Type GetFieldType(int ordinal) { return GetValue(ordinal).GetType(); }
         public override bool GetBoolean(int ordinal) { return (bool)GetValue(ordinal); }
         public override byte GetByte(int ordinal) { return Convert.ToByte(GetValue(ordinal)); }
@@ -495,10 +597,9 @@ namespace System.Data.SqlClient
         public override long GetInt64(int ordinal) { return Convert.ToInt64(GetValue(ordinal)); }
         public override string GetString(int ordinal) { return (string)GetValue(ordinal); }
         public override int GetValues(object[] values) { int n = Math.Min(values.Length, FieldCount); for (int i = 0; i < n; i++) values[i] = GetValue(i); return n; }
-        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) { return inner.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length); }
-        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) { return inner.GetChars(ordinal, dataOffset, buffer, bufferOffset, length); }
+        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) { throw new NotSupportedException(); }
+        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) { throw new NotSupportedException(); }
         public override IEnumerator GetEnumerator() { return new DbEnumerator(this); }
-        protected override void Dispose(bool disposing) { if (disposing) inner.Dispose(); base.Dispose(disposing); }
     }
 
     public class SqlDataAdapter : IDisposable

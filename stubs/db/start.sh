@@ -17,11 +17,6 @@ fi
 if ! pg_lsclusters -h | grep -q "^$version main 5432 online"; then
   pg_ctlcluster "$version" main start
 fi
-# TransactionScope with two connections commits in two phases (PREPARE TRANSACTION).
-if [ "$(su postgres -c "psql -qAt -c 'SHOW max_prepared_transactions'")" = "0" ]; then
-  su postgres -c "psql -q -c 'ALTER SYSTEM SET max_prepared_transactions = 20'"
-  pg_ctlcluster "$version" main restart
-fi
 
 as_postgres() { su postgres -c "psql -v ON_ERROR_STOP=1 -qAt $*"; }
 as_postgres "-c \"SELECT 1 FROM pg_roles WHERE rolname = 'sollavia'\"" | grep -q 1 ||

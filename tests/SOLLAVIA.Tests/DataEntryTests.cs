@@ -59,8 +59,12 @@ namespace SOLLAVIA.Tests
             DynamicMaskData data = NewRow(mask, Admin, "S-1", "2026-03-01", 101, 101, 102);
             Assert.Equal(new[] { "Am-241", "Co-60", "Cs-137" }, data.CurrentRowValues.Single(f => f.Field.Name == "Nuclide").LookupValues.Values);
             Assert.True(DynamicMaskManagement.SaveChanges(data, Message.ModificationType.Add, Message.ModificationType.Add, ref message), message);
-            int key = data.CurrentRowKeyValue;
+            int key = data.CurrentRowKeyValue, tableID = data.DynamicMask.Table.ID;
             Assert.True(key > 0);
+            // The link rows are read back inside the save's transaction, and each logged with its lookup.
+            Func<IEnumerable<string>> othersHistory = () => new LoggingSystem().LoadHistory(tableID, key).Where(h => (string)h["Field Name"] == "Others")
+                .Select(h => (Message.ModificationType)(int)h["Operation"] + " " + h["Field Value"]).OrderBy(h => h);
+            Assert.Equal(new[] { "Add Co-60", "Add Cs-137" }, othersHistory());
 
             data = Load(mask, key);
             Assert.Equal(new[] { "S-1" }, data.SingleListFieldValues.Values);
@@ -77,7 +81,8 @@ namespace SOLLAVIA.Tests
             Assert.Equal(DBNull.Value, Database.Scalar("SELECT [FK Nuclide ID] FROM [" + sources + "]"));
             Assert.Equal("102,103", Database.Scalar("SELECT string_agg([FK Others ID]::text, ',' ORDER BY 1) FROM [" + sources + " " + nuclides.Name + "]"));
 
-            List<Dictionary<string, object>> history = new LoggingSystem().LoadHistory(data.DynamicMask.Table.ID, key);
+            Assert.Equal(new[] { "Add Am-241", "Add Co-60", "Add Cs-137", "Delete Co-60" }, othersHistory());
+            List<Dictionary<string, object>> history = new LoggingSystem().LoadHistory(tableID, key);
             Assert.Contains(history, h => (string)h["Field Name"] == "Nuclide" && (string)h["Field Value"] == "Co-60");
             Assert.Contains(history, h => (string)h["Field Name"] == "Serial" && (string)h["Field Value"] == "S-2"
                 && (int)h["Operation"] == (int)Message.ModificationType.Edit);

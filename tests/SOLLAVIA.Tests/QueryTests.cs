@@ -95,6 +95,19 @@ namespace SOLLAVIA.Tests
         }
 
         [Fact]
+        public void CompiledFunctionKeepsLogicalAndDecimalValues()
+        {
+            string message = "", sites = Database.Unique("Site ");
+            TableManagementTests.AddTable(sites, false, TableManagementTests.NewField("Open", "Logical", "", null, 1),
+                TableManagementTests.NewField("Capacity", "Numeric", "Integer", null, 2));
+            Database.Execute("INSERT INTO [" + sites + "] ([Open], [Capacity]) VALUES (true, 25)");
+            // "Update" in a name is no statement.
+            Query query = AddQuery(Database.Unique("Sites "), Query.QueryType.Query, "SELECT [Open], [Capacity] * 1.5 AS [Last Update] FROM [" + sites + "]");
+            Assert.True(TableManagement.CreateQuery(query, ref message), message);
+            Assert.Equal(new object[] { true, 37.5m }, Rows("SELECT * FROM [" + query.Name + "]()").Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void DataChangesAreRefusedInACustomQuery()
         {
             string message = "";

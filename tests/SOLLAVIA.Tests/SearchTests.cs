@@ -53,6 +53,7 @@ namespace SOLLAVIA.Tests
             RADEVSearch.SaveSearchCriterias(region, "Region = " + region);
             int id = (int)Database.Scalar("SELECT [ID] FROM RADEVSearchCriterias WHERE [Name] = '" + region + "'");
             Assert.Equal("Region = " + region, RADEVSearch.GetSavedSearch(id));
+            Assert.Null(RADEVSearch.GetSavedSearch(-1));
         }
 
         [Fact]
