@@ -25,8 +25,8 @@ namespace SOLLAVIA.DataAccessLayer
                     if (dynamicMaskID != -1) DataAccessUtilities.AddParameter(command, "@DynamicMaskID", dynamicMaskID);
                     using (SqlDataReader reader = command.ExecuteReader())
                     {
-                        reader.Read();
-                        result = (string)reader[0];
+                        // No row or a null text gives empty help.
+                        result = reader.Read() && !(reader[0] is System.DBNull) ? (string)reader[0] : string.Empty;
                     }
                 }
             }

@@ -226,6 +226,7 @@ namespace SOLLAVIA.DataAccessLayer
             using (TransactionScope transaction = new TransactionScope())
             {
                 Int32 countTranslationsSaved = 0;
+                List<TranslationItem> saved = new List<TranslationItem>();
 
                 foreach (KeyValuePair<String, TranslationItem> pair in translations)
                 {
@@ -235,7 +236,7 @@ namespace SOLLAVIA.DataAccessLayer
                         // and break out of the loop
                         returnValue &= SaveTranslation(pair.Value, ref returnMessage);
                         if (!returnValue) { break; }
-                        else { countTranslationsSaved++; }
+                        else { countTranslationsSaved++; saved.Add(pair.Value); }
                     }
                 }
 
@@ -248,6 +249,8 @@ namespace SOLLAVIA.DataAccessLayer
 
                     transaction.Complete();
                 }
+                // The saves are rolled back, so their items stay modified for a retry.
+                else { foreach (TranslationItem item in saved) item.Modified = true; }
             }
 
             return returnValue;

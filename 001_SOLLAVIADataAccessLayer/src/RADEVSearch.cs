@@ -52,10 +52,12 @@ namespace SOLLAVIA.DataAccessLayer
                             string Radiationsource = reader["Radiationsource"] is DBNull ? "" : reader["Radiationsource"].ToString();
                             string SpecificPractice = reader["SpecificPractice"] is DBNull ? "" : reader["SpecificPractice"].ToString();
                             string ReportStatus = reader["ReportStatus"] is DBNull ? "" : reader["ReportStatus"].ToString();
-                            if (!radevSearch1.ContainsKey(IAEAEventID))
-                                radevSearch1.Add(IAEAEventID, new RADEVRow((int)reader["ID"], IAEAEventID, Fasilityname, EventDate, Radiationsource, SpecificPractice, ReportStatus));
+                            // An event without an IAEA event ID is kept apart by its ID.
+                            string key = IAEAEventID == "" ? "ID " + reader["ID"] : IAEAEventID;
+                            if (!radevSearch1.ContainsKey(key))
+                                radevSearch1.Add(key, new RADEVRow((int)reader["ID"], IAEAEventID, Fasilityname, EventDate, Radiationsource, SpecificPractice, ReportStatus));
                             else
-                                radevSearch1[IAEAEventID].AddRADEV(SpecificPractice, ReportStatus);
+                                radevSearch1[key].AddRADEV(SpecificPractice, ReportStatus);
                         }
                     }
                 }

@@ -9,6 +9,7 @@ using System.Data;
 using System.Web;
 
 using System.Xml;
+using System.Transactions;
 using SOLLAVIA.Common;
 using SOLLAVIA.Common.TableManagement;
 using SOLLAVIA.Common.DynamicMaskManagement;
@@ -895,11 +896,19 @@ namespace SOLLAVIA.DataAccessLayer
 
                 if (query.Type == Query.QueryType.RanAutogeneration)
                 {
-                    result = CreateStoredProcedure(query, ds, sda, ref returnMessage);
+                    // A text that fails leaves the compiled procedure as it was.
+                    using (TransactionScope scope = new TransactionScope())
+                    {
+                        result = CreateStoredProcedure(query, ds, sda, ref returnMessage);
+                        if (result) scope.Complete();
+                    }
                 }
                 else
                 {
-                    result = ValidateForbiddenCommandsInQuery(query, ds, sda, ref returnMessage);
+                    // The test function is made under the query's name, so it is rolled back to
+                    // leave a compiled function as it was until the new text has passed.
+                    using (new TransactionScope())
+                        result = ValidateForbiddenCommandsInQuery(query, ds, sda, ref returnMessage);
 
                     if (result)
                     {
@@ -1014,7 +1023,9 @@ namespace SOLLAVIA.DataAccessLayer
 
             try
             {
-                sda.Fill(ds);
+                // Run in a transaction that is rolled back, so the check changes no data.
+                using (new TransactionScope())
+                    sda.Fill(ds);
                 returnMessage = "Custom query is valid";
             }
             catch (Exception ex)

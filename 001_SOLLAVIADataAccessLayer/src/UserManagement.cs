@@ -1123,12 +1123,11 @@ namespace SOLLAVIA.DataAccessLayer
                         if (reader.HasRows)
                         {
                             // The procedure's column 0 must be an XML fragment of child elements.
-                            // It is wrapped in a SiteMap root carrying the login and role name.
-                            // The login and role name go into attribute values without escaping,
-                            // so a double quote or an ampersand in either makes LoadXml throw.
+                            // It is wrapped in a SiteMap root carrying the login and role name,
+                            // escaped as XML attribute values.
                             siteMapXML.LoadXml(String.Format("<SiteMap UserLogin=\"{0}\" FunctionalRole=\"{1}\">",
-                                user.Login,
-                                user.FunctionalRole.Name) + reader[0].ToString() + "</SiteMap>");
+                                System.Security.SecurityElement.Escape(user.Login),
+                                System.Security.SecurityElement.Escape(user.FunctionalRole.Name)) + reader[0].ToString() + "</SiteMap>");
                         }
                     }
                 }

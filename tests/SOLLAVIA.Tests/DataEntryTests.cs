@@ -17,6 +17,18 @@ namespace SOLLAVIA.Tests
 
         private static UserData Admin { get { return UserManagement.GetUserData("admin"); } }
 
+        [Fact]
+        public void ParentLookupKeepsTheVisibleValuesOfItsChildren()
+        {
+            FieldData country = new FieldData(new Field { Name = "Country" }, "", 0, "", null, null, null);
+            FieldData city = new FieldData(new Field { Name = "City" }, "", 0, "", null, null, country);
+            city.LookupValues = new Dictionary<int, string> { { 1, "Vienna" } };
+            country.LookupValues = new Dictionary<int, string> { { 2, "Austria" } };
+            Assert.Equal(new[] { "[City]1", "[Country]2" }, country.VisibleLookupValues.Keys.OrderBy(k => k));
+            city.LookupValues = new Dictionary<int, string> { { 3, "Graz" } };
+            Assert.Equal(new[] { "[City]3", "[Country]2" }, country.VisibleLookupValues.Keys.OrderBy(k => k));
+        }
+
         /// <summary>A table of nuclides (keys 101 to 103) and a table of sources with its mask: Serial, Made, Nuclide, Others.</summary>
         public static Mask SourcesMask(string sources, bool needsValidation, out Table nuclides)
         {

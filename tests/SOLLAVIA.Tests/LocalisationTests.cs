@@ -60,6 +60,15 @@ namespace SOLLAVIA.Tests
                 .Values.Select(t => t.SourceText + "=" + t.TargetText));
             Assert.Contains(context + " Hello", Localisation.GetAllTranslations(English, german, false, "TargetText", "ASC").Keys);
             Assert.Equal("Servus", Localisation.Translate(context, "Hello", English.EnglishName, german.EnglishName));
+
+            // A loaded item is unmodified; a save that fails rolls back and leaves the items it saved modified.
+            Dictionary<string, TranslationItem> items = Localisation.GetTranslationsByContext(page, English, german, false, "SourceText", "ASC");
+            Assert.False(items[context + " Hello"].Modified);
+            items[context + " Goodbye"].TargetText = "Tschau";
+            items[context + " Hello"].TargetText = "Gruss Gott";
+            Database.Execute("DELETE FROM [Translation] WHERE [PK Translation ID] = " + items[context + " Hello"].ID);
+            Assert.False(Localisation.SaveTranslations(items, ref message));
+            Assert.True(items[context + " Goodbye"].Modified);
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace SOLLAVIA.Tests
             QueryParameter status = report.QueryParameters["Status"];
             status.Type = QueryParameter.QueryParameterType.LookupFromQuery;
             status.RelatedQuery = TableManagement.GetQueryByQueryID(lookup.ID);
-            status.VisibleName = "Status";
+            status.VisibleName = "Status & type";
 
             DynamicMask mask = new DynamicMask { Name = "Users by status", Type = DynamicMask.DynamicMaskType.ReportMask };
             mask.SetNewQuery(report);
@@ -88,13 +88,20 @@ namespace SOLLAVIA.Tests
 
             DynamicMaskData data = DynamicMaskManagement.GetDynamicMaskData(menu.ID, 0, 0, UserManagement.GetUserData("admin"), false);
             Assert.Equal("Total", data.DynamicMask.Footer);
-            DynamicMaskFilterData filter = data.FiltersData.Values.Single(f => f.DynamicMaskFilter.Name == "Status");
+            DynamicMaskFilterData filter = data.FiltersData.Values.Single(f => f.DynamicMaskFilter.Name == "Status & type");
             // The User filter feeds the lookup query of the Status filter.
             Assert.Equal("User", filter.ParentFilters.Values.Single().DynamicMaskFilter.Name);
             Assert.Contains("Active", filter.LookupValues.Values);
 
             Assert.True(DynamicMaskManagement.RemoveDynamicMask(mask, ref message), message);
             Assert.DoesNotContain("Users by status", UserManagement.GetMasks(Input, subcategory).Keys);
+
+            // Both bounds of a related query's date range feed its one DatesRange filter.
+            status.RelatedQuery = QueryTests.AddQuery(Database.Unique("Period "), Query.QueryType.Query, "SELECT 1 AS [ID], 'a' AS [Name] WHERE @From < @To");
+            status.RelatedQuery.QueryParameters["From"].Type = QueryParameter.QueryParameterType.DatesRangeStartDate;
+            status.RelatedQuery.QueryParameters["To"].Type = QueryParameter.QueryParameterType.DatesRangeEndDate;
+            mask.SetNewQuery(report);
+            Assert.Equal(new[] { "DatesRange" }, mask.Filters.Values.Single(f => f.Name == "Status & type").ParentFilters.Keys);
         }
 
         [Fact]

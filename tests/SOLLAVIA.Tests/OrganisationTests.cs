@@ -82,6 +82,8 @@ namespace SOLLAVIA.Tests
             UserManagement.AddFunctionRole(name, ref message);
             UserData user = new UserData { Login = Database.Unique("menuless"), FunctionalRole = UserManagement.FunctionalRoles[name] };
             Assert.Null(UserManagement.GetSiteMapByUser(user, false).DocumentElement);
+            user = new UserData { Login = "O'Brien & \"Co\"", FunctionalRole = UserManagement.GetUserData("admin").FunctionalRole };
+            Assert.Equal(user.Login, UserManagement.GetSiteMapByUser(user, false).DocumentElement.GetAttribute("UserLogin"));
         }
 
         [Fact]

@@ -44,9 +44,9 @@ namespace SOLLAVIA.Tests
             Assert.Contains(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Query).Keys);
             Assert.DoesNotContain(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Statistics).Keys);
 
-            query.QueryText = "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status";
+            query.QueryText = "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status OR [PK User ID] = @Status_ID";
             Assert.True(TableManagement.SaveQuery(query, ref message), message);
-            Assert.Equal(new[] { "Status" }, TableManagement.GetQueryByQueryID(query.ID).QueryParameters.Keys);
+            Assert.Equal(new[] { "Status", "Status_ID" }, TableManagement.GetQueryByQueryID(query.ID).QueryParameters.Keys);
 
             Database.Execute("INSERT INTO [Dynamic Mask] ([Dynamic Mask Name], [Query Name]) VALUES ('Users list', '" + name + "')");
             Assert.Equal(new[] { "Dynamic mask Users list" }, TableManagement.GetQueryAssignedObjectsNames(query));
@@ -77,6 +77,11 @@ namespace SOLLAVIA.Tests
             Assert.Equal("Custom query is valid", message);
             Assert.False(TableManagement.CheckQuery(new Query { QueryText = "SELECT FROM WHERE" }, ref message));
             Assert.Contains("syntax error", message);
+            // Checking changes no data.
+            string table = Database.Unique("Checked");
+            Database.Execute("CREATE TABLE [" + table + "] ([X] int); INSERT INTO [" + table + "] VALUES (1)");
+            TableManagement.CheckQuery(new Query { QueryText = "DELETE FROM [" + table + "]" }, ref message);
+            Assert.Equal(1, Database.Scalar("SELECT COUNT(*) FROM [" + table + "]"));
         }
 
         [Fact]
@@ -90,8 +95,11 @@ namespace SOLLAVIA.Tests
             Database.Execute("UPDATE [User] SET [FK User Status ID] = 1 WHERE [User Name] = 'admin'");
             Assert.Contains("admin", Rows("SELECT * FROM [" + name + "](1)").Rows.Cast<DataRow>().Select(r => r[0]));
             Assert.DoesNotContain("admin", Rows("SELECT * FROM [" + name + "](2)").Rows.Cast<DataRow>().Select(r => r[0]));
-            // Compiling again replaces the function.
+            // Compiling again replaces the function; a text that fails leaves it as it was.
             Assert.True(TableManagement.CreateQuery(query, ref message), message);
+            query.QueryText = "SELECT [No Such Column] FROM [User] WHERE [FK User Status ID] = @StatusID";
+            Assert.False(TableManagement.CreateQuery(query, ref message));
+            Assert.Contains("admin", Rows("SELECT * FROM [" + name + "](1)").Rows.Cast<DataRow>().Select(r => r[0]));
         }
 
         [Fact]
@@ -133,6 +141,10 @@ namespace SOLLAVIA.Tests
             Assert.Equal(new[] { first.ID }, Rows("EXEC [" + name + "] " + low + first.ID).Rows.Cast<DataRow>().Select(r => (int)r[0]));
             Assert.Equal(new[] { first.ID, second.ID }, Rows("EXEC [" + name + "] " + low + second.ID).Rows.Cast<DataRow>().Select(r => (int)r[0]).OrderBy(k => k));
             Assert.Equal("P", Database.Scalar("SELECT [type] FROM sysobjects WHERE name = '" + name + "'"));
+            // A text that fails leaves the procedure as it was.
+            query.QueryText = "SELECT [No Such Column] FROM [User] WHERE [PK User ID] > @Low AND [PK User ID] <= @High";
+            Assert.False(TableManagement.CreateQuery(query, ref message));
+            Assert.Equal(new[] { first.ID }, Rows("EXEC [" + name + "] " + low + first.ID).Rows.Cast<DataRow>().Select(r => (int)r[0]));
         }
     }
 }

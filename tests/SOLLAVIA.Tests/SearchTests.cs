@@ -46,9 +46,14 @@ namespace SOLLAVIA.Tests
             List<RADEVRow> rows = RADEVSearch.GetRadevSearchResult("SELECT * FROM (VALUES (1, '2010-3', 'Lab A', '2010-02-01', 'Ir-192', 'Radiography', 'Open'), " +
                 "(2, '2010-3', 'Lab A', '2010-02-01', 'Ir-192', 'Gauging', 'Closed'), (3, '2010-12', 'Lab B', '2010-01-01', 'Co-60', 'Gauging', 'Open')) " +
                 "t(ID, IAEAEventID, Fasilityname, EventDate, Radiationsource, SpecificPractice, ReportStatus)");
-            rows.Sort(new RADEVRowComparer("EventID", true));
+            rows.Sort(new RADEVRowComparer("EventID", false));
             Assert.Equal(new[] { "2010-3 Radiography, Gauging Open, Closed", "2010-12 Gauging Open" },
                 rows.Select(r => r.EventID + " " + r.SpecificPractice + " " + r.ReportStatus));
+            rows.Sort(new RADEVRowComparer("EventID", true));
+            Assert.Equal(new[] { "2010-12", "2010-3" }, rows.Select(r => r.EventID));
+            // Events without an IAEA event ID stay apart.
+            Assert.Equal(2, RADEVSearch.GetRadevSearchResult("SELECT * FROM (VALUES (4, NULL, 'Lab C', '2011-01-01', 'Cs-137', 'Gauging', 'Open'), " +
+                "(5, NULL, 'Lab D', '2012-01-01', 'Am-241', 'Logging', 'Open')) t(ID, IAEAEventID, Fasilityname, EventDate, Radiationsource, SpecificPractice, ReportStatus)").Count);
 
             RADEVSearch.SaveSearchCriterias(region, "Region = " + region);
             int id = (int)Database.Scalar("SELECT [ID] FROM RADEVSearchCriterias WHERE [Name] = '" + region + "'");
@@ -60,7 +65,8 @@ namespace SOLLAVIA.Tests
         public void RadevReportTablesAreReadAndFilteredByCriteria()
         {
             string id = Database.Unique("E-");
-            Database.Execute("INSERT INTO [RADEV Event Master] ([IAEAEventID], [EventDate], [Region], [ExtWidespread]) VALUES ('" + id + "', '2026-02-01', 'North', true)");
+            Database.Execute("INSERT INTO [RADEV Event Master] ([IAEAEventID], [EventDate], [Region], [ExtWidespread], [GeneralUseSector], [SpecificPractice]) " +
+                "VALUES ('" + id + "', '2026-02-01', 'North', true, 'Industrial', 'Radiography')");
             foreach (string table in new[] { "Event Persons Dosimetry", "Radiation Generators", "Radiation Devices", "Event Consequences", "Event Causes" })
                 Database.Execute("INSERT INTO [RADEV " + table + "] ([IAEAEventID]) VALUES ('" + id + "'), ('other')");
             Database.Execute("INSERT INTO [RADEV Radiation Sources] ([IAEAEventID], [Nuclide], [DeviceName]) VALUES ('" + id + "', 'Ir-192', 'Camera'), ('" + id + "', 'Co-60', 'Gauge')");
@@ -74,6 +80,7 @@ namespace SOLLAVIA.Tests
             RADEVTable master = RADEVTable.CreateTable("sql", "EventMaster");
             Assert.Contains(master.GetData(), e => e.IAEAEventID == id);
             Assert.Contains((List<RADEVTable>)master.GetDataList(new RADEVCriterias { IAEARegion = "North" }), e => e.IAEAEventID == id);
+            Assert.Contains((List<RADEVTable>)master.GetDataList(new RADEVCriterias { SpecificPractice = "Radiography" }), e => e.IAEAEventID == id);
             Assert.DoesNotContain((List<RADEVTable>)master.GetDataList(new RADEVCriterias { StartDate = new DateTime(2026, 3, 1), EndDate = new DateTime(2026, 4, 1) }), e => e.IAEAEventID == id);
 
             Assert.Equal("Don't support this provider", Assert.Throws<Exception>(() => RADEVTable.CreateTable("oracle", "EventMaster")).Message);

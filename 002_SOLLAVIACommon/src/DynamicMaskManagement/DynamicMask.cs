@@ -329,8 +329,8 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
             get
             {
                 // The leading and trailing single quotes wrap the XML as a quoted string literal
-                // for the SQL text. Nothing inside is escaped, so names and query names go in as
-                // they are.
+                // for the SQL text. Names and query names are escaped as XML, which also turns a
+                // single quote into &apos;, so none can end the literal.
                 System.Text.StringBuilder representation = new System.Text.StringBuilder("'<Filters>");
 
                 if (filters != null && filters.Count != 0)
@@ -342,7 +342,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
                         // TableID 0.
                         representation.AppendFormat("<Filter Name=\"{0}\" TableID=\"{1}\" QueryName=\"{2}\" Order=\"{3}\" VisibleOnForm=\"{4}\" " +
                         "UseInQuery=\"{5}\" OrderInQuery=\"{6}\" >",
-                        filter.Name, (filter.Table==null? 0:filter.Table.ID), filter.QueryName, filter.Order, filter.VisibleOnForm ? 1.ToString() : 0.ToString(),
+                        System.Security.SecurityElement.Escape(filter.Name), (filter.Table==null? 0:filter.Table.ID), System.Security.SecurityElement.Escape(filter.QueryName), filter.Order, filter.VisibleOnForm ? 1.ToString() : 0.ToString(),
                         filter.UseInQuery ? 1.ToString() : 0.ToString(), filter.OrderInQuery);
 
                         if (filter.ParentFilters!=null && filter.ParentFilters.Count!=0)
@@ -353,7 +353,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
                             foreach (System.Collections.Generic.KeyValuePair<string,DynamicMaskFilter> parentPair in filter.ParentFilters)
                             {
                                 DynamicMaskFilter parentFilter = parentPair.Value;
-                                representation.AppendFormat("<FilterParameter Name=\"{0}\" Order=\"{1}\" />", parentFilter.Name, order++);
+                                representation.AppendFormat("<FilterParameter Name=\"{0}\" Order=\"{1}\" />", System.Security.SecurityElement.Escape(parentFilter.Name), order++);
                             }
                         }
                         representation.AppendFormat("</Filter>");
@@ -567,9 +567,10 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
                     dynamicMaskFilter.OrderInQuery = orderInQuery++;
 
                 // Links the reused or new filter as a parameter of the filter whose related query
-                // is being expanded. This is what FiltersXml writes as FilterParameter.
+                // is being expanded. This is what FiltersXml writes as FilterParameter. Both
+                // date-range bounds link the one DatesRange filter once.
                 if (childFilter != null)
-                    childFilter.ParentFilters.Add(parameterName, dynamicMaskFilter);
+                    childFilter.ParentFilters[parameterName] = dynamicMaskFilter;
             }
         }
 

@@ -107,10 +107,9 @@ namespace SOLLAVIA.Common.Localization
 			this.targetLanguage = targetLanguage;
 
 			this.sourceText = record["SourceText"].ToString();
-			// The text goes through the property, so Modified is computed against the initial
-			// null. DBNull.ToString() gives "", so a missing translation does not mark the item
-			// modified.
-			this.TargetText = record["TargetText"].ToString();
+			// The text is set on the field, so a freshly loaded item is not modified. DBNull.ToString()
+			// gives "" for a missing translation.
+			this.targetText = record["TargetText"].ToString();
 		}
 	}
 }

@@ -461,7 +461,7 @@ namespace SOLLAVIA.Common.RADEVClasses
             else if (criterias.InstalationName != "")           
                 return InstallationName == criterias.InstalationName;           
             else if (criterias.SpecificPractice != "")            
-                return GeneralUseSector.Contains(criterias.SpecificPractice);            
+                return SpecificPractice.Contains(criterias.SpecificPractice);            
             else if (criterias.Facility != "")            
                 return Facility == criterias.Facility;            
             else            

@@ -59,7 +59,7 @@ namespace SOLLAVIA.Common.RADEVSearchClasses
                     result = string.Compare(x.ReportStatus, y.ReportStatus);
                     break;
             }
-            return _isInvert? result: -result;
+            return _isInvert? -result: result;
         }
     }
 }

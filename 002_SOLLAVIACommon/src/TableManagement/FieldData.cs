@@ -603,11 +603,11 @@ namespace SOLLAVIA.Common.TableManagement
             if (this.lookupValues == null) this.lookupValues = new Dictionary<int, string>();
             else
             {
-                // Only this field's dictionaries are cleared. Entries this field pushed into
-                // ancestors stay there. Entries children pushed into visibleLookupValues are
-                // removed and are not re-added by the loop below.
+                // Only this field's own entries are removed, here and in the ancestors it pushed
+                // them into. Entries children pushed into visibleLookupValues stay.
+                for (FieldData fd = this; fd != null; fd = fd.lookupParent)
+                    foreach (int id in this.lookupValues.Keys) fd.visibleLookupValues.Remove(MakeKey(field.Name, id));
                 this.lookupValues.Clear();
-                visibleLookupValues.Clear();
             }
             // A null argument leaves the lookup values empty.
             if (lookupValues != null)

@@ -540,9 +540,9 @@ namespace SOLLAVIA.Common.TableManagement
                     int endPosition = 0;
                     for (int j = 0; j < strings[i].Length; j++)
                     {
-                        // A name ends at the first character that is not a letter or digit, so an
-                        // underscore ends it. "x=@Id AND y=@Name_2" gives "Id" and "Name".
-                        if (!char.IsLetterOrDigit(strings[i], j)) { endPosition = j; break; }
+                        // A name ends at the first character that is not a letter, digit or
+                        // underscore. "x=@Id AND y=@Name_2" gives "Id" and "Name_2".
+                        if (!char.IsLetterOrDigit(strings[i], j) && strings[i][j] != '_') { endPosition = j; break; }
                         else if (j == strings[i].Length - 1) endPosition = j + 1;
                     }
                     // An '@' followed by a non-letter, or by nothing at all, gives endPosition 0
