@@ -53,7 +53,7 @@ namespace FillCustomQueryTableCL
                     // is a SQL parameter.
                     if (reader.Read() && reader["TypeName"] == DBNull.Value)
                     {
-                        string name = (string) reader["Name"];
+                        string name = ((string) reader["Name"]).Trim();
                         int indexOfPc = name.IndexOf('(');
 
                         // Takes the text between the first '(' and the last character. Example:

@@ -182,6 +182,12 @@ namespace SOLLAVIA.Tests
 
             Assert.StartsWith("BEGIN", text.TrimStart());
             Assert.DoesNotContain("RETURNS", text);
+            // A tab after AS also stands it alone.
+            CreateFunction("RAN Tabbed", "\"Base\" int", "RETURN QUERY SELECT \"Base\";");
+            Database.Execute("COMMENT ON FUNCTION dbo.\"RAN Tabbed\"(int) IS 'CREATE PROCEDURE [RAN Tabbed] @Base int AS\tSELECT @Base'");
+            System.Threading.Tasks.Task<string> tabbed = System.Threading.Tasks.Task.Run(() => Load("RAN Autogeneration", "RAN Tabbed").query.Text);
+            Assert.True(tabbed.Wait(30000), "the search for AS does not end");
+            Assert.Equal("SELECT @Base", tabbed.Result.Trim());
         }
     }
 }
