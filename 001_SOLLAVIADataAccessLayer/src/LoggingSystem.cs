@@ -134,7 +134,7 @@ namespace SOLLAVIA.DataAccessLayer
             xw.WriteEndElement();
             xw.Close();
             
-            modifiedXML.Replace("<?xml version=\"1.0\" encoding=\"utf-8\" ?> ", "");
+            modifiedXML.Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "");
 
             using (SqlConnection sqlConnection = new SqlConnection(DataAccessUtilities.ConnectionString))
             {
@@ -217,7 +217,8 @@ namespace SOLLAVIA.DataAccessLayer
                 if (field.Type == Field.FieldType.MultipleLookup)
                     multiLookup.Add(table.Name + " " + field.RelatedTable.Name);
             List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
-            using (TransactionScope scope3 = new TransactionScope())
+            // Reading needs no transaction; two connections open at once in one would make it distributed.
+            using (TransactionScope scope3 = new TransactionScope(TransactionScopeOption.Suppress))
             {
                 using (SqlConnection sqlConnection1 = new SqlConnection(DataAccessUtilities.ConnectionString))
                 {

@@ -29,7 +29,16 @@ namespace SOLLAVIA.DataAccessLayer
 
             SqlParameter input = new SqlParameter("UserID", userID);
             this.sqlCommand.Parameters.Add(input);
-            this.reader = this.sqlCommand.ExecuteReader();
+            try
+            {
+                this.reader = this.sqlCommand.ExecuteReader();
+            }
+            catch
+            {
+                this.sqlCommand.Dispose();
+                this.connection.Close();
+                throw;
+            }
         }
 
         #region IDisposable Members

@@ -1252,9 +1252,10 @@ namespace SOLLAVIA.DataAccessLayer
                 {
                     sqlConn.Open();
 
-                    for (int i = 0; i < 2; i++)
+                    // The table, then its history table if it has one.
+                    for (int i = 0; i < 2 && tableName != ""; i++)
                     {
-                        using (SqlCommand sqlComm = new SqlCommand(string.Format(sql, ((DBObject)table).Name), sqlConn))
+                        using (SqlCommand sqlComm = new SqlCommand(string.Format(sql, tableName), sqlConn))
                         {
                             using (SqlDataReader rdr = sqlComm.ExecuteReader())
                             {
@@ -1262,9 +1263,9 @@ namespace SOLLAVIA.DataAccessLayer
                                 numberOfRows += (int)rdr["Count"];
                             }
                         }
-                    }
 
-                    tableName = ((DBObject)table).Name.Substring(0, ((DBObject)table).Name.Length - 8);
+                        tableName = table.HistoryTableName;
+                    }
                 }
             }
             catch (Exception)

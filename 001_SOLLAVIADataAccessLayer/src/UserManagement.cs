@@ -1415,8 +1415,8 @@ namespace SOLLAVIA.DataAccessLayer
 
         public static Dictionary<string, string> GetUserStatusesHistoryByUser(UserData user)
         {
-            // History entries are keyed by the "Status Date" text. Two status changes with the
-            // same date string make Add throw, and a Dictionary does not promise to enumerate in
+            // History entries are keyed by the "Status Date" text; changes within the same second
+            // get a running number after it. A Dictionary does not promise to enumerate in
             // insertion order, which IsActiveUser relies on.
             Dictionary<string, string> statusesHistory = new Dictionary<string, string>();
 
@@ -1435,7 +1435,10 @@ namespace SOLLAVIA.DataAccessLayer
                         while (reader.Read())
                         {
                             // The date is keyed as the culture-formatted text of the column.
-                            statusesHistory.Add(reader["Status Date"].ToString(), reader["User Status Visible Name"].ToString());
+                            string date = reader["Status Date"].ToString(), key = date;
+                            for (int n = 2; statusesHistory.ContainsKey(key); n++)
+                                key = date + " (" + n + ")";
+                            statusesHistory.Add(key, reader["User Status Visible Name"].ToString());
                         }
                     }
                 }

@@ -125,10 +125,10 @@ CREATE OR REPLACE FUNCTION usp_getopenaccountrequestbyuserid(userid int) RETURNS
 $$ SELECT * FROM "message data" WHERE "fk user-from id" = userid AND "message type name" = 'AccountRequest'
     AND "validation status name" = 'NotValidated' ORDER BY "pk message id" DESC LIMIT 1 $$;
 
--- Newest first; the date goes out as text to the microsecond, since the code keys the history by it.
+-- Newest first, with the date and time of each change.
 CREATE OR REPLACE FUNCTION usp_getuserstatuseshistorybyuserid(userid int)
-RETURNS TABLE ("status date" text, "user status visible name" text) LANGUAGE sql AS
-$$ SELECT to_char(h."status date", 'YYYY-MM-DD HH24:MI:SS.US'), s."user status visible name"
+RETURNS TABLE ("status date" timestamp, "user status visible name" text) LANGUAGE sql AS
+$$ SELECT h."status date", s."user status visible name"
     FROM "user status history" h JOIN "user status" s ON s."pk user status id" = h."fk user status id"
     WHERE h."fk user id" = userid ORDER BY h."status date" DESC, h."pk user status history id" DESC $$;
 

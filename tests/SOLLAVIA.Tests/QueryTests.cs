@@ -44,7 +44,8 @@ namespace SOLLAVIA.Tests
             Assert.Contains(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Query).Keys);
             Assert.DoesNotContain(name, TableManagement.GetQueriesByQueryType(Query.QueryType.Statistics).Keys);
 
-            query.QueryText = "SELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status OR [PK User ID] = @Status_ID";
+            // A local variable is no parameter, whatever the case of its declare.
+            query.QueryText = "declare @Limit int\nSELECT [User Name] FROM [User] WHERE [FK User Status ID] = @Status OR [PK User ID] = @Status_ID";
             Assert.True(TableManagement.SaveQuery(query, ref message), message);
             Assert.Equal(new[] { "Status", "Status_ID" }, TableManagement.GetQueryByQueryID(query.ID).QueryParameters.Keys);
 

@@ -42,6 +42,7 @@ namespace SOLLAVIA.Tests
             FunctionRole role = UserManagement.FunctionalRoles[name];
             Assert.Equal(FunctionRole.ValidationType.NeedsValidation, role.Validation);
             Assert.Equal(FunctionRole.FunctionRoleType.Other, role.Type);
+            Assert.Equal(FunctionRole.FunctionRoleType.Other, new FunctionRole().Type);
             FunctionRole.Category input = UserManagement.FunctionalRoleCategories["Input"];
             FunctionRoleAttribute all = new FunctionRoleAttribute
             {

@@ -141,6 +141,10 @@ namespace SOLLAVIA.Tests
             Assert.True(history.HistoryTable);
             Assert.Equal(new[] { "Note" }, history.Fields.Keys);
             Assert.Equal(4, Columns(name + " History"));
+            // Rows kept only in the history table are data too.
+            Database.Execute("DELETE FROM [" + name + "]");
+            Database.Execute("INSERT INTO [" + name + " History] ([Note]) VALUES ('old')");
+            Assert.True(TableManagement.IsTableContainData(table));
         }
     }
 }

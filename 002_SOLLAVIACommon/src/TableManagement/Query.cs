@@ -485,9 +485,8 @@ namespace SOLLAVIA.Common.TableManagement
             string[] lines = QueryText.Split(splitter);
             foreach (string line in lines)
             {
-                // Only lines containing upper-case "DECLARE" are scanned. Variables declared in
-                // lower case count as parameters.
-                if (line.Contains("DECLARE"))
+                // Only lines containing "DECLARE", in any case, are scanned.
+                if (line.ToUpperInvariant().Contains("DECLARE"))
                 {
                     List<string> names = GetAtMarkedNamesFromString(line);
                     variables.AddRange(names);

@@ -57,9 +57,9 @@ namespace SOLLAVIA.Common.UserManagement
             // into a false result.
             try
             {
-                SmtpClient client = new SmtpClient(smtpServer);
-                MailMessage message = new MailMessage(emailFrom, emailTo, subject, body);
-                client.Send(message);
+                using (SmtpClient client = new SmtpClient(smtpServer))
+                using (MailMessage message = new MailMessage(emailFrom, emailTo, subject, body))
+                    client.Send(message);
 
                 actionResult = String.Format("Email sent to {0}.", emailTo);
                 return true;

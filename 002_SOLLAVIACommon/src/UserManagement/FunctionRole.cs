@@ -333,6 +333,7 @@ namespace SOLLAVIA.Common.UserManagement
 		public FunctionRole()
 		{
 			this.validationType = FunctionRole.DefaltValidation;
+			this.type = FunctionRole.DefaltType;
 		}
 
 		public FunctionRole(IDataRecord record)
@@ -436,14 +437,15 @@ namespace SOLLAVIA.Common.UserManagement
 
 		public bool AddUserType(UserTypeData newUserType, ref string returnMessage)
 		{
+			// This throws if a user type with the same VisibleName is already present, before
+			// anything is recorded.
+			this.UserTypes.Add(newUserType.VisibleName, newUserType);
 			// Re-adding a type removed since the last save cancels the removal instead of
 			// recording an addition.
 			if (this.RemovedUserTypes.ContainsKey(newUserType.VisibleName))
 				this.RemovedUserTypes.Remove(newUserType.VisibleName);
 			else
 				this.AddedUserTypes.Add(newUserType.VisibleName, newUserType);
-			// This throws if a user type with the same VisibleName is already present.
-			this.UserTypes.Add(newUserType.VisibleName, newUserType);
 			this.Modified = true;
 			return true;
 		}

@@ -329,8 +329,9 @@ namespace SOLLAVIA.Common.UserManagement
 
         public bool HasAccessToCategory(string categoryName)
         {
-            return FunctionalRole.ContainsCategoryRestriction(categoryName) ||
-                FunctionalRole.ContainsCategoryRestriction("All Main menus");
+            // A user with no functional role has access to no category.
+            return FunctionalRole != null && (FunctionalRole.ContainsCategoryRestriction(categoryName) ||
+                FunctionalRole.ContainsCategoryRestriction("All Main menus"));
         }
 
         /// <summary>
