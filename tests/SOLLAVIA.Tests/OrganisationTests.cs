@@ -82,6 +82,9 @@ namespace SOLLAVIA.Tests
             UserManagement.AddFunctionRole(name, ref message);
             UserData user = new UserData { Login = Database.Unique("menuless"), FunctionalRole = UserManagement.FunctionalRoles[name] };
             Assert.Null(UserManagement.GetSiteMapByUser(user, false).DocumentElement);
+            FunctionRole.Subcategory menu = new FunctionRole.Subcategory { Name = name, Parent = UserManagement.FunctionalRoleCategories["Input"] };
+            Assert.True(UserManagement.AddSubcategory(menu, ref message), message);
+            Database.Execute("INSERT INTO [mask] ([mask name], [fk subcategory id], [hidden]) VALUES ('Sources', " + menu.ID + ", 0)");
             user = new UserData { Login = "O'Brien & \"Co\"", FunctionalRole = UserManagement.GetUserData("admin").FunctionalRole };
             Assert.Equal(user.Login, UserManagement.GetSiteMapByUser(user, false).DocumentElement.GetAttribute("UserLogin"));
         }
