@@ -13,9 +13,9 @@ namespace FillCustomQueryTableCL
         {
         }
         
-        protected override void PreСorrectParameters(SqlDataReader reader){}
+        protected override void PreCorrectParameters(SqlDataReader reader){}
         
-        protected override void СorrectParameters(){}
+        protected override void CorrectParameters(){}
         
         private static string QueryTypeName = "Other";
 

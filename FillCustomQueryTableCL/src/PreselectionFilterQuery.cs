@@ -17,9 +17,9 @@ namespace FillCustomQueryTableCL
         /// Left empty, so Visible On Form is returned but never used and no filter is marked
         /// preselected.
         /// </summary>
-        protected override void PreСorrectParameters(SqlDataReader reader){}
+        protected override void PreCorrectParameters(SqlDataReader reader){}
 
-        protected override void СorrectParameters(){}
+        protected override void CorrectParameters(){}
         
         private static string QueryTypeName = "Preselection Filter";
 

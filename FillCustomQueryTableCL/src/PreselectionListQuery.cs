@@ -77,7 +77,7 @@ namespace FillCustomQueryTableCL
                     {
                         if ((int)reader["FromMask"] == 0)
                         {
-                            PreСorrectParameters(reader);
+                            PreCorrectParameters(reader);
                             userParameterCount++;
 
                             if (reader["RelatedTable"] != DBNull.Value)
@@ -149,12 +149,12 @@ namespace FillCustomQueryTableCL
                         }
                     }
                     // Runs only after every parameter exists, since it rewrites their type names.
-                    СorrectParameters();
+                    CorrectParameters();
                 }
             }
         }
 
-        protected override void PreСorrectParameters(SqlDataReader reader)
+        protected override void PreCorrectParameters(SqlDataReader reader)
         {
             // Called for mask rows only. The parameter query must return a Visible On Form column,
             // or this lookup throws.
@@ -162,7 +162,7 @@ namespace FillCustomQueryTableCL
                 correctParameters.Add(((string)reader["Name"]).ToLower().Trim());
         }
         
-        protected override void СorrectParameters()
+        protected override void CorrectParameters()
         {
             foreach (var parameter in Parameters)
             {

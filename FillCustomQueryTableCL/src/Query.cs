@@ -174,11 +174,11 @@ namespace FillCustomQueryTableCL
             this.text = GetQuery(stringBuilder.ToString());
         }
 
-        protected virtual void PreСorrectParameters(SqlDataReader reder)
+        protected virtual void PreCorrectParameters(SqlDataReader reader)
         {
         }
 
-        protected virtual void СorrectParameters()
+        protected virtual void CorrectParameters()
         {
         }
 
@@ -204,10 +204,10 @@ namespace FillCustomQueryTableCL
         /// end" the result is "select a from t ". If begin, select or return is missing,
         /// ArgumentOutOfRangeException is thrown.
         /// </summary>
-        protected virtual string GetQuery(string inputQueru)
+        protected virtual string GetQuery(string inputQuery)
         {
 
-            string retString = inputQueru;
+            string retString = inputQuery;
             retString = retString.Substring(retString.IndexOf("begin", StringComparison.CurrentCultureIgnoreCase));
             int startQuery = retString.IndexOf("select", StringComparison.CurrentCultureIgnoreCase);
             int stopQuery = retString.IndexOf("return", startQuery, StringComparison.CurrentCultureIgnoreCase);

@@ -17,9 +17,9 @@ namespace FillCustomQueryTableCL
         /// Left empty because the base version reads Visible On Form, which this query does not
         /// return. As a result no filter is ever turned into a preselected type.
         /// </summary>
-        protected override void PreСorrectParameters(SqlDataReader reader){}
+        protected override void PreCorrectParameters(SqlDataReader reader){}
 
-        protected override void СorrectParameters(){}
+        protected override void CorrectParameters(){}
         
         private static string QueryTypeName = "Query";
 
