@@ -264,7 +264,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
             {
                 // Evaluates Table.Name only for ListWithFilter masks, so masks of that type need a
                 // Table.
-                return (type == DynamicMaskType.ListWithFilter) && (Table.Name == "Facility");
+                return (type == DynamicMaskType.ListWithFilter) && (Table.Name == Constants.FACILITY_TABLE_NAME);
             }
         }
 
@@ -277,7 +277,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
             {
                 // Same rule as IsFacilityMask: evaluates Table.Name only for ListWithFilter masks,
                 // which therefore need a Table.
-                return (type == DynamicMaskType.ListWithFilter) && (Table.Name == "Department");
+                return (type == DynamicMaskType.ListWithFilter) && (Table.Name == Constants.DEPARTMENT_TABLE_NAME);
             }
         }
         private System.Collections.Generic.List<ConsistencyCheck> consistencyChecks;
@@ -300,7 +300,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
             {
                 // Outside the Authorization table this is an empty string. For that table the mask
                 // name itself serves as the authorization type.
-                return Table.Name == "Authorization" ? maskName : string.Empty;
+                return Table.Name == Constants.AUTHORIZATION_TABLE_NAME ? maskName : string.Empty;
             }
         }
 
@@ -460,7 +460,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
 			            dynamicMaskFilter.Order -= 1;
 		            else
 		            {
-			            if (dynamicMaskFilter.Name == "User")
+			            if (dynamicMaskFilter.Name == Constants.USER_PARAMETER_NAME)
 			            {
 				            userIsAbove = true;
 				            dynamicMaskFilter.Order = Filters.Count;
@@ -491,20 +491,20 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
                 string name = string.Empty;
                 if (parameter.Type == QueryParameter.QueryParameterType.UserID)
                 {
-                    name = "User";
+                    name = Constants.USER_PARAMETER_NAME;
                 }
                 else if (parameter.Type == QueryParameter.QueryParameterType.PreselectedFacility)
                 {
-                    name = "Facility";
+                    name = Constants.FACILITY_PARAMETER_NAME;
                 }
                 else if (parameter.Type == QueryParameter.QueryParameterType.PreselectedDepartment)
                 {
-                    name = "Department";
+                    name = Constants.DEPARTMENT_PARAMETER_NAME;
                 }
                 else if (parameter.Type == QueryParameter.QueryParameterType.DatesRangeStartDate ||
                     parameter.Type == QueryParameter.QueryParameterType.DatesRangeEndDate)
                 {
-                    name = "DatesRange";
+                    name = Constants.DATES_RANGE_FILTER_NAME;
                 }
                 else
                 {

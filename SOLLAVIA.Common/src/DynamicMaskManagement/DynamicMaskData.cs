@@ -349,7 +349,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
             }
         }
 
-        private string sortDirection = "ASC";
+        private string sortDirection = Constants.SORT_ORDER_ASCENDING;
 
         public string SortDirection
         {
@@ -411,7 +411,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
                 // WithHistory. Reads the current mask and its Table, so both must be set for the
                 // current TabID.
                 return ((this.DynamicMask.Table.Type == SOLLAVIA.Common.TableManagement.Table.TableType.WithHistory)
-                    && (this.DynamicMask.Table.Name != "Facility") && (this.DynamicMask.Table.Name != "Department"));
+                    && (this.DynamicMask.Table.Name != Constants.FACILITY_TABLE_NAME) && (this.DynamicMask.Table.Name != Constants.DEPARTMENT_TABLE_NAME));
             }
         }
 

@@ -114,7 +114,7 @@ namespace SOLLAVIA.Common.DynamicMaskManagement
 
             // The filter type comes only from the exact name "DatesRange"; every other name,
             // including one differing only in case, becomes Lookup.
-            if (name == "DatesRange")
+            if (name == Constants.DATES_RANGE_FILTER_NAME)
                 type = FilterType.DatesRage;
             else
                 type = FilterType.Lookup;

@@ -231,7 +231,7 @@ namespace SOLLAVIA.Common.MessageManagement
             comment = record["Comment"].ToString();
             modificationType = (ModificationType)Enum.Parse(typeof(ModificationType), record["Modification Type Name"].ToString());
             validationStatus = (ValidationStatus)Enum.Parse(typeof(ValidationStatus), record["Validation Status Name"].ToString());
-            timeStamp = (DateTime)record["SOLLAVIA_TIME_STAMP"];
+            timeStamp = (DateTime)record[Constants.TIME_STAMP_FIELD_NAME];
             type = (MessageType)Enum.Parse(typeof(MessageType), record["Message Type Name"].ToString());
         }
 

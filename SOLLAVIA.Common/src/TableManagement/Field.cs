@@ -253,10 +253,10 @@ namespace SOLLAVIA.Common.TableManagement {
 		/// Returns a character limit only for text sizes; numeric, date and null sizes give 0.
 		/// </summary>
 		public int MaxLength { get { 
-			if (fieldSize==FieldSize.Small) return 50;
-			if (fieldSize==FieldSize.Medium) return 128;
-			if (fieldSize==FieldSize.Large) return 256;
-			if (fieldSize==FieldSize.Memo) return 2000;
+			if (fieldSize==FieldSize.Small) return Constants.SMALL_FIELD_MAX_LENGTH;
+			if (fieldSize==FieldSize.Medium) return Constants.MEDIUM_FIELD_MAX_LENGTH;
+			if (fieldSize==FieldSize.Large) return Constants.LARGE_FIELD_MAX_LENGTH;
+			if (fieldSize==FieldSize.Memo) return Constants.MEMO_FIELD_MAX_LENGTH;
 			return 0;
 		} }
 		

@@ -314,7 +314,7 @@ namespace SOLLAVIA.Common.TableManagement
         public bool NonComplianceMultilookup
         {
             // This is an exact, case-sensitive match on the field name.
-            get { return this.Field.Name == "Non-Compliance"; }
+            get { return this.Field.Name == Constants.NON_COMPLIANCE_FIELD_NAME; }
         }
         #endregion
 

@@ -128,7 +128,7 @@ namespace SOLLAVIA.Common.TableManagement
         public string HistoryTableName
         {
             // Only WithHistory tables have a history table; the other types get an empty string.
-            get { return tableType == TableType.WithHistory? name + " History": String.Empty; }
+            get { return tableType == TableType.WithHistory? name + Constants.HISTORY_TABLE_SUFFIX: String.Empty; }
         }
 
         public string ValidationPrimaryKeyFieldName
@@ -167,7 +167,7 @@ namespace SOLLAVIA.Common.TableManagement
                     {
                         foreach (KeyValuePair<string, Field> pair in Fields)
                         {
-                            if ((this.name.StartsWith("Evaluator") || this.name.StartsWith("Protector")) &&
+                            if ((this.name.StartsWith(Constants.EVALUATOR_PREFIX) || this.name.StartsWith(Constants.PROTECTOR_PREFIX)) &&
                                 pair.Value.Type == Field.FieldType.SingleLookup)
                             {
                                 name = pair.Value.ForeignKeyFieldName;
@@ -217,15 +217,15 @@ namespace SOLLAVIA.Common.TableManagement
             {
                 // The name needs at least one character before " History", so a name that is just
                 // " History" gives false.
-                if (Name.Length < (" History").Length + 1) return false;
-                return Name.Substring(Name.Length - (" History").Length, (" History").Length) == " History";
+                if (Name.Length < Constants.HISTORY_TABLE_SUFFIX.Length + 1) return false;
+                return Name.Substring(Name.Length - Constants.HISTORY_TABLE_SUFFIX.Length, Constants.HISTORY_TABLE_SUFFIX.Length) == Constants.HISTORY_TABLE_SUFFIX;
             }
         }
 
         /// <summary>
         /// Facility and Department are left out even when they keep history.
         /// </summary>
-        public bool WithHistoryValidation { get { return tableType == TableType.WithHistory && name != "Facility" && name != "Department"; } }
+        public bool WithHistoryValidation { get { return tableType == TableType.WithHistory && name != Constants.FACILITY_TABLE_NAME && name != Constants.DEPARTMENT_TABLE_NAME; } }
 
         public Table ()
         {
@@ -288,7 +288,7 @@ namespace SOLLAVIA.Common.TableManagement
             // validate required properties
             if (field.Name == null || field.Name.Length == 0)
             {
-                returnMessage = "Field name is missing.";
+                returnMessage = Messages.TABLE_FIELD_NAME_MISSING;
                 return false;
             }
             return true;
@@ -299,14 +299,14 @@ namespace SOLLAVIA.Common.TableManagement
             // validate required properties
             if (newField.Name == null || newField.Name.Length == 0)
             {
-                returnMessage = "Field name is missing.";
+                returnMessage = Messages.TABLE_FIELD_NAME_MISSING;
                 return false;
             }
             // Names are compared with the dictionary's comparer, which is case-sensitive unless
             // Fields was created with another one.
             if (Fields.ContainsKey(newField.Name))
             {
-                returnMessage = "Field already exists.";
+                returnMessage = Messages.TABLE_FIELD_ALREADY_EXISTS;
                 return false;
             }
             return true;

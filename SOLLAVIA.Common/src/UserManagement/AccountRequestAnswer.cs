@@ -38,7 +38,7 @@ namespace SOLLAVIA.Common.UserManagement
             // Both settings must be non-empty; any send fails early with this message otherwise.
             if (String.IsNullOrEmpty(smtpServer) || String.IsNullOrEmpty(emailFrom))
             {
-                actionResult = "Set SmtpServer and AdministratorEmailAccount settings in Web.config";
+                actionResult = Messages.EMAIL_SETTINGS_ERROR;
                 return false;
             }
             else
@@ -61,7 +61,7 @@ namespace SOLLAVIA.Common.UserManagement
                 using (MailMessage message = new MailMessage(emailFrom, emailTo, subject, body))
                     client.Send(message);
 
-                actionResult = String.Format("Email sent to {0}.", emailTo);
+                actionResult = String.Format(Messages.EMAIL_SENT, emailTo);
                 return true;
             }
             catch (Exception ex)

@@ -31,11 +31,11 @@ namespace SOLLAVIA.Common.UserManagement {
 			// Attributes are keyed by their ToString text, so two attributes with equal text count
 			// as duplicates. The duplicate check runs before the conflict check.
 			if (Attributes.ContainsKey(newAttribute.ToString())) {
-				returnMessage="The specified data role attribute already exists";
+				returnMessage=Messages.DATA_ROLE_ATTRIBUTE_EXISTS;
 				return false;
 			}
 			else if (RestricitonsConflict(newAttribute)) {
-				returnMessage="The specified data role attribute creates restriction conflict";
+				returnMessage=Messages.DATA_ROLE_ATTRIBUTE_CONFLICT;
 				return false;
 			}
 			else return true;

@@ -28,9 +28,9 @@ namespace SOLLAVIA.Common.UserManagement
 		/// </summary>
 		public bool RestricitonsConflict(District district)
 		{
-			if (district.Name == "All Districts" && Name != "All Districts")
+			if (district.Name == Constants.ALL_DISTRICTS && Name != Constants.ALL_DISTRICTS)
 				return true;
-			else if (Name == "All Districts" && district.Name != "All Districts")
+			else if (Name == Constants.ALL_DISTRICTS && district.Name != Constants.ALL_DISTRICTS)
 				return true;
 			else
 				return false;

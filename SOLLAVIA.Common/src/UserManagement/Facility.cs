@@ -16,8 +16,8 @@ namespace SOLLAVIA.Common.UserManagement {
 		/// facilities, or two "All Facilities", do not conflict.
 		/// </summary>
 		public bool RestricitonsConflict(Facility facilitiy) {
-			if (facilitiy.Name=="All Facilities" && Name!="All Facilities") return true;
-			else if (Name=="All Facilities" && facilitiy.Name!="All Facilities") return true;
+			if (facilitiy.Name==Constants.ALL_FACILITIES && Name!=Constants.ALL_FACILITIES) return true;
+			else if (Name==Constants.ALL_FACILITIES && facilitiy.Name!=Constants.ALL_FACILITIES) return true;
 			else return false;
 		}
 	}

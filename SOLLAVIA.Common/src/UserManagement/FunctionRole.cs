@@ -27,9 +27,9 @@ namespace SOLLAVIA.Common.UserManagement
 			/// </summary>
 			public bool RestricitonsConflict(Category category)
 			{
-				if (category.Name == "All Main menus" && this.Name != "All Main menus")
+				if (category.Name == Constants.ALL_CATEGORIES && this.Name != Constants.ALL_CATEGORIES)
 					return true;
-				else if (this.Name == "All Main menus" && category.Name != "All Main menus")
+				else if (this.Name == Constants.ALL_CATEGORIES && category.Name != Constants.ALL_CATEGORIES)
 					return true;
 				else
 					return false;
@@ -44,7 +44,7 @@ namespace SOLLAVIA.Common.UserManagement
 				get
 				{
 					if (this.Parent != null)
-						return this.Parent.Name + "." + this.Name;
+						return this.Parent.Name + Constants.SEPARATOR + this.Name;
 					else
 						return this.Name;
 				}
@@ -98,9 +98,9 @@ namespace SOLLAVIA.Common.UserManagement
 
 			public bool RestricitonsConflict(Subcategory subcategory)
 			{
-				if (subcategory.Name == "All Submenus" && this.Name != "All Submenus")
+				if (subcategory.Name == Constants.ALL_SUBCATEGORIES && this.Name != Constants.ALL_SUBCATEGORIES)
 					return true;
-				else if (subcategory.Name != "All Submenus" && this.Name == "All Submenus")
+				else if (subcategory.Name != Constants.ALL_SUBCATEGORIES && this.Name == Constants.ALL_SUBCATEGORIES)
 					return true;
 				else
 					return false;
@@ -385,12 +385,12 @@ namespace SOLLAVIA.Common.UserManagement
 			// count as duplicates.
 			if (this.Attributes.ContainsKey(newAttribute.ToString()))
 			{
-				returnMessage = "The specified functional role attribute already exists";
+				returnMessage = Messages.FUNCTION_ROLE_ATTRIBUTE_EXISTS;
 				return false;
 			}
 			else if (RestricitonsConflict(newAttribute))
 			{
-				returnMessage = "The specified functional role attribute creates restriction conflict";
+				returnMessage = Messages.FUNCTION_ROLE_ATTRIBUTE_CONFLICT;
 				return false;
 			}
 			return true;

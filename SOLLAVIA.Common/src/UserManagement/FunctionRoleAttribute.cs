@@ -75,22 +75,22 @@ namespace SOLLAVIA.Common.UserManagement
         /// </summary>
         public string AddPermission
         {
-            get { return (accessAdd) ? "+" : "-"; }
+            get { return (accessAdd) ? Constants.EXISTING_PERMISSION_CHARACTER : Constants.NOT_EXISTING_PERMISSION_CHARACTER; }
         }
 
         public string EditPermission
         {
-            get { return (accessEdit) ? "+" : "-"; }
+            get { return (accessEdit) ? Constants.EXISTING_PERMISSION_CHARACTER : Constants.NOT_EXISTING_PERMISSION_CHARACTER; }
         }
 
         public string DeletePermission
         {
-            get { return (accessDelete) ? "+" : "-"; }
+            get { return (accessDelete) ? Constants.EXISTING_PERMISSION_CHARACTER : Constants.NOT_EXISTING_PERMISSION_CHARACTER; }
         }
 
         public string ViewPermission
         {
-            get { return (accessView) ? "+" : "-"; }
+            get { return (accessView) ? Constants.EXISTING_PERMISSION_CHARACTER : Constants.NOT_EXISTING_PERMISSION_CHARACTER; }
         }
 
         public FunctionRoleAttribute() { }

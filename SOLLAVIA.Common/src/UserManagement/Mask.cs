@@ -15,7 +15,7 @@ namespace SOLLAVIA.Common.UserManagement
 			get
 			{
 				if (this.Parent != null)
-					return this.Parent.FullName + "." + this.Name;
+					return this.Parent.FullName + Constants.SEPARATOR + this.Name;
 				else
 					return this.Name;
 			}
@@ -53,9 +53,9 @@ namespace SOLLAVIA.Common.UserManagement
 		public bool RestricitonsConflict(Mask mask)
 		{
 			// A conflict exists when exactly one side is "All Menu items".
-			if (mask.Name == "All Menu items" && Name != "All Menu items")
+			if (mask.Name == Constants.ALL_MASKS && Name != Constants.ALL_MASKS)
 				return true;
-			else if (mask.Name != "All Menu items" && Name == "All Menu items")
+			else if (mask.Name != Constants.ALL_MASKS && Name == Constants.ALL_MASKS)
 				return true;
 			else
 				return false;

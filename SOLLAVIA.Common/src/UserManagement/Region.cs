@@ -33,8 +33,8 @@ namespace SOLLAVIA.Common.UserManagement
         /// <returns></returns>
         public bool RestricitonsConflict(Region region)
         {
-            if (region.Name == "All Regions" && Name != "All Regions") return true;
-            else if(Name == "All Regions" && region.Name != "All Regions") return true;
+            if (region.Name == Constants.ALL_REGIONS && Name != Constants.ALL_REGIONS) return true;
+            else if(Name == Constants.ALL_REGIONS && region.Name != Constants.ALL_REGIONS) return true;
             else return false;
         }
 

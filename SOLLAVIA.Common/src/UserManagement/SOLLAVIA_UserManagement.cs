@@ -51,7 +51,7 @@ namespace SOLLAVIA.Common.UserManagement
         private DataRole dataRole;
         private Facility facility;
         private DataRoleIndication dataRoleType = DataRoleIndication.DataRole;
-        private string selectedLanguage = "English (Internal System)";
+        private string selectedLanguage = Constants.DEFAULT_LANGUAGE;
         private string accountRequestComment;
         private Message accountRequest;
         private bool isActive;
@@ -331,7 +331,7 @@ namespace SOLLAVIA.Common.UserManagement
         {
             // A user with no functional role has access to no category.
             return FunctionalRole != null && (FunctionalRole.ContainsCategoryRestriction(categoryName) ||
-                FunctionalRole.ContainsCategoryRestriction("All Main menus"));
+                FunctionalRole.ContainsCategoryRestriction(Constants.ALL_CATEGORIES));
         }
 
         /// <summary>
