@@ -329,10 +329,10 @@ namespace SOLLAVIA.Common.TableManagement
                     // Order is 1-based and follows the order the names were found in the query
                     // text. Names go into the attribute unescaped.
                     int order = 1;
-                    foreach (string nqp in NewParameterNames)
+                    foreach (string newParameterName in NewParameterNames)
                     {
                         buffer.AppendFormat(@"<Parameter Name=""{0}"" TypeID=""{1}"" Order=""{2}"" VisibleName=""{3}"" />",
-                            nqp, queryParameter.TypeData.ID, order++, queryParameter.VisibleName);
+                            newParameterName, queryParameter.TypeData.ID, order++, queryParameter.VisibleName);
                     }
                 }
                 buffer.Append("</Parameters>'");

@@ -41,8 +41,8 @@ namespace SOLLAVIA.Common.TableManagement
             public TableTypeData(IDataRecord record)
             {
                 id = (int)record["PK Table Type ID"];
-                name = (string)record["Table Type Name"].ToString();
-                visibleName = (string)record["Table Type Visible Name"].ToString();
+                name = record["Table Type Name"].ToString();
+                visibleName = record["Table Type Visible Name"].ToString();
             }
         }
 
@@ -234,12 +234,12 @@ namespace SOLLAVIA.Common.TableManagement
         public Table(IDataRecord record)
         {
             id = (int)record["PK Table ID"];
-            name = (string)record["Table Name"].ToString();
+            name = record["Table Name"].ToString();
             // Throws ArgumentException when the stored type name matches no TableType member.
             tableType = (TableType)Enum.Parse(typeof(TableType), record["Table Type Name"].ToString());
             customTable = int.Parse(record["Custom Table"].ToString()) == 1;
             needsValidation = int.Parse(record["Needs Validation"].ToString()) == 1;
-            queryName = (string)record["Query Name"].ToString();
+            queryName = record["Query Name"].ToString();
             // A missing or non-numeric "Used In List With Filter" value is read as false instead
             // of failing the load.
             try

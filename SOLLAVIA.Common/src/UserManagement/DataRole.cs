@@ -27,7 +27,6 @@ namespace SOLLAVIA.Common.UserManagement {
 		} }
 
 		public bool ValidateNewAttribute(DataRoleAttribute newAttribute,ref string returnMessage) {
-			Dictionary<string,DataRoleAttribute> attributes=Attributes;
 			// Attributes are keyed by their ToString text, so two attributes with equal text count
 			// as duplicates. The duplicate check runs before the conflict check.
 			if (Attributes.ContainsKey(newAttribute.ToString())) {
@@ -60,8 +59,7 @@ namespace SOLLAVIA.Common.UserManagement {
 		}
 
 		private bool RestricitonsConflict(DataRoleAttribute newAttribute) {
-			Dictionary<string,DataRoleAttribute> attributes=Attributes;
-			foreach(DataRoleAttribute attribute in attributes.Values) {
+			foreach(DataRoleAttribute attribute in Attributes.Values) {
 				if (newAttribute.RestricitonsConflict(attribute)) {
 					return true;
 				}

@@ -380,7 +380,6 @@ namespace SOLLAVIA.Common.UserManagement
 
 		public bool ValidateNewAttribute(FunctionRoleAttribute newAttribute, ref string returnMessage)
 		{
-			Dictionary<string , FunctionRoleAttribute> attributes = this.Attributes;
 			// Attributes are keyed by their ToString text, so two attributes with the same text
 			// count as duplicates.
 			if (this.Attributes.ContainsKey(newAttribute.ToString()))
@@ -398,8 +397,7 @@ namespace SOLLAVIA.Common.UserManagement
 
 		bool RestricitonsConflict(FunctionRoleAttribute newAttribute)
 		{
-			Dictionary<string, FunctionRoleAttribute> attributes = this.Attributes;
-			foreach (FunctionRoleAttribute attribute in attributes.Values)
+			foreach (FunctionRoleAttribute attribute in this.Attributes.Values)
 			{
 				if (newAttribute.RestricitonsConflict(attribute))
 				{
@@ -467,8 +465,7 @@ namespace SOLLAVIA.Common.UserManagement
 
 		bool ValidateRemoveUserType(UserTypeData removedUserType, ref string returnMessage)
 		{
-			bool retValue = true;
-			return retValue;
+			return true;
 		}
 
 		public FunctionRoleAttribute GetAttributeByIndex(int index)
