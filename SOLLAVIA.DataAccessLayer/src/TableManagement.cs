@@ -109,7 +109,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateTableGroup", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", ((DBObject)tableGroup).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", tableGroup.ID);
 
                         DataAccessUtilities.AddParameter(sqlComm, "@Accepted", tableGroup.Accepted);
 
@@ -138,7 +138,7 @@ namespace SOLLAVIA.DataAccessLayer
                 using (SqlCommand sqlComm = new SqlCommand("usp_GetTablesByTableGroupID", sqlConn))
                 {
                     sqlComm.CommandType = CommandType.StoredProcedure;
-                    DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", ((DBObject)tableGroup).ID);
+                    DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", tableGroup.ID);
                     DataAccessUtilities.AddParameter(sqlComm, "@CustomTable", 1);
 
                     using (SqlDataReader rdr = sqlComm.ExecuteReader())
@@ -148,7 +148,7 @@ namespace SOLLAVIA.DataAccessLayer
                             Table table = new Table(rdr);
                             table.Fields = TableManagement.GetFieldsByTable(table);
 
-                            tables.Add(((DBObject)table).Name, table);
+                            tables.Add(table.Name, table);
                         }
                     }
                 }
@@ -168,7 +168,7 @@ namespace SOLLAVIA.DataAccessLayer
                 using (SqlCommand sqlComm = new SqlCommand("usp_GetTablesByTableGroupID", sqlConn))
                 {
                     sqlComm.CommandType = CommandType.StoredProcedure;
-                    DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", ((DBObject)tableGroup).ID);
+                    DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", tableGroup.ID);
 
                     if (showProtectors)
                         DataAccessUtilities.AddParameter(sqlComm, "@ShowProtectors", 1);
@@ -183,7 +183,7 @@ namespace SOLLAVIA.DataAccessLayer
                             Table table = new Table(rdr);
                             table.Fields = TableManagement.GetFieldsByTable(table);
 
-                            tables.Add(((DBObject)table).Name, table);
+                            tables.Add(table.Name, table);
                         }
                     }
                 }
@@ -211,7 +211,7 @@ namespace SOLLAVIA.DataAccessLayer
                             Table table = new Table(rdr);
                             table.Fields = TableManagement.GetFieldsByTable(table);
 
-                            tables.Add(((DBObject)table).Name, table);
+                            tables.Add(table.Name, table);
                         }
                     }
                 }
@@ -318,9 +318,9 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_AddTable", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)table).ID, ParameterDirection.Output);
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableName", ((DBObject)table).Name);
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", ((DBObject)tableGroup).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", table.ID, ParameterDirection.Output);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableName", table.Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableGroupID", tableGroup.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@TableTypeID", table.TypeData.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@CustomTable", table.CustomTable);
                         DataAccessUtilities.AddParameter(sqlComm, "@NeedsValidation", table.NeedsValidation);
@@ -338,7 +338,7 @@ namespace SOLLAVIA.DataAccessLayer
                         DataAccessUtilities.AddParameter(sqlComm, "@CreateDynamicMask", createDynemicMasks);
 
                         sqlComm.ExecuteNonQuery();
-                        ((DBObject)table).ID = int.Parse(sqlComm.Parameters["@TableID"].Value.ToString());
+                        table.ID = int.Parse(sqlComm.Parameters["@TableID"].Value.ToString());
                     }
                 }
 
@@ -362,7 +362,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_DeleteTable", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)table).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", table.ID);
 
                         sqlComm.ExecuteNonQuery();
                     }
@@ -394,14 +394,14 @@ namespace SOLLAVIA.DataAccessLayer
             using (SqlCommand sqlComm = new SqlCommand("usp_GetFieldsByTableID", sqlConnection))
             {
                 sqlComm.CommandType = CommandType.StoredProcedure;
-                DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)table).ID);
+                DataAccessUtilities.AddParameter(sqlComm, "@TableID", table.ID);
                 using (SqlDataReader rdr = sqlComm.ExecuteReader())
                 {
                     while (rdr.Read())
                     {
                         Field field = new Field(rdr);
                         field.Table = table;
-                        fields.Add(((DBObject)field).Name, field);
+                        fields.Add(field.Name, field);
                     }
                 }
             }
@@ -420,7 +420,7 @@ namespace SOLLAVIA.DataAccessLayer
                 using (SqlCommand sqlComm = new SqlCommand("usp_GetFieldsByTableID", sqlConn))
                 {
                     sqlComm.CommandType = CommandType.StoredProcedure;
-                    DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)table).ID);
+                    DataAccessUtilities.AddParameter(sqlComm, "@TableID", table.ID);
                     DataAccessUtilities.AddParameter(sqlComm, "@WithRelatedFields", 1);
 
                     using (SqlDataReader rdr = sqlComm.ExecuteReader())
@@ -429,7 +429,7 @@ namespace SOLLAVIA.DataAccessLayer
                         {
                             Field field = new Field(rdr);
                             field.Table = table;
-                            fields.Add(((DBObject)field).Name, field);
+                            fields.Add(field.Name, field);
                         }
                     }
                 }
@@ -476,14 +476,14 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_AddField", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", ((DBObject)field).ID, ParameterDirection.Output);
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldName", ((DBObject)field).Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", field.ID, ParameterDirection.Output);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldName", field.Name);
                         DataAccessUtilities.AddParameter(sqlComm, "@LocalLanguageFieldName", field.LocalLanguageFieldName);
 
                         DataAccessUtilities.AddParameter(sqlComm, "@FieldPurpose", field.FieldPurpose);
                         DataAccessUtilities.AddParameter(sqlComm, "@LocalLanguageFieldPurpose", field.LocalLanguageFieldPurpose);
 
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)table).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", table.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@FieldTypeID", field.TypeData.ID);
                         if (field.SizeData == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@FieldSizeID", null);
@@ -503,10 +503,10 @@ namespace SOLLAVIA.DataAccessLayer
                         if (field.RelatedTable == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@RelatedTableID", null);
                         else
-                            DataAccessUtilities.AddParameter(sqlComm, "@RelatedTableID", ((DBObject)field.RelatedTable).ID);
+                            DataAccessUtilities.AddParameter(sqlComm, "@RelatedTableID", field.RelatedTable.ID);
 
                         sqlComm.ExecuteNonQuery();
-                        ((DBObject)field).ID = int.Parse(sqlComm.Parameters["@FieldID"].Value.ToString());
+                        field.ID = int.Parse(sqlComm.Parameters["@FieldID"].Value.ToString());
                     }
                 }
 
@@ -533,8 +533,8 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateField", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", ((DBObject)field).ID);
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldName", ((DBObject)field).Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", field.ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldName", field.Name);
 
                         DataAccessUtilities.AddParameter(sqlComm, "@LocalLanguageFieldName", field.LocalLanguageFieldName);
 
@@ -559,7 +559,7 @@ namespace SOLLAVIA.DataAccessLayer
                         if (field.RelatedTable == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@RelatedTableID", null);
                         else
-                            DataAccessUtilities.AddParameter(sqlComm, "@RelatedTableID", ((DBObject)field.RelatedTable).ID);
+                            DataAccessUtilities.AddParameter(sqlComm, "@RelatedTableID", field.RelatedTable.ID);
 
                         sqlComm.ExecuteNonQuery();
                     }
@@ -590,7 +590,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateField_Order", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", ((DBObject)field).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", field.ID);
 
                         DataAccessUtilities.AddParameter(sqlComm, "@Order", field.Order);
 
@@ -619,7 +619,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateField_QueryName", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", ((DBObject)field).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", field.ID);
 
                         DataAccessUtilities.AddParameter(sqlComm, "@QueryName", field.QueryName);
 
@@ -647,7 +647,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_DeleteField", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", ((DBObject)field).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@FieldID", field.ID);
 
                         sqlComm.ExecuteNonQuery();
                     }
@@ -779,7 +779,7 @@ namespace SOLLAVIA.DataAccessLayer
                 using (SqlCommand sqlComm = new SqlCommand("usp_GetQueryAssignedObjects", sqlConn))
                 {
                     sqlComm.CommandType = CommandType.StoredProcedure;
-                    DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID);
+                    DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID);
 
                     using (SqlDataReader rdr = sqlComm.ExecuteReader())
                     {
@@ -806,14 +806,14 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_AddQuery", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID, ParameterDirection.Output);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryName", ((DBObject)query).Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID, ParameterDirection.Output);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryName", query.Name);
                         DataAccessUtilities.AddParameter(sqlComm, "@QueryText", query.QueryText);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryTypeID", ((DBTypeObject)query.TypeData).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryTypeID", query.TypeData.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@QueryParametersXML", query.NewParameterNamesInXml);
 
                         sqlComm.ExecuteNonQuery();
-                        ((DBObject)query).ID = int.Parse(sqlComm.Parameters["@QueryID"].Value.ToString());
+                        query.ID = int.Parse(sqlComm.Parameters["@QueryID"].Value.ToString());
                     }
                 }
 
@@ -838,10 +838,10 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateQuery", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryName", ((DBObject)query).Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryName", query.Name);
                         DataAccessUtilities.AddParameter(sqlComm, "@QueryText", query.QueryText);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryTypeID", ((DBTypeObject)query.TypeData).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryTypeID", query.TypeData.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@QueryParametersXML", query.NewParameterNamesInXml);
 
                         sqlComm.ExecuteNonQuery();
@@ -868,7 +868,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_DeleteQuery", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID);
 
                         sqlComm.ExecuteNonQuery();
                     }
@@ -1047,23 +1047,23 @@ namespace SOLLAVIA.DataAccessLayer
             using (SqlCommand sqlComm = new SqlCommand("usp_GetQueryParametersByQueryID", sqlConnection))
             {
                 sqlComm.CommandType = CommandType.StoredProcedure;
-                DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID);
+                DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID);
 
                 using (SqlDataReader rdr = sqlComm.ExecuteReader())
                 {
                     while (rdr.Read())
                     {
                         QueryParameter queryParameter = new QueryParameter(rdr);
-                        queryParameters.Add(((DBObject)queryParameter).Name, queryParameter);
+                        queryParameters.Add(queryParameter.Name, queryParameter);
                     }
                 }
                 foreach (QueryParameter queryParameter in queryParameters.Values)
                 {
                     if (queryParameter.Table != null)
-                        queryParameter.Table = TableManagement.GetTableByTableID(((DBObject)queryParameter.Table).ID, sqlConnection);
+                        queryParameter.Table = TableManagement.GetTableByTableID(queryParameter.Table.ID, sqlConnection);
 
                     if (queryParameter.RelatedQuery != null)
-                        queryParameter.RelatedQuery = TableManagement.GetQueryByQueryID(((DBObject)queryParameter.RelatedQuery).ID);
+                        queryParameter.RelatedQuery = TableManagement.GetQueryByQueryID(queryParameter.RelatedQuery.ID);
                 }
             }
 
@@ -1091,23 +1091,23 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_AddQueryParameter", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", ((DBObject)queryParameter).ID, ParameterDirection.Output);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterName", ((DBObject)queryParameter).Name);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterTypeID", ((DBTypeObject)queryParameter.TypeData).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", queryParameter.ID, ParameterDirection.Output);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterName", queryParameter.Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterTypeID", queryParameter.TypeData.ID);
                         if (queryParameter.Table == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@TableID", null);
                         else
-                            DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)queryParameter.Table).ID);
+                            DataAccessUtilities.AddParameter(sqlComm, "@TableID", queryParameter.Table.ID);
                         if (queryParameter.RelatedQuery == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@relatedQueryID", null);
                         else
-                            DataAccessUtilities.AddParameter(sqlComm, "@relatedQueryID", ((DBObject)queryParameter.RelatedQuery).ID);
+                            DataAccessUtilities.AddParameter(sqlComm, "@relatedQueryID", queryParameter.RelatedQuery.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@Order", queryParameter.Order);
                         DataAccessUtilities.AddParameter(sqlComm, "@VisibleName", queryParameter.VisibleName);
 
                         sqlComm.ExecuteNonQuery();
-                        ((DBObject)queryParameter).ID = int.Parse(sqlComm.Parameters["@QueryParameterID"].Value.ToString());
+                        queryParameter.ID = int.Parse(sqlComm.Parameters["@QueryParameterID"].Value.ToString());
                     }
                 }
 
@@ -1131,17 +1131,17 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateQueryParameter", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", ((DBObject)queryParameter).ID);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterName", ((DBObject)queryParameter).Name);
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterTypeID", ((DBTypeObject)queryParameter.TypeData).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", queryParameter.ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterName", queryParameter.Name);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterTypeID", queryParameter.TypeData.ID);
                         if (queryParameter.Table == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@TableID", null);
                         else
-                            DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)queryParameter.Table).ID);
+                            DataAccessUtilities.AddParameter(sqlComm, "@TableID", queryParameter.Table.ID);
                         if (queryParameter.RelatedQuery == null)
                             DataAccessUtilities.AddParameter(sqlComm, "@relatedQueryID", null);
                         else
-                            DataAccessUtilities.AddParameter(sqlComm, "@relatedQueryID", ((DBObject)queryParameter.RelatedQuery).ID);
+                            DataAccessUtilities.AddParameter(sqlComm, "@relatedQueryID", queryParameter.RelatedQuery.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@Order", queryParameter.Order);
                         DataAccessUtilities.AddParameter(sqlComm, "@VisibleName", queryParameter.VisibleName);
 
@@ -1169,7 +1169,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateQueryParameter_Order", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", ((DBObject)queryParameter).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", queryParameter.ID);
 
                         DataAccessUtilities.AddParameter(sqlComm, "@Order", queryParameter.Order);
 
@@ -1197,7 +1197,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_DeleteQueryParameter", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", ((DBObject)queryParameter).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryParameterID", queryParameter.ID);
 
                         sqlComm.ExecuteNonQuery();
                     }
@@ -1225,7 +1225,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_CreateHistoryTable", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", ((DBObject)table).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@TableID", table.ID);
 
                         sqlComm.ExecuteNonQuery();
                     }
@@ -1245,7 +1245,7 @@ namespace SOLLAVIA.DataAccessLayer
         {
             int numberOfRows = 0;
             string sql = "select count(*) as [Count] from [{0}]";
-            string tableName = ((DBObject)table).Name;
+            string tableName = table.Name;
             try
             {
                 using (SqlConnection sqlConn = new SqlConnection(DataAccessUtilities.ConnectionString))
@@ -1408,7 +1408,7 @@ namespace SOLLAVIA.DataAccessLayer
                         while (rdr.Read())
                         {
                             TableGroup tableGroup = new TableGroup(rdr);
-                            tableGroups.Add(((DBObject)tableGroup).Name, tableGroup);
+                            tableGroups.Add(tableGroup.Name, tableGroup);
                         }
                     }
                 }
@@ -1491,14 +1491,14 @@ namespace SOLLAVIA.DataAccessLayer
                 {
                     sqlComm.CommandType = CommandType.StoredProcedure;
                     if (queryTypeData != null)
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryTypeID", ((DBTypeObject)queryTypeData).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryTypeID", queryTypeData.ID);
 
                     using (SqlDataReader rdr = sqlComm.ExecuteReader())
                     {
                         while (rdr.Read())
                         {
                             Query query = new Query(rdr);
-                            dictionary.Add(((DBObject)query).Name, query);
+                            dictionary.Add(query.Name, query);
                         }
                     }
                 }
@@ -1663,7 +1663,7 @@ namespace SOLLAVIA.DataAccessLayer
                     using (SqlCommand sqlComm = new SqlCommand("usp_UpdateQuery_Compiled", sqlConn))
                     {
                         sqlComm.CommandType = CommandType.StoredProcedure;
-                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", ((DBObject)query).ID);
+                        DataAccessUtilities.AddParameter(sqlComm, "@QueryID", query.ID);
                         DataAccessUtilities.AddParameter(sqlComm, "@Compiled", compiled);
 
                         sqlComm.ExecuteNonQuery();
