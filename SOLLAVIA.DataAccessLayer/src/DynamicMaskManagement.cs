@@ -311,9 +311,9 @@ namespace SOLLAVIA.DataAccessLayer
                 }
 
                 if (dynamicMaskData.NeedsValidation)
-                    returnMessage = "Changes have been sent for validation.";
+                    returnMessage = Messages.CHANGES_SENT_FOR_VALIDATION;
                 else
-                    returnMessage = "Changes have been saved.";
+                    returnMessage = Messages.CHANGES_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -349,7 +349,7 @@ namespace SOLLAVIA.DataAccessLayer
                         transactionScope.Complete();
                     }
 
-                    returnMessage = "Record has been successfully deleted.";
+                    returnMessage = Messages.RECORD_DELETED;
                     return true;
                 }
                 catch (Exception ex)
@@ -383,7 +383,7 @@ namespace SOLLAVIA.DataAccessLayer
                         command.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "Record has been successfully deleted.";
+                returnMessage = Messages.RECORD_DELETED;
                 return true;
             }
 
@@ -683,7 +683,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Report mask has been added";
+                returnMessage = Messages.REPORT_MASK_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -714,7 +714,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Dynamic mask has been saved";
+                returnMessage = Messages.DYNAMIC_MASK_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -740,7 +740,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Report mask has been removed";
+                returnMessage = Messages.REPORT_MASK_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -1140,15 +1140,15 @@ namespace SOLLAVIA.DataAccessLayer
                     // "PK", "User", "NonComplianceMajorCategory" and "Category" are reserved names
                     // and are resolved before form fields are searched. The two category names
                     // apply only when a current field is given.
-                    if (param == "PK")
+                    if (param == Constants.PK_PARAMETER_NAME)
                     {
                         paramValue = primaryKey.ToString();
                     }
-                    else if (param == "User")
+                    else if (param == Constants.USER_PARAMETER_NAME)
                     {
                         paramValue = userID.ToString();
                     }
-                    else if (param == "NonComplianceMajorCategory" && currentFieldData != null)
+                    else if (param == Constants.NON_COMPLIANCE_MAJOR_CATEGORY_PARAMETER_NAME && currentFieldData != null)
                     {
                         paramValue = (currentFieldData.NonComplianceMajorCategoryID == 0) ?
                             "null" : currentFieldData.NonComplianceMajorCategoryID.ToString();
@@ -1156,7 +1156,7 @@ namespace SOLLAVIA.DataAccessLayer
                         // keeps the saved selection.
                         resetMultilookup = MultilookupResetType.ResetSource;
                     }
-                    else if (param == "Category" && currentFieldData != null)
+                    else if (param == Constants.NON_COMPLIANCE_CATEGORY_PARAMETER_NAME && currentFieldData != null)
                     {
                         paramValue = (currentFieldData.NonComplianceCategoryID == 0) ?
                             "null" : currentFieldData.NonComplianceCategoryID.ToString();
@@ -1237,11 +1237,11 @@ namespace SOLLAVIA.DataAccessLayer
                 // pending status and a timestamp. It is then filled from the form values.
                 dynamicMaskData.AddValidationRow();
                 DataRow validationCurrentRow = dynamicMaskData.ValidationCurrentRow;
-                validationCurrentRow["FK User ID"] = dynamicMaskData.CurrentUser.ID;
+                validationCurrentRow[Constants.USER_FK_FIELD_NAME] = dynamicMaskData.CurrentUser.ID;
                 validationCurrentRow[dynamicMaskData.DynamicMask.Table.ForeignKeyFieldName] =
                     dynamicMaskData.CurrentRow[dynamicMaskData.DynamicMask.Table.PrimaryKeyFieldName];
-                validationCurrentRow["FK Validation Status ID"] = MessageManagement.ValidationStatuses[Message.ValidationStatus.NotValidated].ID;
-                validationCurrentRow["SOLLAVIA_TIME_STAMP"] = DateTime.Now;
+                validationCurrentRow[Constants.VALIDATION_STATUS_FK_FIELD_NAME] = MessageManagement.ValidationStatuses[Message.ValidationStatus.NotValidated].ID;
+                validationCurrentRow[Constants.TIME_STAMP_FIELD_NAME] = DateTime.Now;
 
                 FillTableRowFromFieldDataList(validationCurrentRow, dynamicMaskData, modificationType, 
                     log, out isInsertionNeeded, out isDeletionNeeded);
@@ -1251,7 +1251,7 @@ namespace SOLLAVIA.DataAccessLayer
             else
             {
                 DataRow currentRow = dynamicMaskData.CurrentRow;
-                currentRow["SOLLAVIA_TIME_STAMP"] = DateTime.Now;
+                currentRow[Constants.TIME_STAMP_FIELD_NAME] = DateTime.Now;
 
                 FillTableRowFromFieldDataList(currentRow, dynamicMaskData, modificationType, 
                     log, out isInsertionNeeded, out isDeletionNeeded);
@@ -1522,19 +1522,19 @@ namespace SOLLAVIA.DataAccessLayer
                         // Facility and Department filters that are hidden on the form take the
                         // selected IDs from the mask data, not from a filter value. A value of 0
                         // is sent as null.
-                        if (filterData.DynamicMaskFilter.Name == "Facility" &&
+                        if (filterData.DynamicMaskFilter.Name == Constants.FACILITY_PARAMETER_NAME &&
                             !filterData.DynamicMaskFilter.VisibleOnForm)
                         {
                             sqlString += dynamicMaskData.SelectedFacilityID == 0 ?
                                 "null" : dynamicMaskData.SelectedFacilityID.ToString();
                         }
-                        else if (filterData.DynamicMaskFilter.Name == "Department" &&
+                        else if (filterData.DynamicMaskFilter.Name == Constants.DEPARTMENT_PARAMETER_NAME &&
                             !filterData.DynamicMaskFilter.VisibleOnForm)
                         {
                             sqlString += dynamicMaskData.SelectedDepartmentID == 0 ?
                                 "null" : dynamicMaskData.SelectedDepartmentID.ToString();
                         }
-                        else if (filterData.DynamicMaskFilter.Name == "User")
+                        else if (filterData.DynamicMaskFilter.Name == Constants.USER_PARAMETER_NAME)
                         {
                             sqlString += dynamicMaskData.CurrentUser.ID == 0 ?
                                 "null" : dynamicMaskData.CurrentUser.ID.ToString();
@@ -1566,7 +1566,7 @@ namespace SOLLAVIA.DataAccessLayer
             {
                 if (dynamicMaskData.DynamicMask.AuthorizationType != string.Empty)
                 {
-                    sqlString += string.Format(" WHERE [{0}] = '{1}'", "Authorization Type",
+                    sqlString += string.Format(" WHERE [{0}] = '{1}'", Constants.AUTHORIZATION_TYPE_FIELD_NAME,
                         dynamicMaskData.DynamicMask.AuthorizationType);
                 }
             }
@@ -1908,7 +1908,7 @@ namespace SOLLAVIA.DataAccessLayer
 
                     // Parent values become the function arguments in the order they were read. A
                     // "User" parent passes the current user ID, and 0 is sent as NULL.
-                    if (parentData.DynamicMaskFilter.Name == "User")
+                    if (parentData.DynamicMaskFilter.Name == Constants.USER_PARAMETER_NAME)
                         userValues = string.Concat(userValues, firstPass ? "" : ",", userID.ToString());
                     else
                         userValues = string.Concat(userValues, firstPass ? "" : ",", parentData.CurrentLookupValue == 0 ?
@@ -1998,7 +1998,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Consistency check has been added";
+                returnMessage = Messages.CONSISTENCY_CHECK_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -2027,7 +2027,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Consistency check has been saved";
+                returnMessage = Messages.CONSISTENCY_CHECK_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -2053,7 +2053,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Consistency check has been removed";
+                returnMessage = Messages.CONSISTENCY_CHECK_REMOVED;
                 return true;
             }
             catch (Exception ex)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SOLLAVIA.Common;
 using SOLLAVIA.Common.Localization;
 using System.Data.SqlClient;
 using System.Data;
@@ -117,7 +118,7 @@ namespace SOLLAVIA.DataAccessLayer
                         selProc.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "Culture has been added.";
+                returnMessage = Messages.CULTURE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -152,7 +153,7 @@ namespace SOLLAVIA.DataAccessLayer
                         selProc.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "Culture has been saved.";
+                returnMessage = Messages.CULTURE_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -188,7 +189,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
 
                 }
-                returnMessage = "Culture has been deleted.";
+                returnMessage = Messages.CULTURE_DELETED;
                 return true;
             }
             catch (Exception ex)
@@ -244,8 +245,8 @@ namespace SOLLAVIA.DataAccessLayer
                 if (returnValue)
                 {
                     // Now update the return message and save the transaction
-                    if (countTranslationsSaved == 1) { returnMessage = String.Format("{0} translation has been saved", countTranslationsSaved); }
-                    else { returnMessage = String.Format("{0} translations have been saved", countTranslationsSaved); }
+                    if (countTranslationsSaved == 1) { returnMessage = String.Format(Messages.SAVED_TRANSLATION, countTranslationsSaved); }
+                    else { returnMessage = String.Format(Messages.SAVED_TRANSLATIONS, countTranslationsSaved); }
 
                     transaction.Complete();
                 }

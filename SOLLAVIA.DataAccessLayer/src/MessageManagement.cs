@@ -190,7 +190,7 @@ namespace SOLLAVIA.DataAccessLayer
                         message.ID = int.Parse(cmd.Parameters["@MessageID"].Value.ToString());                       
                     }
                 }
-                returnMessage = "New message has been added.";
+                returnMessage = Messages.MESSAGE_ADDED;
 
                 return true;
             }
@@ -224,7 +224,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
                 // This text is returned for updates as well as inserts.
-                returnMessage = "New message has been saved.";
+                returnMessage = Messages.MESSAGE_SAVED;
 
                 return true;
             }
@@ -255,7 +255,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "New message has been saved.";
+                returnMessage = Messages.MESSAGE_SAVED;
 
                 return true;
             }
@@ -431,10 +431,10 @@ namespace SOLLAVIA.DataAccessLayer
                 }                
 
                 //Set new validation flag within validation tables
-                validationData.ValidationDataSet.Tables[0].Rows[0]["FK Validation Status ID"] = ValidationStatuses[Message.ValidationStatus.Released].ID;
+                validationData.ValidationDataSet.Tables[0].Rows[0][Constants.VALIDATION_STATUS_FK_FIELD_NAME] = ValidationStatuses[Message.ValidationStatus.Released].ID;
                 if (validationData.Table.WithHistoryValidation && validationData.Message.Modification == Message.ModificationType.Add) 
                 {
-                    validationData.ValidationHistoryDataSet.Tables[0].Rows[0]["FK Validation Status ID"] = ValidationStatuses[Message.ValidationStatus.Released].ID;
+                    validationData.ValidationHistoryDataSet.Tables[0].Rows[0][Constants.VALIDATION_STATUS_FK_FIELD_NAME] = ValidationStatuses[Message.ValidationStatus.Released].ID;
                 }
 
                 // Connections opened inside this scope enlist in the ambient transaction. Leaving
@@ -495,9 +495,9 @@ namespace SOLLAVIA.DataAccessLayer
                 // left as passed in.
                 switch (validationData.Message.Modification)
                 {
-                    case Message.ModificationType.Add: actionMessage = "Record has been successfully added."; break;
-                    case Message.ModificationType.Edit: actionMessage = "Changes have been saved."; break;
-                    case Message.ModificationType.Delete: actionMessage = "Record has been successfully deleted."; break;
+                    case Message.ModificationType.Add: actionMessage = Messages.RECORD_ADDED; break;
+                    case Message.ModificationType.Edit: actionMessage = Messages.CHANGES_SAVED; break;
+                    case Message.ModificationType.Delete: actionMessage = Messages.RECORD_DELETED; break;
                 }
             }
             catch (Exception exception)
@@ -519,7 +519,7 @@ namespace SOLLAVIA.DataAccessLayer
             {
                 ValidationData validationData = GetValidationDataByMessage(message, user);
                 validationData.Message.Validation = Message.ValidationStatus.Rejected;
-                validationData.ValidationDataSet.Tables[0].Rows[0]["FK Validation Status ID"] = ValidationStatuses[Message.ValidationStatus.Rejected].ID;
+                validationData.ValidationDataSet.Tables[0].Rows[0][Constants.VALIDATION_STATUS_FK_FIELD_NAME] = ValidationStatuses[Message.ValidationStatus.Rejected].ID;
 
                 using (TransactionScope ts = new TransactionScope())
                 {
@@ -534,7 +534,7 @@ namespace SOLLAVIA.DataAccessLayer
 
                     ts.Complete();
                 }
-                actionMessage = "Changes have been rejected.";
+                actionMessage = Messages.CHANGES_REJECTED;
 
             }
             catch (Exception exception)
@@ -878,7 +878,7 @@ namespace SOLLAVIA.DataAccessLayer
             }
 
             // Synchronize changes
-            dataSet.Tables[0].Rows[0]["SOLLAVIA_TIME_STAMP"] = validationDataSet.Tables[0].Rows[0]["SOLLAVIA_TIME_STAMP"];
+            dataSet.Tables[0].Rows[0][Constants.TIME_STAMP_FIELD_NAME] = validationDataSet.Tables[0].Rows[0][Constants.TIME_STAMP_FIELD_NAME];
         }
         #endregion
     }

@@ -112,7 +112,7 @@ namespace SOLLAVIA.DataAccessLayer
                                    // ID also fails it.
                                    if (sdr.FieldCount < 2 || (sdr[0].GetType().Name != "Int32"))
                                    {
-                                       resultMessage = "Wrong search SELECT! The SELECT must return at least two columns. The first column must be a row ID type of int. The second column must be type of string and will be visible in result listbox.";
+                                       resultMessage = Messages.WRONG_SEARCH_SELECT;
                                        returnValue = false;
                                    }
                                    else

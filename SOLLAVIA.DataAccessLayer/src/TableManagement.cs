@@ -117,7 +117,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom table group has been removed";
+                returnMessage = Messages.TABLE_GROUP_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -342,7 +342,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom table has been added";
+                returnMessage = Messages.TABLE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -368,7 +368,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom table has been removed";
+                returnMessage = Messages.TABLE_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -510,7 +510,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "New field has been added";
+                returnMessage = Messages.TABLE_FIELD_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -565,7 +565,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Field has been saved";
+                returnMessage = Messages.TABLE_FIELD_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -573,7 +573,7 @@ namespace SOLLAVIA.DataAccessLayer
                 returnMessage = ex.Message + "<br/>(This error has been returned from the SQL Server).";
                 if (ex is System.Data.SqlClient.SqlException)
                     if (((System.Data.SqlClient.SqlException)ex).Number == 515)
-                        returnMessage = "It is not possible to change a necessity type to Required if table has rows with NULL values in the column, that is expected to be changed.";
+                        returnMessage = Messages.WRONG_NECESSITY_TYPE;
 
                 return false;
             }
@@ -598,7 +598,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Field has been saved";
+                returnMessage = Messages.TABLE_FIELD_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -627,7 +627,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Field has been saved";
+                returnMessage = Messages.TABLE_FIELD_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -653,7 +653,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Field has been removed";
+                returnMessage = Messages.TABLE_FIELD_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -817,7 +817,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "The text of the query has been successfully saved in the Query table";
+                returnMessage = Messages.QUERY_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -848,7 +848,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "The text of the query has been successfully saved in the Query table";
+                returnMessage = Messages.QUERY_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -874,7 +874,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom query has been removed";
+                returnMessage = Messages.QUERY_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -1001,7 +1001,7 @@ namespace SOLLAVIA.DataAccessLayer
                                 result = SaveQuery_SetCompiled(query, true, ref returnMessage);
 
                                 if (result)
-                                    returnMessage = "Custom query has been successfully compiled. You can use it for SOLLAVIA customization.";
+                                    returnMessage = Messages.QUERY_CREATED;
                             }
                             catch (Exception ex)
                             {
@@ -1026,7 +1026,7 @@ namespace SOLLAVIA.DataAccessLayer
                 // Run in a transaction that is rolled back, so the check changes no data.
                 using (new TransactionScope())
                     sda.Fill(ds);
-                returnMessage = "Custom query is valid";
+                returnMessage = Messages.QUERY_IS_VALID;
             }
             catch (Exception ex)
             {
@@ -1111,7 +1111,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom query has been added";
+                returnMessage = Messages.QUERY_PARAMETER_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -1149,7 +1149,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom query has been saved";
+                returnMessage = Messages.QUERY_PARAMETER_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -1177,7 +1177,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom query has been saved";
+                returnMessage = Messages.QUERY_PARAMETER_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -1203,7 +1203,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "Custom query has been removed";
+                returnMessage = Messages.QUERY_PARAMETER_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -1231,7 +1231,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "History table has been added";
+                returnMessage = Messages.HISTORY_TABLE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -1638,7 +1638,7 @@ namespace SOLLAVIA.DataAccessLayer
                     if (err.Number == 443)
                     {
                         result = false;
-                        returnMessage = "You can not use INSERT, DELETE, UPDETE statements in custom query.";
+                        returnMessage = Messages.QUERY_ERROR_FORBIDDEN_STATEMENTS;
                         break;
                     }
                 }
@@ -1671,7 +1671,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
 
-                returnMessage = "The text of the query has been successfully saved in the Query table";
+                returnMessage = Messages.QUERY_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -1728,7 +1728,7 @@ namespace SOLLAVIA.DataAccessLayer
                 result = SaveQuery_SetCompiled(query, true, ref returnMessage);
 
                 if (result)
-                    returnMessage = "Custom query has been successfully compiled. You can use it for SOLLAVIA customization.";
+                    returnMessage = Messages.QUERY_CREATED;
 
             }
             catch (Exception ex)

@@ -226,7 +226,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The account request has been successfully sent to the administrator";
+                returnMessage = Messages.ACCOUNT_REQUEST_SAVED_MESSAGE;
                 return true;
             }
             catch (Exception ex)
@@ -258,7 +258,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
                 // The same success text as AddAccountRequest is returned for release and reject.
-                returnMessage = "The account request has been successfully sent to the administrator";
+                returnMessage = Messages.ACCOUNT_REQUEST_SAVED_MESSAGE;
                 return true;
             }
             catch (Exception ex)
@@ -287,7 +287,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The account request has been successfully sent to the administrator";
+                returnMessage = Messages.ACCOUNT_REQUEST_SAVED_MESSAGE;
                 return true;
             }
             catch (Exception ex)
@@ -439,7 +439,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The new data role has been added.";
+                returnMessage = Messages.DATA_ROLE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -467,7 +467,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The new data role has been saved.";
+                returnMessage = Messages.DATA_ROLE_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -494,7 +494,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The data role is removed.";
+                returnMessage = Messages.DATA_ROLE_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -535,7 +535,7 @@ namespace SOLLAVIA.DataAccessLayer
                 // The key is ToString(), matching how GetDataRoleAttributes keys rows, and the
                 // indexer replaces an existing entry instead of throwing.
                 dataRole.Attributes[dataRoleAttribute.ToString()] = dataRoleAttribute;
-                returnMessage = "The new data role attribute is added.";
+                returnMessage = Messages.DATA_ROLE_ATTRIBUTE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -577,7 +577,7 @@ namespace SOLLAVIA.DataAccessLayer
                 // Remove returns false with no error when the key is absent. The database delete
                 // has already run at this point.
                 dataRole.Attributes.Remove(dataRoleAttribute.ToString());
-                returnMessage = "The data role attribute is removed.";
+                returnMessage = Messages.DATA_ROLE_ATTRIBUTE_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -619,7 +619,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "New functional role is added.";
+                returnMessage = Messages.FUNCTION_ROLE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -647,7 +647,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The functional role is saved.";
+                returnMessage = Messages.FUNCTION_ROLE_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -674,7 +674,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The functional role is removed.";
+                returnMessage = Messages.FUNCTION_ROLE_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -714,7 +714,7 @@ namespace SOLLAVIA.DataAccessLayer
                 // and mask identify a restriction on removal, so the access flags should not make
                 // two keys differ.
                 functionRole.Attributes[functionRoleAttribute.ToString()] = functionRoleAttribute;
-                returnMessage = "The functional role attribute is added.";
+                returnMessage = Messages.FUNCTION_ROLE_ATTRIBUTE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -748,7 +748,7 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
                 functionRole.Attributes.Remove(functionRoleAttribute.ToString());
-                returnMessage = "The functional role attribute is removed.";
+                returnMessage = Messages.FUNCTION_ROLE_ATTRIBUTE_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -776,7 +776,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The user type is added to the functional role.";
+                returnMessage = Messages.USER_TYPE_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -804,7 +804,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The user type is removed from the functional role.";
+                returnMessage = Messages.USER_TYPE_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -845,7 +845,7 @@ namespace SOLLAVIA.DataAccessLayer
                         int returnCode = int.Parse(cmd.Parameters["@Success"].Value.ToString());
                         if (returnCode == 0)
                         {
-                            returnMessage = "User type can not be removed from function role - there are users of this type with this functional role.";
+                            returnMessage = Messages.USER_TYPE_CAN_NOT_BE_REMOVED;
                             success = false;
                         }
                     }
@@ -1283,7 +1283,7 @@ namespace SOLLAVIA.DataAccessLayer
                         subcategory.ID = int.Parse(cmd.Parameters["@SubcategoryID"].Value.ToString());
                     }
                 }
-                returnMessage = "The new menu item has been added.";
+                returnMessage = Messages.SUBCATEGORY_ADDED;
                 return true;
             }
             catch (Exception ex)
@@ -1311,7 +1311,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The menu item has been removed.";
+                returnMessage = Messages.SUBCATEGORY_REMOVED;
                 return true;
             }
             catch (Exception ex)
@@ -1340,7 +1340,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The menu item has been saved.";
+                returnMessage = Messages.SUBCATEGORY_SAVED;
                 return true;
             }
             catch (Exception ex)
@@ -1368,7 +1368,7 @@ namespace SOLLAVIA.DataAccessLayer
                         cmd.ExecuteNonQuery();
                     }
                 }
-                returnMessage = "The menu item has been saved.";
+                returnMessage = Messages.SUBCATEGORY_SAVED;
                 return true;
             }
             catch (Exception ex)
