@@ -55,8 +55,6 @@ namespace SOLLAVIA.DataAccessLayer
         {
             string primaryKeyName = string.Empty;
             string primaryKey = string.Empty;
-            string keyValue1 =keyValue;
-            string multipleLookupValue1= multipleLookupValue;            
             Message.ModificationType modType = Message.ModificationType.Add;
             if (isDelete) modType = Message.ModificationType.Delete;
             using (SqlConnection sqlConnection = new SqlConnection(DataAccessUtilities.ConnectionString))
@@ -77,8 +75,8 @@ namespace SOLLAVIA.DataAccessLayer
                     }
                 }
             }
-            WriteRow(tab, modType, primaryKey, keyValue1, keyName, primaryKeyName);
-            WriteRow(tab, modType, primaryKey, multipleLookupValue1, multipleLookupName, primaryKeyName);
+            WriteRow(tab, modType, primaryKey, keyValue, keyName, primaryKeyName);
+            WriteRow(tab, modType, primaryKey, multipleLookupValue, multipleLookupName, primaryKeyName);
         }
         
 
@@ -91,7 +89,7 @@ namespace SOLLAVIA.DataAccessLayer
                     continue;
                 if (fd.Field.Name == curTable.PrimaryKeyFieldName || fd.Field.Type == Field.FieldType.MultipleLookup)
                     continue;
-                if (fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup)
+                if (fd.Field.Type == Field.FieldType.SingleLookup)
                     key = fd.Field.ForeignKeyFieldName;
                 else key = fd.Field.Name;
                 WriteRow(curTable.Name, Message.ModificationType.Delete, curRow[curTable.PrimaryKeyFieldName].ToString(), curRow[key].ToString(), key, curTable.PrimaryKeyFieldName);
@@ -107,7 +105,7 @@ namespace SOLLAVIA.DataAccessLayer
                     continue;
                 if (fd.Field.Name == curTable.PrimaryKeyFieldName || fd.Field.Type == Field.FieldType.MultipleLookup)
                     continue;
-                if (fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup || fd.Field.Type == Field.FieldType.SingleLookup)
+                if (fd.Field.Type == Field.FieldType.SingleLookup)
                     key = fd.Field.ForeignKeyFieldName;
                 else key = fd.Field.Name;
                 WriteRow(curTable.Name, Message.ModificationType.Add, curRow[curTable.PrimaryKeyFieldName].ToString(), curRow[key].ToString(), key, curTable.PrimaryKeyFieldName);
@@ -116,11 +114,9 @@ namespace SOLLAVIA.DataAccessLayer
 
         public  void UpdateValue(string oldValue, string newValue, FieldData field)
         {
-            string curTableName = curTable.Name;
-            string text1 = newValue;
             if (oldValue == newValue)
                 return;
-            WriteRow(curTableName, Message.ModificationType.Edit, curRow[curTable.PrimaryKeyFieldName].ToString(), text1, field.Field.Name, curTable.PrimaryKeyFieldName);
+            WriteRow(curTable.Name, Message.ModificationType.Edit, curRow[curTable.PrimaryKeyFieldName].ToString(), newValue, field.Field.Name, curTable.PrimaryKeyFieldName);
         }
 
         public void Open()
@@ -162,13 +158,13 @@ namespace SOLLAVIA.DataAccessLayer
             xw.WriteEndElement();
         }
 
-        private Dictionary<string, Field> FillLookupValues(Table tab, out Dictionary<string, Dictionary<int, string>> lookupValues1, out Dictionary<string, Dictionary<int, string>> multiLookupValues1, out List<string> multiLoocupTables1)
+        private Dictionary<string, Field> FillLookupValues(Table tab, out Dictionary<string, Dictionary<int, string>> lookupValues, out Dictionary<string, Dictionary<int, string>> multiLookupValues, out List<string> multiLookupTables)
         {
             Dictionary<string, Field> fields = TableManagement.GetFieldsByTable(tab);
             Dictionary<string, Field> allFields = new Dictionary<string, Field>();
-            Dictionary<string, Dictionary<int, string>> lookupValues = new Dictionary<string, Dictionary<int, string>>();
-            Dictionary<string, Dictionary<int, string>> multiLookupValues = new Dictionary<string, Dictionary<int, string>>();
-            List<string> multiLoocupTables = new List<string>();
+            lookupValues = new Dictionary<string, Dictionary<int, string>>();
+            multiLookupValues = new Dictionary<string, Dictionary<int, string>>();
+            multiLookupTables = new List<string>();
             foreach (Field curField in fields.Values)
             {
                 if (curField.Type == Field.FieldType.SingleLookup)
@@ -182,17 +178,14 @@ namespace SOLLAVIA.DataAccessLayer
                 else
                     allFields[curField.Name] = curField;
             }
-            lookupValues1 = lookupValues;
-            multiLookupValues1 = multiLookupValues;
-            multiLoocupTables1 = multiLoocupTables;
             return allFields;
         }
 
-        private string GetCommandText(int primaryKey, List<string> multiLoocupTables, string tabName)
+        private string GetCommandText(int primaryKey, List<string> multiLookupTables, string tabName)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("SELECT [User], [Operation], [Table], [Primary Key],  [Date], [Field Name], [Field Value] FROM [dbo].[System - User Operations] WHERE [Table]='" + tabName.Replace("'", "''") + "' and [Primary Key]=" + primaryKey);
-            foreach (string curMultiLookup in multiLoocupTables)
+            foreach (string curMultiLookup in multiLookupTables)
                 sb.Append(" union " + string.Format(multiLookupQuery, curMultiLookup.Replace("'", "''"), primaryKey));
             sb.Append(" order by [Date] ");
             return sb.ToString();
@@ -218,15 +211,15 @@ namespace SOLLAVIA.DataAccessLayer
                     multiLookup.Add(table.Name + " " + field.RelatedTable.Name);
             List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             // Reading needs no transaction; two connections open at once in one would make it distributed.
-            using (TransactionScope scope3 = new TransactionScope(TransactionScopeOption.Suppress))
+            using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Suppress))
             {
-                using (SqlConnection sqlConnection1 = new SqlConnection(DataAccessUtilities.ConnectionString))
+                using (SqlConnection historyConnection = new SqlConnection(DataAccessUtilities.ConnectionString))
                 {
-                    sqlConnection1.Open();
-                    using (SqlConnection sqlConnection2 = new SqlConnection(DataAccessUtilities.ConnectionString))
+                    historyConnection.Open();
+                    using (SqlConnection lookupConnection = new SqlConnection(DataAccessUtilities.ConnectionString))
                     {
-                        sqlConnection2.Open();
-                        using (SqlCommand cmdHistory = new SqlCommand(GetCommandText(primaryKey, multiLookup, table.Name), sqlConnection1))
+                        lookupConnection.Open();
+                        using (SqlCommand cmdHistory = new SqlCommand(GetCommandText(primaryKey, multiLookup, table.Name), historyConnection))
                         {
                             using (SqlDataReader historyReader = cmdHistory.ExecuteReader())
                             {
@@ -243,10 +236,10 @@ namespace SOLLAVIA.DataAccessLayer
                                     {
                                         continue;
                                     }
-                                    else if (field.Type == Field.FieldType.SingleLookup || field.Type == Field.FieldType.SingleLookup || field.Type == Field.FieldType.SingleLookup)
+                                    else if (field.Type == Field.FieldType.SingleLookup)
                                     {
                                         if (!string.IsNullOrEmpty(fieldValue))
-                                            row["Field Value"] = GetLookupValue(sqlConnection2, field, fieldValue);
+                                            row["Field Value"] = GetLookupValue(lookupConnection, field, fieldValue);
                                         else
                                             row["Field Value"] = "";
                                         row["Field Name"] = field.Name;
@@ -254,7 +247,7 @@ namespace SOLLAVIA.DataAccessLayer
                                     else if (field.Type == Field.FieldType.MultipleLookup)
                                     {
                                         if (!string.IsNullOrEmpty(fieldValue))
-                                            row["Field Value"] = GetLookupValue(sqlConnection2, field, fieldValue);
+                                            row["Field Value"] = GetLookupValue(lookupConnection, field, fieldValue);
                                         else
                                             row["Field Value"] = "";
                                         row["Field Name"] = field.Name;
@@ -270,7 +263,7 @@ namespace SOLLAVIA.DataAccessLayer
                         }
                     }
                 }
-                scope3.Complete();
+                scope.Complete();
             }
             return result;
             

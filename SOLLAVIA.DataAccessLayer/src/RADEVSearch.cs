@@ -9,8 +9,7 @@ namespace SOLLAVIA.DataAccessLayer
     {
         public static Dictionary<int, string> GetValueList(string functionName)
         {
-            Dictionary<int, string> list = GetValueListFromQuery("SELECT * FROM " + functionName);
-            return list;
+            return GetValueListFromQuery("SELECT * FROM " + functionName);
         }
 
         public static Dictionary<int, string> GetValueListFromQuery(string queryString)
@@ -36,7 +35,7 @@ namespace SOLLAVIA.DataAccessLayer
 
         public static List<RADEVRow> GetRadevSearchResult(string searchSQLString)
         {
-            Dictionary<string, RADEVRow> radevSearch1 = new Dictionary<string, RADEVRow>();
+            Dictionary<string, RADEVRow> radevRows = new Dictionary<string, RADEVRow>();
             using (SqlConnection connection = new SqlConnection(DataAccessUtilities.ConnectionString))
             {
                 connection.Open();
@@ -54,18 +53,18 @@ namespace SOLLAVIA.DataAccessLayer
                             string ReportStatus = reader["ReportStatus"] is DBNull ? "" : reader["ReportStatus"].ToString();
                             // An event without an IAEA event ID is kept apart by its ID.
                             string key = IAEAEventID == "" ? "ID " + reader["ID"] : IAEAEventID;
-                            if (!radevSearch1.ContainsKey(key))
-                                radevSearch1.Add(key, new RADEVRow((int)reader["ID"], IAEAEventID, Fasilityname, EventDate, Radiationsource, SpecificPractice, ReportStatus));
+                            if (!radevRows.ContainsKey(key))
+                                radevRows.Add(key, new RADEVRow((int)reader["ID"], IAEAEventID, Fasilityname, EventDate, Radiationsource, SpecificPractice, ReportStatus));
                             else
-                                radevSearch1[key].AddRADEV(SpecificPractice, ReportStatus);
+                                radevRows[key].AddRADEV(SpecificPractice, ReportStatus);
                         }
                     }
                 }
             }
-            List<RADEVRow> radevSearch2 = new List<RADEVRow>();
-            foreach (RADEVRow row in radevSearch1.Values)
-                radevSearch2.Add(row);
-            return radevSearch2;
+            List<RADEVRow> result = new List<RADEVRow>();
+            foreach (RADEVRow row in radevRows.Values)
+                result.Add(row);
+            return result;
         }
 
         public static void SaveSearchCriterias(string name, string searchString)

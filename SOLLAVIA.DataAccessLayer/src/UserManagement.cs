@@ -49,8 +49,7 @@ namespace SOLLAVIA.DataAccessLayer
         {
             get 
             {
-                Dictionary<string, UserData> users = GetUsers();
-                return users;
+                return GetUsers();
             }
         }
 
@@ -58,8 +57,7 @@ namespace SOLLAVIA.DataAccessLayer
         {
             get
             {
-                Dictionary<string, UserData> validators = GetValidators();
-                return validators;
+                return GetValidators();
             }
         }
 
@@ -90,8 +88,7 @@ namespace SOLLAVIA.DataAccessLayer
         {
             get 
             {
-                Dictionary<string, DataRole> dataRoles = GetDataRoles();
-                return dataRoles;
+                return GetDataRoles();
             }
         }
 
@@ -99,8 +96,7 @@ namespace SOLLAVIA.DataAccessLayer
         {
             get 
             {
-                Dictionary<string, Region> regions = GetRegions();
-                return regions;
+                return GetRegions();
             }
         }
 
@@ -108,8 +104,7 @@ namespace SOLLAVIA.DataAccessLayer
         {
             get 
             {
-                Dictionary<string, Facility> facilities = GetFacilities();
-                return facilities;
+                return GetFacilities();
             }
         }
 
